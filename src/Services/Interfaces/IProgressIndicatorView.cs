@@ -1,0 +1,12 @@
+namespace Elbevo.Services.Interfaces
+{
+    /// <summary>
+    /// Screen side of IProgressIndicator.
+    /// </summary>
+    public interface IProgressIndicatorView
+    {
+        void Display(string message);
+
+        void Hide();
+    }
+}

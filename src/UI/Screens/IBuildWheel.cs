@@ -1,0 +1,26 @@
+using Elbevo.Core.ECS.Types;
+using UnityEngine;
+using UnityEngine.UIElements;
+
+namespace Elbevo.UI.Screens
+{
+    // Radiales Baumenue: sechs Rewards kreisfoermig um einen Bildschirmpunkt angeordnet;
+    // beim Schliessen waehlt die aktuelle Richtung, die Mitte bricht ab
+    public interface IBuildWheel
+    {
+        // Liest aus dem Waffensatz die Rewards der sechs Segmente aus
+        void SetWeaponSet(WeaponSet weaponSet);
+        // Merkt sich den laufenden Auftrag (bestimmt den Hinweistext in der Mitte)
+        void SetCurrentOrder(BoxBuildType current);
+        // Zeigt das Rad am Bildschirmpunkt screenAnchor; null = Bildschirmmitte
+        void Open(Vector2? screenAnchor);
+        // Zielrichtung vom Mittelpunkt aus; Nullvektor = Mitte
+        void Aim(Vector2 direction);
+        // true bei gewaehltem Segment oder abgebrochenem laufenden Auftrag; false bei Mitte ohne Auftrag
+        bool Close(out BoxBuildType selection);
+        /// <summary>
+        /// Aim does nothing while this is false.
+        /// </summary>
+        bool IsOpen { get; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Elbevo.UI.Screens
+{
+    /// <summary>
+    /// Sections of the settings screen.
+    /// </summary>
+    public enum SettingsTab
+    {
+        Graphics,
+        Audio,
+        Credits
+    }
+}
