@@ -1,0 +1,330 @@
+// Stand-in for the Unity engine: rendering, audio, physics-component and misc engine classes (presentational in this game).
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class Renderer : Component
+    {
+        public bool enabled { get; set; }
+        public Material material { get; set; }
+        public Material[] materials { get; set; }
+        public Material sharedMaterial { get; set; }
+        public Material[] sharedMaterials { get; set; }
+        public void GetPropertyBlock(MaterialPropertyBlock properties) { }
+        public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) { }
+        public void SetPropertyBlock(MaterialPropertyBlock properties) { }
+        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) { }
+    }
+    public class MeshRenderer : Renderer { }
+    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } }
+    public sealed class MeshFilter : Component { public Mesh mesh { get; set; } public Mesh sharedMesh { get; set; } }
+
+    public class Collider : Component { }
+    public sealed class MeshCollider : Collider { public Mesh sharedMesh { get; set; } }
+
+    public class Material : Object
+    {
+        public Material(Material source) { }
+        public Color color { get; set; }
+        public bool HasProperty(string name) => default;
+        public bool HasProperty(int nameID) => default;
+        public Color GetColor(int nameID) => default;
+        public void SetColor(int nameID, Color value) { }
+        public void SetFloat(int nameID, float value) { }
+        public Vector2 GetTextureOffset(string name) => default;
+        public Vector2 GetTextureScale(string name) => default;
+        public void SetTextureOffset(string name, Vector2 value) { }
+        public void SetTextureScale(string name, Vector2 value) { }
+    }
+
+    public sealed class MaterialPropertyBlock
+    {
+        public void SetColor(int nameID, Color value) { }
+        public void SetFloat(int nameID, float value) { }
+        public void SetVector(int nameID, Vector4 value) { }
+        public void SetTexture(int nameID, Texture value) { }
+    }
+
+    public sealed class Shader : Object
+    {
+        public static int PropertyToID(string name) => default;
+        public static void SetGlobalFloat(int nameID, float value) { }
+        public static void SetGlobalVector(int nameID, Vector4 value) { }
+    }
+
+    public sealed class Mesh : Object
+    {
+        public Mesh() { }
+        public Vector3[] vertices { get; set; }
+        public int[] triangles { get; set; }
+        public Vector2[] uv { get; set; }
+        public int subMeshCount { get; set; }
+        public int[] GetTriangles(int submesh) => default;
+        public void SetTriangles(List<int> triangles, int submesh) { }
+        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) { }
+        public void SetVertices(List<Vector3> inVertices) { }
+        public void SetNormals(List<Vector3> inNormals) { }
+        public void SetUVs(int channel, List<Vector2> uvs) { }
+        public void RecalculateBounds() { }
+        public void RecalculateNormals() { }
+        public void RecalculateTangents() { }
+    }
+
+    public class Texture : Object
+    {
+        public virtual int width { get; set; }
+        public virtual int height { get; set; }
+        public TextureWrapMode wrapMode { get; set; }
+        public FilterMode filterMode { get; set; }
+    }
+    public sealed class Texture2D : Texture
+    {
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) { }
+        public Color32[] GetPixels32() => default;
+        public void SetPixels32(Color32[] colors) { }
+        public void Apply() { }
+        public void Apply(bool updateMipmaps) { }
+    }
+    public class RenderTexture : Texture
+    {
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { }
+        public int antiAliasing { get; set; }
+        public void Release() { }
+    }
+    public sealed class Sprite : Object { }
+
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum RenderTextureFormat { ARGB32 = 0 }
+
+    public sealed class Camera : Behaviour
+    {
+        public static Camera main => default;
+        public static Camera[] allCameras => default;
+        public RenderTexture targetTexture { get; set; }
+        public Ray ScreenPointToRay(Vector3 pos) => default;
+    }
+
+    public sealed class Light : Behaviour
+    {
+        public float intensity { get; set; }
+        public Color color { get; set; }
+        public LightType type { get; set; }
+    }
+    public enum LightType { Spot, Directional, Point, Rectangle, Disc }
+
+    public sealed class RenderSettings : Object
+    {
+        public static float ambientIntensity { get; set; }
+        public static Rendering.AmbientMode ambientMode { get; set; }
+        public static Color ambientSkyColor { get; set; }
+        public static Color ambientEquatorColor { get; set; }
+        public static Color ambientGroundColor { get; set; }
+        public static Material skybox { get; set; }
+        public static bool fog { get; set; }
+        public static FogMode fogMode { get; set; }
+        public static Color fogColor { get; set; }
+        public static float fogDensity { get; set; }
+    }
+    public enum FogMode { Linear = 1, Exponential, ExponentialSquared }
+
+    public static class Graphics
+    {
+        public static void RenderMeshInstanced<T>(ref RenderParams rparams, Mesh mesh, int submeshIndex, T[] instanceData) where T : unmanaged { }
+    }
+    public struct RenderParams
+    {
+        public RenderParams(Material mat) : this() { }
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; }
+        public bool receiveShadows { get; set; }
+        public Bounds worldBounds { get; set; }
+        public int layer { get; set; }
+    }
+
+    public sealed class Canvas : Behaviour { public RenderMode renderMode { get; set; } }
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+
+    public sealed class ParticleSystem : Component
+    {
+        public MainModule main => default;
+        public struct MainModule
+        {
+            public float duration => default;
+            public MinMaxCurve startLifetime => default;
+        }
+        public struct MinMaxCurve { public float constantMax => default; }
+    }
+
+    // Reached only through the missing game base class CharacterBase (inferred types).
+    public class Animator : Behaviour { public void Rebind() { } }
+
+    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+
+    // ---------------- audio ----------------
+    public sealed class AudioClip : Audio.AudioResource
+    {
+        public AudioClipLoadType loadType => default;
+        public AudioDataLoadState loadState => default;
+        public int frequency => default;
+        public int samples => default;
+        public int channels => default;
+        public bool GetData(float[] data, int offsetSamples) => default;
+    }
+    public enum AudioClipLoadType { DecompressOnLoad, CompressedInMemory, Streaming }
+    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
+
+    public sealed class AudioSource : Behaviour
+    {
+        public float volume { get; set; }
+        public AudioClip clip { get; set; }
+        public Audio.AudioResource resource { get; set; }
+        public bool isPlaying => default;
+        public float time { get; set; }
+        public bool playOnAwake { get; set; }
+        public void Play() { }
+        public void Stop() { }
+        public void PlayOneShot(AudioClip clip) { }
+        public void GetSpectrumData(float[] samples, int channel, FFTWindow window) { }
+    }
+    public enum FFTWindow { Rectangular, Triangle, Hamming, Hanning, Blackman, BlackmanHarris }
+    public sealed class AudioListener : Behaviour { }
+    public sealed class AudioSettings { public static int outputSampleRate => default; }
+}
+
+namespace UnityEngine.AI
+{
+    // Reached only through the missing game base class CharacterBase (inferred types).
+    public sealed class NavMeshAgent : Behaviour
+    {
+        public bool pathPending => default;
+        public float remainingDistance => default;
+        public float stoppingDistance { get; set; }
+        public bool hasPath => default;
+        public Vector3 velocity { get; set; }
+        public bool SetDestination(Vector3 target) => default;
+    }
+}
+
+namespace UnityEngine.Audio
+{
+    public class AudioResource : Object { }
+    public class AudioMixer : Object { public bool SetFloat(string name, float value) => default; }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    public struct Scene
+    {
+        public bool isLoaded => default;
+        public string name => default;
+        public string path => default;
+        public GameObject[] GetRootGameObjects() => default;
+        public static bool operator ==(Scene lhs, Scene rhs) => default;
+        public static bool operator !=(Scene lhs, Scene rhs) => default;
+        public override bool Equals(object other) => default;
+        public override int GetHashCode() => default;
+    }
+    public enum LoadSceneMode { Single, Additive }
+    public static class SceneManager
+    {
+        public static Scene GetActiveScene() => default;
+        public static bool SetActiveScene(Scene scene) => default;
+        public static Scene GetSceneByName(string name) => default;
+        public static Scene GetSceneByPath(string scenePath) => default;
+        public static void LoadScene(string sceneName, LoadSceneMode mode) { }
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => default;
+        public static AsyncOperation UnloadSceneAsync(string sceneName) => default;
+        public static AsyncOperation UnloadSceneAsync(Scene scene) => default;
+    }
+}
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
+    public abstract class UnityEventBase { }
+    public class UnityEvent : UnityEventBase
+    {
+        public void AddListener(UnityAction call) { }
+        public void RemoveListener(UnityAction call) { }
+        public void Invoke() { }
+    }
+    public class UnityEvent<T0> : UnityEventBase
+    {
+        public void AddListener(UnityAction<T0> call) { }
+        public void RemoveListener(UnityAction<T0> call) { }
+        public void Invoke(T0 arg0) { }
+    }
+    public class UnityEvent<T0, T1> : UnityEventBase
+    {
+        public void AddListener(UnityAction<T0, T1> call) { }
+        public void RemoveListener(UnityAction<T0, T1> call) { }
+        public void Invoke(T0 arg0, T1 arg1) { }
+    }
+}
+
+namespace UnityEngine.Serialization
+{
+    [System.AttributeUsage(System.AttributeTargets.Field, AllowMultiple = true)]
+    public class FormerlySerializedAsAttribute : System.Attribute { public FormerlySerializedAsAttribute(string oldName) { } }
+}
+
+namespace UnityEngine.Animations.Rigging
+{
+    public class Rig : MonoBehaviour { public float weight { get; set; } }
+}
+
+namespace UnityEngine.Networking
+{
+    public class UnityWebRequest : System.IDisposable
+    {
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public static UnityWebRequest Post(string uri, string postData, string contentType) => default;
+        public UnityWebRequestAsyncOperation SendWebRequest() => default;
+        public Result result => default;
+        public string error => default;
+        public DownloadHandler downloadHandler { get; set; }
+        public void Dispose() { }
+    }
+    public class UnityWebRequestAsyncOperation : AsyncOperation { }
+    public class DownloadHandler : System.IDisposable { public string text => default; public void Dispose() { } }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public abstract class RenderPipelineAsset : ScriptableObject { }
+    public sealed class GraphicsSettings : Object { public static RenderPipelineAsset currentRenderPipeline => default; }
+    public class Volume : MonoBehaviour
+    {
+        public VolumeProfile sharedProfile { get; set; }
+        public VolumeProfile profile { get; set; }
+    }
+    public sealed class VolumeProfile : ScriptableObject
+    {
+        public bool TryGet<T>(out T component) where T : VolumeComponent { component = default; return false; }
+    }
+    public class VolumeComponent : ScriptableObject { }
+    public abstract class VolumeParameter { public bool overrideState { get; set; } }
+    public class VolumeParameter<T> : VolumeParameter { public virtual T value { get; set; } }
+    public class FloatParameter : VolumeParameter<float> { }
+    public class MinFloatParameter : FloatParameter { }
+    public class ClampedFloatParameter : FloatParameter { }
+}
+
+namespace UnityEngine.Rendering.Universal
+{
+    public sealed class Bloom : VolumeComponent { public MinFloatParameter intensity; }
+    public sealed class Vignette : VolumeComponent { public ClampedFloatParameter intensity; }
+    public enum CameraRenderType { Base, Overlay }
+    public class UniversalAdditionalCameraData : MonoBehaviour
+    {
+        public CameraRenderType renderType { get; set; }
+        public bool renderPostProcessing { get; set; }
+    }
+    public class UniversalRenderPipelineAsset : RenderPipelineAsset { public float renderScale { get; set; } }
+}
