@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: rendering, audio, physics-component and misc engine classes (presentational in this game).
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -210,33 +211,42 @@ namespace UnityEngine.AI
 namespace UnityEngine.Audio
 {
     public class AudioResource : Object { }
-    public class AudioMixer : Object { public bool SetFloat(string name, float value) => default; }
+    public class AudioMixer : Object
+    {
+        readonly System.Collections.Generic.Dictionary<string, float> _values = new System.Collections.Generic.Dictionary<string, float>();
+        public bool SetFloat(string name, float value) { _values[name] = value; return true; }
+        public bool GetFloat(string name, out float value) => _values.TryGetValue(name, out value);
+    }
 }
 
 namespace UnityEngine.SceneManagement
 {
     public struct Scene
     {
-        public bool isLoaded => default;
-        public string name => default;
-        public string path => default;
-        public GameObject[] GetRootGameObjects() => default;
-        public static bool operator ==(Scene lhs, Scene rhs) => default;
-        public static bool operator !=(Scene lhs, Scene rhs) => default;
-        public override bool Equals(object other) => default;
-        public override int GetHashCode() => default;
+        internal readonly int _handle;
+        internal Scene(int handle) { _handle = handle; }
+        internal int handle => _handle;
+        internal bool IsValid() => _handle != 0;
+        public bool isLoaded => Host.Engine.Find(_handle)?.IsLoaded == true;
+        public string name => Host.Engine.Find(_handle)?.Name;
+        public string path => Host.Engine.Find(_handle)?.Path;
+        public GameObject[] GetRootGameObjects() { var self = this; return Host.Engine._objects.Where(o => o && o.transform.parent == null && o.scene == self).ToArray(); }
+        public static bool operator ==(Scene lhs, Scene rhs) => lhs._handle == rhs._handle;
+        public static bool operator !=(Scene lhs, Scene rhs) => lhs._handle != rhs._handle;
+        public override bool Equals(object other) => other is Scene s && s == this;
+        public override int GetHashCode() => _handle;
     }
     public enum LoadSceneMode { Single, Additive }
     public static class SceneManager
     {
-        public static Scene GetActiveScene() => default;
-        public static bool SetActiveScene(Scene scene) => default;
-        public static Scene GetSceneByName(string name) => default;
-        public static Scene GetSceneByPath(string scenePath) => default;
-        public static void LoadScene(string sceneName, LoadSceneMode mode) { }
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => default;
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => default;
-        public static AsyncOperation UnloadSceneAsync(Scene scene) => default;
+        public static Scene GetActiveScene() => new Scene(Host.Engine.ActiveScene);
+        public static bool SetActiveScene(Scene scene) { if (!scene.isLoaded) return false; Host.Engine.ActiveScene = scene.handle; return true; }
+        public static Scene GetSceneByName(string name) => Host.Engine.ToScene(Host.Engine._scenes.FirstOrDefault(s => s.Name == name));
+        public static Scene GetSceneByPath(string scenePath) => Host.Engine.ToScene(Host.Engine._scenes.FirstOrDefault(s => s.Path == scenePath));
+        public static void LoadScene(string sceneName, LoadSceneMode mode) => Host.Engine.LoadScene(sceneName, mode);
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Host.Engine.Async(() => Host.Engine.LoadScene(sceneName, mode));
+        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
+        public static AsyncOperation UnloadSceneAsync(Scene scene) => Host.Engine.Async(() => Host.Engine.Unload(scene));
     }
 }
 
@@ -248,21 +258,24 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase { }
     public class UnityEvent : UnityEventBase
     {
-        public void AddListener(UnityAction call) { }
-        public void RemoveListener(UnityAction call) { }
-        public void Invoke() { }
+        UnityAction _calls;
+        public void AddListener(UnityAction call) => _calls += call;
+        public void RemoveListener(UnityAction call) => _calls -= call;
+        public void Invoke() => _calls?.Invoke();
     }
     public class UnityEvent<T0> : UnityEventBase
     {
-        public void AddListener(UnityAction<T0> call) { }
-        public void RemoveListener(UnityAction<T0> call) { }
-        public void Invoke(T0 arg0) { }
+        UnityAction<T0> _calls;
+        public void AddListener(UnityAction<T0> call) => _calls += call;
+        public void RemoveListener(UnityAction<T0> call) => _calls -= call;
+        public void Invoke(T0 arg0) => _calls?.Invoke(arg0);
     }
     public class UnityEvent<T0, T1> : UnityEventBase
     {
-        public void AddListener(UnityAction<T0, T1> call) { }
-        public void RemoveListener(UnityAction<T0, T1> call) { }
-        public void Invoke(T0 arg0, T1 arg1) { }
+        UnityAction<T0, T1> _calls;
+        public void AddListener(UnityAction<T0, T1> call) => _calls += call;
+        public void RemoveListener(UnityAction<T0, T1> call) => _calls -= call;
+        public void Invoke(T0 arg0, T1 arg1) => _calls?.Invoke(arg0, arg1);
     }
 }
 
