@@ -1,8 +1,70 @@
-// The start: does the Unity host's part for the client (see README).
+// The start: does the Unity host's part for the client (see README). Runs the frame loop in real time and reads
+// commands from the terminal or --script FILE, each a thing a person does or sees.
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Threading;
+using UnityEngine;
+using UnityEngine.Host;
+
 namespace Elbevo.Example
 {
     public static class Program
     {
-        public static int Main(string[] args) => 0;
+        const float FrameSeconds = 1f / 60f;
+
+        public static int Main(string[] args)
+        {
+            string scene = "Boot", script = null;
+            for (var i = 0; i + 1 < args.Length; i++)
+            {
+                if (args[i] == "--scene") scene = args[++i];
+                else if (args[i] == "--script") script = args[++i];
+                else if (args[i] == "--data") Engine.SetPersistentDataPath(args[++i]);
+            }
+
+            var lines = new BlockingCollection<string>();
+            new Thread(() =>
+            {
+                using var reader = script != null ? new StreamReader(script) : Console.In;
+                for (string line; (line = reader.ReadLine()) != null;) lines.Add(line);
+                if (script == null) lines.Add("quit");
+            }) { IsBackground = true }.Start();
+
+            ExampleHost.Start(scene);
+            var clock = Stopwatch.StartNew();
+            var last = 0.0;
+            var waitUntil = 0.0;
+            while (!Engine.QuitRequested)
+            {
+                var now = clock.Elapsed.TotalSeconds;
+                if (now >= waitUntil && lines.TryTake(out var line)) waitUntil = now + Run(line.Trim());
+                Engine.Frame((float)Math.Max(now - last, 0));
+                last = now;
+                Thread.Sleep(TimeSpan.FromSeconds(FrameSeconds));
+            }
+            ExampleHost.Stop();
+            return 0;
+        }
+
+        /// <summary>Runs one command; returns the seconds to wait before the next.</summary>
+        static double Run(string line)
+        {
+            if (line.Length == 0 || line.StartsWith("#")) return 0;
+            var parts = line.Split(' ', 4, StringSplitOptions.RemoveEmptyEntries);
+            float F(int i) => float.Parse(parts[i], CultureInfo.InvariantCulture);
+            switch (parts[0])
+            {
+                case "press": InputHost.Press(parts[1]); break;
+                case "hold": InputHost.Hold(parts[1], parts.Length > 3 ? new Vector2(F(2), F(3)) : parts.Length > 2 ? F(2) : 1f); break;
+                case "release": InputHost.Release(parts[1]); break;
+                case "wait": return F(1);
+                case "quit": Application.Quit(); break;
+                default: Console.WriteLine($"Unknown command: {line}"); break;
+            }
+            return 0;
+        }
     }
 }

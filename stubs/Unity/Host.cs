@@ -21,6 +21,8 @@ namespace UnityEngine.Host
         public static readonly Dictionary<string, Action> SceneBuilders = new Dictionary<string, Action>();
         /// <summary>Called for each scene once its objects are built, before their Awake (Reflex's scene scope injects here).</summary>
         public static Action<Scene> SceneBuilt;
+        /// <summary>Called before a scene's objects are destroyed on unload.</summary>
+        public static Action<Scene> SceneUnloading;
         public static Action<string> LogHandler = Console.WriteLine;
         public static bool QuitRequested;
 
@@ -40,7 +42,7 @@ namespace UnityEngine.Host
         public static readonly MainThreadContext Context = new MainThreadContext();
 
         internal static Scene DontDestroyScene => ToScene(_scenes.FirstOrDefault(s => s.Name == "DontDestroyOnLoad") ?? NewScene("DontDestroyOnLoad", "DontDestroyOnLoad"));
-        internal static Scene SceneForNewObjects => _building.IsValid() ? _building : SceneManager.GetActiveScene();
+        internal static Scene SceneForNewObjects => _building.handle != 0 ? _building : SceneManager.GetActiveScene();
         internal static Scene ToScene(SceneData d) => new Scene(d?.Handle ?? 0);
         internal static SceneData Find(int handle) => _scenes.FirstOrDefault(s => s.Handle == handle);
 
@@ -69,6 +71,15 @@ namespace UnityEngine.Host
             _activeScene = 0; _building = default; Loading = false; QuitRequested = false; Time.time = 0; LevelLoadTime = 0;
         }
 
+        /// <summary>Makes a prefab: an object outside every scene that is never awoken, only instantiated.</summary>
+        public static GameObject Prefab(string name, Action<GameObject> build)
+        {
+            var previous = _building; var wasLoading = Loading;
+            _building = new Scene(-1); Loading = true;
+            try { var go = new GameObject(name); build(go); return go; }
+            finally { _building = previous; Loading = wasLoading; }
+        }
+
         public static void RegisterResource(string path, Object obj) => Resources._registered[path] = obj;
         public static void SetPersistentDataPath(string path) { Application._persistentDataPath = path; PlayerPrefs.Reload(); }
 
@@ -84,7 +95,7 @@ namespace UnityEngine.Host
         internal static void Log(string prefix, object message) => LogHandler?.Invoke(prefix + message);
 
         // ---- scenes ----
-        internal static Scene LoadScene(string name, LoadSceneMode mode)
+        public static Scene LoadScene(string name, LoadSceneMode mode)
         {
             if (!SceneBuilders.TryGetValue(name, out var build))
                 throw new ArgumentException($"Scene '{name}' couldn't be loaded because it has not been added to the build settings");
@@ -108,10 +119,11 @@ namespace UnityEngine.Host
             return op;
         }
 
-        internal static void Unload(Scene scene)
+        public static void Unload(Scene scene)
         {
             var d = Find(scene.handle);
             if (d == null || !d.IsLoaded) return;
+            SceneUnloading?.Invoke(scene);
             foreach (var go in _objects.Where(o => o && o.transform.parent == null && o.scene == scene).ToList()) DestroyNow(go);
             d.IsLoaded = false;
             _scenes.Remove(d);
@@ -272,31 +284,6 @@ namespace UnityEngine.Host
     internal static class MathX
     {
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
-        public static Vector3 Normalize(Vector3 v)
-        {
-            var m = (float)Math.Sqrt(v.x * v.x + v.y * v.y + v.z * v.z);
-            return m > 1e-5f ? new Vector3(v.x / m, v.y / m, v.z / m) : new Vector3(0, 0, 0);
-        }
-        public static Quaternion AngleAxis(float degrees, Vector3 axis)
-        {
-            var n = Normalize(axis); var h = degrees * Mathf.Deg2Rad / 2; var s = (float)Math.Sin(h);
-            return new Quaternion(n.x * s, n.y * s, n.z * s, (float)Math.Cos(h));
-        }
-        // Unity's Euler order: Z, then X, then Y; angles in [0, 360).
-        public static Vector3 ToEuler(Quaternion q)
-        {
-            float x = q.x, y = q.y, z = q.z, w = q.w;
-            var sinX = Math.Clamp(2 * (w * x - y * z), -1f, 1f);
-            float ex = (float)Math.Asin(sinX), ey, ez;
-            if (Math.Abs(sinX) < 0.9999f)
-            {
-                ey = (float)Math.Atan2(2 * (x * z + w * y), 1 - 2 * (x * x + y * y));
-                ez = (float)Math.Atan2(2 * (x * y + w * z), 1 - 2 * (x * x + z * z));
-            }
-            else { ey = (float)Math.Atan2(-2 * (x * z - w * y), 1 - 2 * (y * y + z * z)); ez = 0; }
-            static float Deg(float r) { var d = r * Mathf.Rad2Deg % 360f; return d < 0 ? d + 360f : d; }
-            return new Vector3(Deg(ex), Deg(ey), Deg(ez));
-        }
     }
 
     /// <summary>Unity's main-thread SynchronizationContext: posted work runs when the player loop drains it.</summary>

@@ -5,53 +5,149 @@ using System.Collections.Generic;
 
 namespace UnityEngine.InputSystem
 {
-    public class InputControl { public InputDevice device => default; public string displayName => default; }
-    public abstract class InputControl<TValue> : InputControl where TValue : struct { public TValue ReadValue() => default; }
-    public class InputDevice : InputControl { }
-    public class Pointer : InputDevice { public Controls.Vector2Control position => default; }
-    public class Mouse : Pointer { public static Mouse current => default; }
+    using System.Linq;
+    using Newtonsoft.Json.Linq;
+
+    public class InputControl
+    {
+        internal string _layout;
+        public InputDevice device => this as InputDevice;
+        public string displayName => _layout;
+        public override string ToString() => _layout;
+    }
+    public abstract class InputControl<TValue> : InputControl where TValue : struct
+    {
+        internal TValue _value;
+        public TValue ReadValue() => _value;
+    }
+    public class InputDevice : InputControl
+    {
+        internal static readonly InputDevice Keyboard = new InputDevice { _layout = "Keyboard" };
+    }
+    public class Pointer : InputDevice { public Controls.Vector2Control position { get; } = new Controls.Vector2Control(); }
+    public class Mouse : Pointer { public static Mouse current { get; } = new Mouse { _layout = "Mouse" }; }
 
     public class PlayerInput : MonoBehaviour
     {
+        internal InputDevice[] _devices = System.Array.Empty<InputDevice>();
         public InputActionAsset actions { get; set; }
         public Users.InputUser user => default;
-        public Utilities.ReadOnlyArray<InputDevice> devices => default;
-        public string currentControlScheme => default;
-        public bool SwitchCurrentControlScheme(string controlScheme, params InputDevice[] devices) => default;
+        public Utilities.ReadOnlyArray<InputDevice> devices => new Utilities.ReadOnlyArray<InputDevice>(_devices);
+        public string currentControlScheme { get; private set; }
+        public bool SwitchCurrentControlScheme(string controlScheme, params InputDevice[] devices)
+        {
+            currentControlScheme = controlScheme;
+            _devices = devices;
+            return true;
+        }
     }
     public class PlayerInputManager : MonoBehaviour
     {
-        public void EnableJoining() { }
-        public void DisableJoining() { }
+        public GameObject playerPrefab { get; set; }
+        public bool joiningEnabled { get; private set; }
+        public void EnableJoining() => joiningEnabled = true;
+        public void DisableJoining() => joiningEnabled = false;
         public event Action<PlayerInput> onPlayerJoined;
+
+        internal void Join()
+        {
+            var player = Object.Instantiate(playerPrefab).GetComponent<PlayerInput>();
+            var scheme = player.actions?.controlSchemes.FirstOrDefault() ?? default;
+            player.SwitchCurrentControlScheme(scheme.name, scheme._devices.Select(Devices.Find).ToArray());
+            onPlayerJoined?.Invoke(player);
+        }
+    }
+
+    internal static class Devices
+    {
+        public static InputDevice Find(string layout) => layout == "Mouse" ? Mouse.current : InputDevice.Keyboard;
     }
 
     public class InputActionAsset : ScriptableObject
     {
-        public Utilities.ReadOnlyArray<InputControlScheme> controlSchemes => default;
-        public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false) => default;
-        public InputAction this[string actionNameOrId] => default;
+        internal readonly List<InputActionMap> _maps = new List<InputActionMap>();
+        internal InputControlScheme[] _schemes = System.Array.Empty<InputControlScheme>();
+        public Utilities.ReadOnlyArray<InputControlScheme> controlSchemes => new Utilities.ReadOnlyArray<InputControlScheme>(_schemes);
+        public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false)
+            => _maps.FirstOrDefault(m => m._name == nameOrId) ?? (throwIfNotFound ? throw new ArgumentException(nameOrId) : null);
+        public InputAction this[string actionNameOrId]
+            => _maps.SelectMany(m => m._actions).FirstOrDefault(a => a._name == actionNameOrId) ?? throw new KeyNotFoundException(actionNameOrId);
+
+        /// <summary>Reads a .inputactions file: its maps with their actions, and its control schemes.</summary>
+        public static InputActionAsset FromJson(string json)
+        {
+            var o = JObject.Parse(json);
+            var asset = new InputActionAsset { name = (string)o["name"] };
+            foreach (var m in o["maps"] ?? new JArray())
+            {
+                var map = new InputActionMap { _name = (string)m["name"] };
+                foreach (var a in m["actions"] ?? new JArray())
+                    map._actions.Add(new InputAction { _name = (string)a["name"], _map = map });
+                asset._maps.Add(map);
+            }
+            asset._schemes = (o["controlSchemes"] ?? new JArray()).Select(s => new InputControlScheme
+            {
+                _name = (string)s["name"],
+                _devices = (s["devices"] ?? new JArray()).Select(d => ((string)d["devicePath"]).Trim('<', '>')).ToArray()
+            }).ToArray();
+            return asset;
+        }
     }
-    public sealed class InputActionMap { public void Enable() { } }
+    public sealed class InputActionMap
+    {
+        internal string _name;
+        internal bool _enabled;
+        internal readonly List<InputAction> _actions = new List<InputAction>();
+        public void Enable() => _enabled = true;
+    }
     public sealed class InputAction
     {
+        internal string _name;
+        internal InputActionMap _map;
+        internal object _value;
         public event Action<CallbackContext> started;
         public event Action<CallbackContext> performed;
         public event Action<CallbackContext> canceled;
-        public TValue ReadValue<TValue>() where TValue : struct => default;
+        public TValue ReadValue<TValue>() where TValue : struct
+            => _value is TValue v ? v : _value is float f && typeof(TValue) == typeof(Vector2) ? (TValue)(object)new Vector2(f, 0) : default;
         public struct CallbackContext { }
+
+        /// <summary>Sets the action's value as a device would; a non-zero value starts and performs it, zero cancels it.</summary>
+        internal void Feed(object value)
+        {
+            var active = value switch { float f => f != 0, Vector2 v => v.x != 0 || v.y != 0, _ => false };
+            _value = value;
+            if (!_map._enabled) return;
+            if (active) { started?.Invoke(default); performed?.Invoke(default); }
+            else canceled?.Invoke(default);
+        }
     }
 
     public struct InputControlScheme
     {
-        public string name => default;
+        internal string _name;
+        internal string[] _devices;
+        public string name => _name;
         public static InputControlScheme? FindControlSchemeForDevices<TDevices, TSchemes>(TDevices devices, TSchemes schemes, InputDevice mustIncludeDevice = null, bool allowUnsuccesfulMatch = false)
-            where TDevices : IReadOnlyList<InputDevice> where TSchemes : IEnumerable<InputControlScheme> => default;
-        public MatchResult PickDevicesFrom<TDevices>(TDevices devices, InputDevice favorDevice = null) where TDevices : IReadOnlyList<InputDevice> => default;
+            where TDevices : IReadOnlyList<InputDevice> where TSchemes : IEnumerable<InputControlScheme>
+        {
+            foreach (var s in schemes)
+                if (s._devices.All(d => devices.Any(x => x._layout == d)) && (mustIncludeDevice == null || s._devices.Contains(mustIncludeDevice._layout)))
+                    return s;
+            return null;
+        }
+        public MatchResult PickDevicesFrom<TDevices>(TDevices devices, InputDevice favorDevice = null) where TDevices : IReadOnlyList<InputDevice>
+        {
+            var list = new Utilities.InputControlList<InputDevice>();
+            foreach (var d in devices.Distinct()) if (_devices.Contains(d._layout)) list.Add(d);
+            return new MatchResult { _devices = list, _ok = _devices.All(d => list.Any(x => x._layout == d)) };
+        }
         public struct MatchResult : IDisposable
         {
-            public bool isSuccessfulMatch => default;
-            public Utilities.InputControlList<InputDevice> devices => default;
+            internal Utilities.InputControlList<InputDevice> _devices;
+            internal bool _ok;
+            public bool isSuccessfulMatch => _ok;
+            public Utilities.InputControlList<InputDevice> devices => _devices;
             public void Dispose() { }
         }
     }
@@ -76,7 +172,7 @@ namespace UnityEngine.InputSystem.Users
         public void UnpairDevicesAndRemoveUser() { }
         public static int listenForUnpairedDeviceActivity { get; set; }
         public static event Action<InputControl, LowLevel.InputEventPtr> onUnpairedDeviceUsed;
-        public static Utilities.InputControlList<InputDevice> GetUnpairedInputDevices() => default;
+        public static Utilities.InputControlList<InputDevice> GetUnpairedInputDevices() => new Utilities.InputControlList<InputDevice>();
     }
 }
 
@@ -84,27 +180,55 @@ namespace UnityEngine.InputSystem.Utilities
 {
     public struct ReadOnlyArray<TValue> : IReadOnlyList<TValue>
     {
-        public TValue this[int index] => default;
-        public int Count => default;
-        public IEnumerator<TValue> GetEnumerator() => default;
-        IEnumerator IEnumerable.GetEnumerator() => default;
+        readonly TValue[] _items;
+        public ReadOnlyArray(TValue[] items) { _items = items; }
+        public TValue this[int index] => _items[index];
+        public int Count => _items?.Length ?? 0;
+        public IEnumerator<TValue> GetEnumerator() => ((IEnumerable<TValue>)(_items ?? System.Array.Empty<TValue>())).GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
     public struct InputControlList<TControl> : IList<TControl>, IReadOnlyList<TControl>, IDisposable where TControl : InputControl
     {
-        public TControl this[int index] { get => default; set { } }
-        public int Count => default;
-        public bool IsReadOnly => default;
-        public void Add(TControl item) { }
-        public void Clear() { }
-        public bool Contains(TControl item) => default;
-        public void CopyTo(TControl[] array, int arrayIndex) { }
-        public int IndexOf(TControl item) => default;
-        public void Insert(int index, TControl item) { }
-        public bool Remove(TControl item) => default;
-        public void RemoveAt(int index) { }
-        public IEnumerator<TControl> GetEnumerator() => default;
-        IEnumerator IEnumerable.GetEnumerator() => default;
+        List<TControl> _list;
+        List<TControl> L => _list ??= new List<TControl>();
+        public TControl this[int index] { get => L[index]; set => L[index] = value; }
+        public int Count => L.Count;
+        public bool IsReadOnly => false;
+        public void Add(TControl item) => L.Add(item);
+        public void Clear() => L.Clear();
+        public bool Contains(TControl item) => L.Contains(item);
+        public void CopyTo(TControl[] array, int arrayIndex) => L.CopyTo(array, arrayIndex);
+        public int IndexOf(TControl item) => L.IndexOf(item);
+        public void Insert(int index, TControl item) => L.Insert(index, item);
+        public bool Remove(TControl item) => L.Remove(item);
+        public void RemoveAt(int index) => L.RemoveAt(index);
+        public IEnumerator<TControl> GetEnumerator() => L.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public void Dispose() { }
+    }
+}
+
+namespace UnityEngine.Host
+{
+    using System.Linq;
+    using UnityEngine.InputSystem;
+
+    /// <summary>The host's input: a press joins the player while joining is enabled, otherwise it drives the player's actions.</summary>
+    public static class InputHost
+    {
+        static PlayerInput Player => Object.FindFirstObjectByType<PlayerInput>();
+
+        public static void Press(string action)
+        {
+            var manager = Object.FindObjectsByType<PlayerInputManager>(FindObjectsSortMode.None).FirstOrDefault(m => m.joiningEnabled);
+            if (manager && !Player) { manager.Join(); return; }
+            Hold(action, 1f);
+            Release(action);
+        }
+
+        public static void Hold(string action, object value) => Player?.actions?[action].Feed(value);
+        public static void Release(string action) => Hold(action, 0f);
+        public static void PointAt(float x, float y) => Mouse.current.position._value = new Vector2(x, y);
     }
 }
 

@@ -150,7 +150,7 @@ namespace UnityEngine
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
         internal Vector3 lossyScale => _parent == null ? localScale : MathX.Scale(_parent.lossyScale, localScale);
-        public Vector3 eulerAngles { get => MathX.ToEuler(rotation); set => rotation = Quaternion.Euler(value.x, value.y, value.z); }
+        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value.x, value.y, value.z); }
         public Transform parent { get => _parent; set => SetParent(value); }
         internal Transform root => _parent == null ? this : _parent.root;
         public int childCount => _children.Count;
@@ -181,7 +181,7 @@ namespace UnityEngine
         }
         public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
         {
-            var q = MathX.AngleAxis(angle, relativeTo == Space.Self ? rotation * axis : axis);
+            var q = Quaternion.AngleAxis(angle, relativeTo == Space.Self ? rotation * axis : axis);
             rotation = q * rotation;
         }
         internal Vector3 TransformPoint(Vector3 p) => position + rotation * MathX.Scale(lossyScale, p);
@@ -358,7 +358,7 @@ namespace UnityEngine
     {
         static readonly System.Random _random = new System.Random();
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)_random.NextDouble() * (maxInclusive - minInclusive);
-        public static Vector3 onUnitSphere => MathX.Normalize(new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)));
+        public static Vector3 onUnitSphere => Vector3.Normalize(new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)));
     }
 
     public static class Physics

@@ -226,7 +226,6 @@ namespace UnityEngine.SceneManagement
         internal readonly int _handle;
         internal Scene(int handle) { _handle = handle; }
         internal int handle => _handle;
-        internal bool IsValid() => _handle != 0;
         public bool isLoaded => Host.Engine.Find(_handle)?.IsLoaded == true;
         public string name => Host.Engine.Find(_handle)?.Name;
         public string path => Host.Engine.Find(_handle)?.Path;
@@ -243,7 +242,8 @@ namespace UnityEngine.SceneManagement
         public static bool SetActiveScene(Scene scene) { if (!scene.isLoaded) return false; Host.Engine.ActiveScene = scene.handle; return true; }
         public static Scene GetSceneByName(string name) => Host.Engine.ToScene(Host.Engine._scenes.FirstOrDefault(s => s.Name == name));
         public static Scene GetSceneByPath(string scenePath) => Host.Engine.ToScene(Host.Engine._scenes.FirstOrDefault(s => s.Path == scenePath));
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => Host.Engine.LoadScene(sceneName, mode);
+        // As in Unity, the scene is loaded at the end of the frame.
+        public static void LoadScene(string sceneName, LoadSceneMode mode) => LoadSceneAsync(sceneName, mode);
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Host.Engine.Async(() => Host.Engine.LoadScene(sceneName, mode));
         public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
         public static AsyncOperation UnloadSceneAsync(Scene scene) => Host.Engine.Async(() => Host.Engine.Unload(scene));
