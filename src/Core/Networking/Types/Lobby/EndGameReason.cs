@@ -1,0 +1,4 @@
+namespace Elbevo.Core.Networking.Types.Lobby
+{
+    public enum EndGameReason : byte { None, LastSurvivor, TimeUp, MutualElimination, NoPlayers }
+}
