@@ -98,7 +98,10 @@ namespace UnityEngine.Host
         public static Scene LoadScene(string name, LoadSceneMode mode)
         {
             if (!SceneBuilders.TryGetValue(name, out var build))
-                throw new ArgumentException($"Scene '{name}' couldn't be loaded because it has not been added to the build settings");
+            {
+                Debug.LogError($"Scene '{name}' couldn't be loaded because it has not been added to the build settings");
+                return default;
+            }
             if (mode == LoadSceneMode.Single)
                 foreach (var s in _scenes.Where(s => s.IsLoaded && s.Name != "DontDestroyOnLoad").ToList()) Unload(ToScene(s));
             var scene = ToScene(NewScene(System.IO.Path.GetFileNameWithoutExtension(name), name));
