@@ -277,22 +277,6 @@ namespace UnityEngine.Animations.Rigging
     public class Rig : MonoBehaviour { public float weight { get; set; } }
 }
 
-namespace UnityEngine.Networking
-{
-    public class UnityWebRequest : System.IDisposable
-    {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
-        public static UnityWebRequest Post(string uri, string postData, string contentType) => default;
-        public UnityWebRequestAsyncOperation SendWebRequest() => default;
-        public Result result => default;
-        public string error => default;
-        public DownloadHandler downloadHandler { get; set; }
-        public void Dispose() { }
-    }
-    public class UnityWebRequestAsyncOperation : AsyncOperation { }
-    public class DownloadHandler : System.IDisposable { public string text => default; public void Dispose() { } }
-}
-
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
