@@ -214,7 +214,7 @@ namespace UnityEngine.Audio
     public class AudioMixer : Object
     {
         readonly System.Collections.Generic.Dictionary<string, float> _values = new System.Collections.Generic.Dictionary<string, float>();
-        public bool SetFloat(string name, float value) { _values[name] = value; return true; }
+        public bool SetFloat(string name, float value) { _values[name] = value; Debug.Log($"[AudioMixer] {this.name}: {name} = {value:0.#} dB"); return true; }
         public bool GetFloat(string name, out float value) => _values.TryGetValue(name, out value);
     }
 }
