@@ -23,6 +23,9 @@ namespace Elbevo.Services.Installers
 
             containerBuilder.RegisterFactory<IInputHandler>(_ => new InputHandler(), Lifetime.Singleton, Resolution.Lazy);
             containerBuilder.RegisterFactory<IAudioManager>(_ => new AudioManager(), Lifetime.Singleton, Resolution.Lazy);
+            containerBuilder.RegisterFactory<IConfirmationBox>(_ => new ConfirmationBox(), Lifetime.Singleton, Resolution.Lazy);
+            containerBuilder.RegisterFactory<IProgressIndicator>(_ => new ProgressIndicatorService(), Lifetime.Singleton, Resolution.Lazy);
+            containerBuilder.RegisterFactory<ISkinProvider>(_ => new ResourcesSkinProvider(), Lifetime.Singleton, Resolution.Lazy);
 
             // Ein Game-API-Client bedient alle vier Schnittstellen.
             containerBuilder.RegisterFactory<IPlatformApiClient>(_ => new PlatformAuthClient(settings.BackendUrl), Lifetime.Singleton, Resolution.Lazy);

@@ -26,7 +26,7 @@ namespace Elbevo.Services.Interfaces
         /// <summary>
         /// Both callbacks are optional. The button labels default to OK and CANCEL.
         /// </summary>
-        void Show(string header, string text, ConfirmationSeverity severity = ConfirmationSeverity.Info,
+        void Show(string title, string message, ConfirmationSeverity severity = ConfirmationSeverity.Info,
                   Action onConfirm = null, Action onCancel = null, string confirmLabel = "OK", string cancelLabel = "CANCEL");
 
         /// <summary>

@@ -13,7 +13,7 @@ namespace Elbevo.Services.Interfaces
         /// <summary>
         /// Turns joining on or off at the PlayerInputManager.
         /// </summary>
-        void SetAcceptInput(bool isActive);
+        void SetAcceptInput(bool acceptInput);
 
         void SetPlayerInputManager(PlayerInputManager playerInputManager);
 

@@ -6,6 +6,11 @@ namespace Elbevo.UI.Screens
 {
     // Radiales Baumenue: sechs Rewards kreisfoermig um einen Bildschirmpunkt angeordnet;
     // beim Schliessen waehlt die aktuelle Richtung, die Mitte bricht ab
+    /// <summary>
+    /// Circular build-type picker: the player aims toward a slice, and closing
+    /// reports the highlighted type. The anchor is an optional screen point;
+    /// null uses the canvas centre.
+    /// </summary>
     public interface IBuildWheel
     {
         // Liest aus dem Waffensatz die Rewards der sechs Segmente aus
@@ -15,11 +20,13 @@ namespace Elbevo.UI.Screens
         // Zeigt das Rad am Bildschirmpunkt screenAnchor; null = Bildschirmmitte
         void Open(Vector2? screenAnchor);
         // Zielrichtung vom Mittelpunkt aus; Nullvektor = Mitte
+        /// <summary>Aims the wheel with a direction whose up is the screen's up.</summary>
         void Aim(Vector2 direction);
         // true bei gewaehltem Segment oder abgebrochenem laufenden Auftrag; false bei Mitte ohne Auftrag
+        /// <summary>Closes the wheel and reports the highlighted type.</summary>
         bool Close(out BoxBuildType selection);
         /// <summary>
-        /// Aim does nothing while this is false.
+        /// Aim does nothing while this is false; Aim and Close only matter while the wheel is open.
         /// </summary>
         bool IsOpen { get; }
     }

@@ -278,16 +278,16 @@ namespace Elbevo.UI.Screens
             _spawnedPreviews.Clear();
         }
 
-        public void ShowSplash(bool value)
+        public void ShowSplash(bool isVisible)
         {
-            if (value) RequestStation(MenuStation.Splash);
+            if (isVisible) RequestStation(MenuStation.Splash);
 
-            _splash.style.display = value ? DisplayStyle.Flex : DisplayStyle.None;
+            _splash.style.display = isVisible ? DisplayStyle.Flex : DisplayStyle.None;
         }
 
-        public void ShowLoadingScreen(bool value)
+        public void ShowLoadingScreen(bool isVisible)
         {
-            if (value)
+            if (isVisible)
             {
                 _progress.Show("Connecting to server...");
             }
@@ -297,13 +297,13 @@ namespace Elbevo.UI.Screens
             }
         }
 
-        public void ShowMainMenu(bool value)
+        public void ShowMainMenu(bool isVisible)
         {
-            if (value) RequestStation(MenuStation.Main);
+            if (isVisible) RequestStation(MenuStation.Main);
 
-            _mainMenu.style.display = value ? DisplayStyle.Flex : DisplayStyle.None;
+            _mainMenu.style.display = isVisible ? DisplayStyle.Flex : DisplayStyle.None;
 
-            if (value)
+            if (isVisible)
             {
                 _mainMenu.SetEnabled(true);
                 ShowTab(MenuTab.Play);
@@ -424,16 +424,16 @@ namespace Elbevo.UI.Screens
             }
         }
 
-        public void ShowLobbies(bool value)
+        public void ShowLobbies(bool show)
         {
-            _lobbies.style.display = value ? DisplayStyle.Flex : DisplayStyle.None;
+            _lobbies.style.display = show ? DisplayStyle.Flex : DisplayStyle.None;
             UpdateMainMenuInteractivity();
-            FocusDeferred(value ? _refreshLobbiesButton : _lobbyListButton);
+            FocusDeferred(show ? _refreshLobbiesButton : _lobbyListButton);
         }
 
         public void ShowSettingsPanel(bool value)
         {
-            RequestStation(value ? MenuStation.Settings : MenuStation.Main);
+            RequestStation(value ? MenuStation.Options : MenuStation.Main);
 
             _settingsPanel.style.display = value ? DisplayStyle.Flex : DisplayStyle.None;
             UpdateMainMenuInteractivity();
@@ -693,7 +693,7 @@ namespace Elbevo.UI.Screens
             // The credits tab has its own camera station, and every other settings tab uses the
             // settings station.
             _settings.TabChanged += tab => RequestStation(
-                tab == SettingsTab.Credits ? MenuStation.Credits : MenuStation.Settings);
+                tab == SettingsTab.Credits ? MenuStation.Credits : MenuStation.Options);
 
             // Keyboard/gamepad navigation can land on the Menu or Lobbies containers
             // (e.g. the initial UI input). Those aren't focusable themselves; delegate
@@ -993,9 +993,9 @@ namespace Elbevo.UI.Screens
             onBuyCoinsClicked?.Invoke();
         }
 
-        public void SetBuyCoinsEnabled(bool value)
+        public void SetBuyCoinsEnabled(bool enabled)
         {
-            _buyCoinsButton?.SetEnabled(value);
+            _buyCoinsButton?.SetEnabled(enabled);
         }
 
         /// <summary>Moves focus onto the first focusable shop card, or the shop tab if there is none.</summary>
@@ -1827,7 +1827,7 @@ namespace Elbevo.UI.Screens
                 return;
             }
 
-            if (string.IsNullOrWhiteSpace(name))
+            if (profile == null)
             {
                 _menuProfile.style.display = DisplayStyle.None;
                 return;

@@ -95,7 +95,7 @@ namespace Elbevo.UI.Screens
 		{
 			try
 			{
-				PlayerDto profile = await _platformApiClient.GetProfile();
+				Elbevo.Services.Models.Platform.PlayerDto profile = await _platformApiClient.GetProfile();
 				screenManager.SetProfile(profile);
 			}
 			catch (Exception ex)
