@@ -89,7 +89,7 @@ namespace GameApiServer
                 case ("GET", ["player"]):
                     return new InitPlayerData
                     {
-                        PlayerName = player.Name, Balance = player.Balance, WonGames = player.WonGames,
+                        PlayerName = player.Name, Balance = player.Balance,
                         AvailableSkins = player.Skins.ToList(), CurrentSkin = player.Skin,
                         AvailableMaps = MapNames().Select(name => new MapInfoDto { Name = name, DisplayName = name }).ToList()
                     };
@@ -250,7 +250,6 @@ namespace GameApiServer
             public ulong SteamId;
             public string Name;
             public int Balance = 1000;
-            public int WonGames;
             public readonly List<string> Skins = new List<string> { "Default" };
             public SkinDataDto Skin = new SkinDataDto { Helmet = "Default", Face = "Default", Body = "Default", Legs = "Default", Platform = "Default" };
             public Guid Id => SteamIdGuid.ToGuid(SteamId);

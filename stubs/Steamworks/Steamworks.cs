@@ -167,6 +167,8 @@ namespace Steamworks
             if (!Directory.Exists(Folder)) return;
             foreach (var file in Directory.GetFiles(Folder, SteamUser.Id + ".*"))
             {
+                // The player looks at the dialog for a moment before answering.
+                if (DateTime.UtcNow - File.GetLastWriteTimeUtc(file) < TimeSpan.FromSeconds(1)) continue;
                 File.Delete(file);
                 if (ulong.TryParse(Path.GetExtension(file).TrimStart('.'), out var orderId))
                     SteamAPI.Post(new MicroTxnAuthorizationResponse_t { m_ulOrderID = orderId, m_bAuthorized = (byte)(Authorizes ? 1 : 0) });
