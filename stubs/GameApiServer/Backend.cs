@@ -68,6 +68,11 @@ namespace GameApiServer
                 status = refusal.Status;
                 answer = refusal.Message;
             }
+            catch (Exception e)
+            {
+                status = 500;
+                answer = e.Message;
+            }
             Console.WriteLine($"{request.HttpMethod} {request.Url.AbsolutePath} -> {status}");
             var bytes = Encoding.UTF8.GetBytes(answer as string ?? JsonSerializer.Serialize(answer));
             context.Response.StatusCode = status;
