@@ -8,6 +8,7 @@ using System.IO;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.Host;
+using UnityEngine.UIElements;
 
 namespace Elbevo.Example
 {
@@ -60,11 +61,23 @@ namespace Elbevo.Example
                 case "press": InputHost.Press(parts[1]); break;
                 case "hold": InputHost.Hold(parts[1], parts.Length > 3 ? new Vector2(F(2), F(3)) : parts.Length > 2 ? F(2) : 1f); break;
                 case "release": InputHost.Release(parts[1]); break;
+                case "click": Ui(() => UIToolkitHost.Click(parts[1])); break;
+                case "toggle": Ui(() => UIToolkitHost.Toggle(parts[1])); break;
+                case "set": Ui(() => UIToolkitHost.Set(parts[1], parts[2])); break;
+                case "type": Ui(() => UIToolkitHost.Type(parts[1], string.Join(" ", parts[2..]))); break;
+                case "screen": Console.Write(UIToolkitHost.Dump()); break;
                 case "wait": return F(1);
                 case "quit": Application.Quit(); break;
                 default: Console.WriteLine($"Unknown command: {line}"); break;
             }
             return 0;
+        }
+
+        /// <summary>A UI command on something not shown (or disabled) is reported, as a person would notice it.</summary>
+        static void Ui(Action act)
+        {
+            try { act(); }
+            catch (InvalidOperationException e) { Console.WriteLine(e.Message); }
         }
     }
 }

@@ -14,6 +14,7 @@ namespace Elbevo.Example
         public static void Register()
         {
             Engine.SceneBuilders["Boot"] = Boot;
+            Engine.SceneBuilders["MainMenu"] = MainMenuScene.Build;
         }
 
         static InputActionAsset PlayerActions()
@@ -36,6 +37,7 @@ namespace Elbevo.Example
             new GameObject("Bootstrap").AddComponent<Bootstrap>()
                 .Set("playerInputManager", inputManager).Set("audioPlayer", audioPlayer);
             new GameObject("SteamManager").AddComponent<SteamManager>();
+            MainMenuScene.BootViews();
         }
     }
 }
