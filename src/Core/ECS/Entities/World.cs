@@ -13,7 +13,7 @@ namespace Elbevo.Core.ECS.Entities
     /// provider settles both (AssignPendingIds, RemoveDespawned). The height maps are shared
     /// between copies.
     /// </summary>
-    public sealed class World
+    public sealed partial class World
     {
         public const float HeightScale = 0.125f;
         // A cell is too steep to walk when its corners differ by more than this (world units).
