@@ -28,7 +28,8 @@ namespace Elbevo.Core.ECS.Entities
         public WeaponType _weaponType;
         public bool _isSuper;
         public bool _isCrushed;
-        public bool _attack;
+        // This tick's orders, from the player's intent or the AI; System carries them out.
+        public bool _attack, _carry, _action, _destroy;
         public byte _vehicleId;
         public byte _carryingBoxId;
         public byte _boxInRangeId;
