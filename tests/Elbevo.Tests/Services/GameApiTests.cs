@@ -1,6 +1,5 @@
 extern alias backend;
 using System;
-using System.Collections.Concurrent;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -77,7 +76,8 @@ namespace Elbevo.Tests.Services
         private static T OnMainThread<T>(Func<Task<T>> work)
         {
             var previous = SynchronizationContext.Current;
-            var mainThread = new MainThreadContext();
+            // The engine's main-thread context: the one UnityMainThread captures when a player starts.
+            var mainThread = UnityEngine.Host.Engine.Context;
             SynchronizationContext.SetSynchronizationContext(mainThread);
             try
             {
@@ -97,14 +97,5 @@ namespace Elbevo.Tests.Services
             }
         }
 
-        private sealed class MainThreadContext : SynchronizationContext
-        {
-            private readonly ConcurrentQueue<(SendOrPostCallback, object)> _posted = new ConcurrentQueue<(SendOrPostCallback, object)>();
-            public override void Post(SendOrPostCallback d, object state) => _posted.Enqueue((d, state));
-            public void Drain()
-            {
-                while (_posted.TryDequeue(out var item)) item.Item1(item.Item2);
-            }
-        }
     }
 }
