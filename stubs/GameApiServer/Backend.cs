@@ -7,6 +7,8 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
+using Elbevo.Core.ECS.Types;
+using Elbevo.GameServer;
 using Elbevo.Services.Models.GameApi;
 using Elbevo.Services.Models.Lobby;
 
@@ -201,7 +203,11 @@ namespace GameApiServer
                 {
                     PlayerId = m.Key.Id, PlayerName = m.Key.Name, SteamId = m.Key.SteamId, Team = m.Value, Skin = m.Key.Skin
                 }).ToList();
-                return status;
+                if (!match.Tickets.TryGetValue(player, out var ticket)) return status;
+                // Each player reads its own join ticket, in a copy of the shared status.
+                var own = JsonSerializer.Deserialize<MatchStatusDto>(JsonSerializer.Serialize(status));
+                own.JoinTicket = ticket;
+                return own;
             }
             if (method != "POST") throw new Refusal(404, "Unknown match call.");
             if (action == "join")
@@ -229,11 +235,36 @@ namespace GameApiServer
                     return string.Empty;
                 case "start":
                     if (player != match.Host) throw new Refusal(403, "Only the host starts the match.");
-                    status.State = MatchState.Failed;
-                    status.FailureReason = "No game server is available.";
+                    StartGameServer(match);
                     return string.Empty;
             }
             throw new Refusal(404, "Unknown match call.");
+        }
+
+        /// <summary>Starts the match's game server in this process on a free loopback port, with a join ticket per player.</summary>
+        private void StartGameServer(Match match)
+        {
+            var status = match.Status;
+            var settings = new GameServerSettings
+            {
+                MapName = status.MapName, MapsFolder = _mapsFolder, WeaponSet = (WeaponSetId)status.WeaponSet,
+                MaxTicks = status.MatchDurationMinutes * 60 * 64, FriendlyFire = status.FriendlyFire
+            };
+            foreach (var (member, team) in match.Teams)
+            {
+                match.Tickets[member] = Guid.NewGuid().ToString("N");
+                settings.Players.Add(new ServerPlayer
+                {
+                    Name = member.Name, JoinTicket = match.Tickets[member], Team = team, Body = member.Skin.Body, Face = member.Skin.Face,
+                    Helmet = member.Skin.Helmet, Legs = member.Skin.Legs, Platform = member.Skin.Platform
+                });
+            }
+            settings.Players.AddRange(status.BotTeams.Select((team, i) => new ServerPlayer { Name = $"Bot {i + 1}", Team = team, IsBot = true }));
+            var server = new MatchServer(settings);
+            new System.Threading.Thread(server.Run) { IsBackground = true }.Start();
+            status.Ip = IPAddress.Loopback.ToString();
+            status.Port = server.Port;
+            status.State = MatchState.Ready;
         }
 
         private static T Read<T>(string body) where T : new()
@@ -265,6 +296,7 @@ namespace GameApiServer
             public Player Host;
             public MatchStatusDto Status;
             public readonly Dictionary<Player, byte> Teams = new Dictionary<Player, byte>();
+            public readonly Dictionary<Player, string> Tickets = new Dictionary<Player, string>();
         }
     }
 }

@@ -1,9 +1,14 @@
+extern alias backend;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text;
 using System.Numerics;
 using System.Threading;
 using Elbevo.Core.ECS.Entities;
@@ -15,8 +20,10 @@ using Elbevo.Core.Networking.Types.Types;
 using Elbevo.Core.Networking.Types.Types.SnapshotTemplates;
 using Elbevo.Core.Simulation;
 using Elbevo.GameServer;
+using Elbevo.Services.Models.GameApi;
 using Elbevo.Tests.Core;
 using Xunit;
+using Backend = backend::GameApiServer.Backend;
 
 namespace Elbevo.Tests.Netcode
 {
@@ -56,6 +63,36 @@ namespace Elbevo.Tests.Netcode
             Assert.Equal(server.Result.Scores, loop.Result.Value.Scores);
             Assert.InRange(loop.Driver.CurrentTick, 48, 96); // it ran along with the server's 64 ticks
         }
+
+        [Fact]
+        public void BackendStart_MakesTheMatchReadyWithItsGameServer()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using var backend = new Backend(port, Path.Combine(AppContext.BaseDirectory, "StreamingAssets", "maps"));
+            var json = new System.Text.Json.JsonSerializerOptions(); // the backend's own (PascalCase) form
+            using var http = new HttpClient { BaseAddress = new Uri($"http://{IPAddress.Loopback}:{port}/") };
+            var signIn = http.PostAsJsonAsync("auth/steam", new { Ticket = Convert.ToHexString(Encoding.UTF8.GetBytes("7:Ann")) }, json).Result;
+            http.DefaultRequestHeaders.Add("Authorization", "Bearer " + signIn.Content.ReadFromJsonAsync<SignInAnswer>(json).Result.AccessToken);
+            var match = http.PostAsJsonAsync("matches", new CreateMatchDto { MapName = "Prototype", MaxPlayers = 2, BotCount = 1, MatchDurationMinutes = 5 }, json)
+                .Result.Content.ReadFromJsonAsync<CreateMatchResultDto>(json).Result.MatchId;
+            http.PostAsync($"matches/{match}/start", null).Result.EnsureSuccessStatusCode();
+            var status = http.GetFromJsonAsync<MatchStatusDto>($"matches/{match}", json).Result;
+
+            Assert.Equal(MatchState.Ready, status.State);
+            var loop = new GameLoop(new LiteNetTransport(), status.Ip, status.Port.Value, status.JoinTicket);
+            for (int i = 0; i < 500 && loop.Session.MapName == null; i++)
+            {
+                Thread.Sleep(5);
+                loop.Network.Poll();
+            }
+            Assert.Equal("Prototype", loop.Session.MapName); // the server took the ticket and sent the init
+            Assert.Equal(new[] { "Ann", "Bot 1" }, Elbevo.Game.MatchData.Instance.PlayerData.Select(p => p.Name));
+        }
+
+        private sealed class SignInAnswer { public string AccessToken { get; set; } }
 
         [Fact]
         public void DivergingSnapshot_RewindsAndResimulates()

@@ -27,12 +27,14 @@ namespace Elbevo.Core.ECS.Entities
         }
 
         /// <summary>
-        /// Writes what this client does not predict, the other players' hellmets (moved by inputs
-        /// it never sees), from the snapshot into this frame.
+        /// Writes what this client does not predict, the other players' hellmets and build orders
+        /// (decided by the server on inputs this client never sees), from the snapshot into this frame.
         /// </summary>
         public void ApplyUnpredicted(ReconcileData d, byte localPlayerId)
         {
             var s = d._world;
+            for (int i = 0; i < _baseCount && i < s._baseCount; i++)
+                if (_bases[i]._id != localPlayerId) _bases[i]._buildOrder = s._bases[i]._buildOrder;
             for (int i = 0; i < s._hellmetCount; i++)
             {
                 if (s._elbevo[i]._baseId == localPlayerId) continue;
