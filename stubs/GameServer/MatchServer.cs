@@ -203,18 +203,9 @@ namespace Elbevo.GameServer
         {
             int tick = ++_tick;
             _next.CopyFrom(_world, tick);
-            // A networked Simulation decides one base per call (bots without input), and each call
-            // clears every hellmet's actions of the tick, so each base's are kept until all are decided.
-            var actions = new (bool, bool, bool, bool)[_next._hellmetCount];
+            // A networked Simulation decides one base per call (bots without input).
             for (int i = 0; i < _players.Count; i++)
-            {
                 _simulation.Decide(_next, (byte)(i + 1), _players[i].IsBot ? default : InputOf(i, tick));
-                for (int h = 0; h < actions.Length; h++)
-                    if (_next._elbevo[h]._baseId == i + 1)
-                        actions[h] = (_next._elbevo[h]._attack, _next._elbevo[h]._carry, _next._elbevo[h]._action, _next._elbevo[h]._destroy);
-            }
-            for (int h = 0; h < actions.Length; h++)
-                (_next._elbevo[h]._attack, _next._elbevo[h]._carry, _next._elbevo[h]._action, _next._elbevo[h]._destroy) = actions[h];
             _simulation.BuildSensors(_next);
             _simulation.System(_next);
             _next.RemoveDespawned();

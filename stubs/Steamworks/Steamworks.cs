@@ -45,6 +45,7 @@ namespace Steamworks
             return callback;
         }
         public void Dispose() { lock (s_registered) s_registered.Remove(this); }
+        internal static bool Listening { get { lock (s_registered) return s_registered.Count > 0; } }
         internal static void Dispatch(T data)
         {
             Callback<T>[] targets;
@@ -164,7 +165,8 @@ namespace Steamworks
 
         internal static void Poll()
         {
-            if (!Directory.Exists(Folder)) return;
+            // The dialog answers once the game listens for the answer.
+            if (!Directory.Exists(Folder) || !Callback<MicroTxnAuthorizationResponse_t>.Listening) return;
             foreach (var file in Directory.GetFiles(Folder, SteamUser.Id + ".*"))
             {
                 // The player looks at the dialog for a moment before answering.

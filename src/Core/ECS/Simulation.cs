@@ -46,6 +46,7 @@ namespace Elbevo.Core.ECS
             for (int i = 0; i < w._hellmetCount; i++)
             {
                 ref var h = ref w._elbevo[i];
+                if (_isNetworked && h._baseId != localPlayerId) continue; // other players' hellmets are decided elsewhere
                 h._attack = h._carry = h._action = h._destroy = false;
                 if (h._health <= 0) continue;
                 ref var b = ref w._bases[h._baseId - 1];
