@@ -66,6 +66,7 @@ namespace UnityEngine.Host
         /// <summary>Forgets every object and scene (between tests).</summary>
         public static void Reset()
         {
+            foreach (var o in _objects) { o._destroyed = true; o._components.ForEach(c => c._destroyed = true); }
             _scenes.Clear(); _objects.Clear(); Awoken.Clear(); _started.Clear(); _coroutines.Clear(); _timers.Clear();
             DestroyQueue.Clear(); _pending.Clear(); Resources._registered.Clear(); PlayerPrefs.Reload();
             _activeScene = 0; _building = default; Loading = false; QuitRequested = false; Time.time = 0; LevelLoadTime = 0;
