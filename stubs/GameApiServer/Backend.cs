@@ -181,10 +181,11 @@ namespace GameApiServer
                 {
                     MatchId = Guid.NewGuid(), State = MatchState.Gathering, MapName = settings.MapName, WeaponSet = settings.WeaponSet,
                     MaxPlayers = settings.MaxPlayers, MatchDurationMinutes = settings.MatchDurationMinutes, FriendlyFire = settings.FriendlyFire,
-                    BotCount = settings.BotCount, BotTeams = Enumerable.Range(0, settings.BotCount).Select(i => (byte)(i % 2)).ToList()
+                    BotCount = settings.BotCount, BotTeams = new byte[settings.BotCount].ToList()
                 }
             };
-            match.Teams[host] = 0;
+            // Teams as the client counts them: from 1 in the order of joining, 0 = a bot not yet given one.
+            match.Teams[host] = 1;
             _matches[match.Status.MatchId] = match;
             return new CreateMatchResultDto { MatchId = match.Status.MatchId };
         }
@@ -208,7 +209,7 @@ namespace GameApiServer
             {
                 if (status.State != MatchState.Gathering) throw new Refusal(409, "The match has already started.");
                 if (!match.Teams.ContainsKey(player) && match.Teams.Count >= status.MaxPlayers) throw new Refusal(409, "The match is full.");
-                if (!match.Teams.ContainsKey(player)) match.Teams[player] = (byte)(match.Teams.Count % 2);
+                if (!match.Teams.ContainsKey(player)) match.Teams[player] = (byte)(match.Teams.Count + 1);
                 return string.Empty;
             }
             if (!match.Teams.ContainsKey(player)) throw new Refusal(403, "You are not in this match.");
@@ -226,14 +227,24 @@ namespace GameApiServer
                 case "leave":
                     match.Teams.Remove(player);
                     if (match.Teams.Count == 0) _matches.Remove(status.MatchId);
+                    // As the Steam lobby does, the host leaving passes the match on.
+                    else if (player == match.Host) match.Host = match.Teams.Keys.First();
                     return string.Empty;
                 case "start":
                     if (player != match.Host) throw new Refusal(403, "Only the host starts the match.");
-                    status.State = MatchState.Failed;
-                    status.FailureReason = "No game server is available.";
+                    if (status.State != MatchState.Gathering) throw new Refusal(409, "The match has already started.");
+                    status.State = MatchState.Allocating;
+                    AllocateGameServer(match);
                     return string.Empty;
             }
             throw new Refusal(404, "Unknown match call.");
+        }
+
+        // Gives a started match its game server; until there is one here, the allocation fails.
+        private void AllocateGameServer(Match match)
+        {
+            match.Status.State = MatchState.Failed;
+            match.Status.FailureReason = "No game server is available.";
         }
 
         private static T Read<T>(string body) where T : new()

@@ -3,13 +3,19 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Text.Json;
+using System.Threading;
 namespace Steamworks
 {
     public static class SteamAPI
     {
         private static readonly ConcurrentQueue<Action> s_pending = new ConcurrentQueue<Action>();
         private static ulong s_lastCall;
+
+        // The folder that clients on this machine share: ELBEVO_STEAM_DIR, read on each use (default: elbevo-steam in the temp folder).
+        internal static string Folder => Environment.GetEnvironmentVariable("ELBEVO_STEAM_DIR") ?? Path.Combine(Path.GetTempPath(), "elbevo-steam");
 
         public static bool Init() => true;
         public static void Shutdown() { }
@@ -18,6 +24,7 @@ namespace Steamworks
         public static void RunCallbacks()
         {
             SteamMicroTxn.Poll();
+            SteamMatchmaking.Poll();
             while (s_pending.TryDequeue(out var dispatch))
                 dispatch();
         }
@@ -109,7 +116,7 @@ namespace Steamworks
     public enum EResult { k_EResultNone = 0, k_EResultOK = 1, k_EResultFail = 2 }
     public enum ELobbyType { k_ELobbyTypePrivate = 0, k_ELobbyTypeFriendsOnly = 1, k_ELobbyTypePublic = 2, k_ELobbyTypeInvisible = 3 }
     public enum ELobbyComparison { k_ELobbyComparisonEqual = 0 }
-    public enum EChatRoomEnterResponse { k_EChatRoomEnterResponseSuccess = 1 }
+    public enum EChatRoomEnterResponse { k_EChatRoomEnterResponseSuccess = 1, k_EChatRoomEnterResponseDoesntExist = 2, k_EChatRoomEnterResponseFull = 4 }
 
     public struct LobbyCreated_t { public EResult m_eResult; public ulong m_ulSteamIDLobby; }
     public struct LobbyEnter_t { public ulong m_ulSteamIDLobby; public uint m_EChatRoomEnterResponse; }
@@ -143,14 +150,28 @@ namespace Steamworks
         }
         public static void CancelAuthTicket(HAuthTicket hAuthTicket) { }
     }
+    // Persona names of others come from the lobbies this client is in; rich presence and the overlay are printed.
     public static class SteamFriends
     {
+        private static readonly Dictionary<string, string> s_richPresence = new Dictionary<string, string>();
+
         public static string GetPersonaName() => SteamUser.Name;
-        public static string GetFriendPersonaName(CSteamID steamIDFriend) => steamIDFriend.m_SteamID == SteamUser.Id ? SteamUser.Name : string.Empty;
-        public static bool SetRichPresence(string pchKey, string pchValue) => default;
-        public static void ClearRichPresence() { }
-        public static void ActivateGameOverlay(string pchDialog) { }
-        public static void ActivateGameOverlayInviteDialog(CSteamID steamIDLobby) { }
+        public static string GetFriendPersonaName(CSteamID steamIDFriend) =>
+            steamIDFriend.m_SteamID == SteamUser.Id ? SteamUser.Name : SteamMatchmaking.MemberName(steamIDFriend.m_SteamID) ?? string.Empty;
+        public static bool SetRichPresence(string pchKey, string pchValue)
+        {
+            if (s_richPresence.TryGetValue(pchKey, out var old) && old == pchValue) return true;
+            s_richPresence[pchKey] = pchValue;
+            UnityEngine.Debug.Log($"[Steam] rich presence {pchKey} = {pchValue}");
+            return true;
+        }
+        public static void ClearRichPresence()
+        {
+            s_richPresence.Clear();
+            UnityEngine.Debug.Log("[Steam] rich presence cleared");
+        }
+        public static void ActivateGameOverlay(string pchDialog) => UnityEngine.Debug.Log($"[Steam] overlay opens: {pchDialog}");
+        public static void ActivateGameOverlayInviteDialog(CSteamID steamIDLobby) => UnityEngine.Debug.Log($"[Steam] overlay opens: invite friends to lobby {steamIDLobby.m_SteamID}");
     }
 
     // Steam's purchase dialog. A backend that starts an order leaves a file "<steam id>.<order id>" in
@@ -160,7 +181,7 @@ namespace Steamworks
     {
         public static bool Authorizes { get; set; }
 
-        internal static string Folder => Path.Combine(Environment.GetEnvironmentVariable("ELBEVO_STEAM_DIR") ?? Path.Combine(Path.GetTempPath(), "elbevo-steam"), "microtxn");
+        internal static string Folder => Path.Combine(SteamAPI.Folder, "microtxn");
 
         internal static void Poll()
         {
@@ -176,22 +197,180 @@ namespace Steamworks
         }
     }
 
+    // Lobbies: a file "<lobby id>.json" each in "lobbies" under ELBEVO_STEAM_DIR, so that clients on this machine see
+    // one another's. RunCallbacks compares the lobbies this client is in with their files and raises LobbyChatUpdate_t
+    // (members, owner) and LobbyDataUpdate_t (lobby or member data) for each change, whoever made it.
     public static class SteamMatchmaking
     {
-        public static SteamAPICall_t CreateLobby(ELobbyType eLobbyType, int cMaxMembers) => default;
-        public static SteamAPICall_t JoinLobby(CSteamID steamIDLobby) => default;
-        public static void LeaveLobby(CSteamID steamIDLobby) { }
-        public static SteamAPICall_t RequestLobbyList() => default;
-        public static void AddRequestLobbyListStringFilter(string pchKeyToMatch, string pchValueToMatch, ELobbyComparison eComparisonType) { }
-        public static void AddRequestLobbyListResultCountFilter(int cMaxResults) { }
-        public static CSteamID GetLobbyByIndex(int iLobby) => default;
-        public static CSteamID GetLobbyOwner(CSteamID steamIDLobby) => default;
-        public static int GetNumLobbyMembers(CSteamID steamIDLobby) => default;
-        public static CSteamID GetLobbyMemberByIndex(CSteamID steamIDLobby, int iMember) => default;
-        public static string GetLobbyData(CSteamID steamIDLobby, string pchKey) => default;
-        public static bool SetLobbyData(CSteamID steamIDLobby, string pchKey, string pchValue) => default;
-        public static string GetLobbyMemberData(CSteamID steamIDLobby, CSteamID steamIDUser, string pchKey) => default;
-        public static void SetLobbyMemberData(CSteamID steamIDLobby, string pchKey, string pchValue) { }
+        private sealed class Member
+        {
+            public ulong Id { get; set; }
+            public string Name { get; set; }
+            public Dictionary<string, string> Data { get; set; } = new Dictionary<string, string>();
+        }
+        private sealed class Lobby
+        {
+            public ELobbyType Type { get; set; }
+            public int Max { get; set; }
+            public ulong Owner { get; set; }
+            public List<Member> Members { get; set; } = new List<Member>();
+            public Dictionary<string, string> Data { get; set; } = new Dictionary<string, string>();
+            public string MembersKey => Owner + ":" + string.Join(",", Members.Select(m => m.Id));
+            public string DataKey => JsonSerializer.Serialize(Data) + JsonSerializer.Serialize(Members.Select(m => m.Data));
+        }
+
+        // The lobbies this client is in, as last seen.
+        private static readonly Dictionary<ulong, Lobby> s_seen = new Dictionary<ulong, Lobby>();
+        private static readonly List<KeyValuePair<string, string>> s_filters = new List<KeyValuePair<string, string>>();
+        private static int s_maxResults = 50;
+        private static List<ulong> s_listed = new List<ulong>();
+
+        private static string Folder => Path.Combine(SteamAPI.Folder, "lobbies");
+        private static string FileOf(ulong lobby) => Path.Combine(Folder, lobby + ".json");
+
+        public static SteamAPICall_t CreateLobby(ELobbyType eLobbyType, int cMaxMembers)
+        {
+            Directory.CreateDirectory(Folder);
+            // Steam's lobby ids carry the chat-room type in their high bits.
+            var id = 0x0186000000000000UL | (ulong)Random.Shared.NextInt64(1, uint.MaxValue);
+            var lobby = new Lobby { Type = eLobbyType, Max = cMaxMembers, Owner = SteamUser.Id };
+            lobby.Members.Add(new Member { Id = SteamUser.Id, Name = SteamUser.Name });
+            File.WriteAllText(FileOf(id), JsonSerializer.Serialize(lobby));
+            s_seen[id] = lobby;
+            var call = SteamAPI.PostResult(new LobbyCreated_t { m_eResult = EResult.k_EResultOK, m_ulSteamIDLobby = id });
+            SteamAPI.Post(new LobbyEnter_t { m_ulSteamIDLobby = id, m_EChatRoomEnterResponse = (uint)EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess });
+            return call;
+        }
+
+        public static SteamAPICall_t JoinLobby(CSteamID steamIDLobby)
+        {
+            var response = EChatRoomEnterResponse.k_EChatRoomEnterResponseDoesntExist;
+            Update(steamIDLobby, lobby =>
+            {
+                if (lobby.Members.Exists(m => m.Id == SteamUser.Id)) response = EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess;
+                else if (lobby.Members.Count >= lobby.Max) response = EChatRoomEnterResponse.k_EChatRoomEnterResponseFull;
+                else
+                {
+                    lobby.Members.Add(new Member { Id = SteamUser.Id, Name = SteamUser.Name });
+                    response = EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess;
+                }
+                if (response == EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess) s_seen[steamIDLobby.m_SteamID] = lobby;
+                return true;
+            });
+            return SteamAPI.PostResult(new LobbyEnter_t { m_ulSteamIDLobby = steamIDLobby.m_SteamID, m_EChatRoomEnterResponse = (uint)response });
+        }
+
+        // The last member leaving removes the lobby; the owner leaving passes ownership to the next member.
+        public static void LeaveLobby(CSteamID steamIDLobby)
+        {
+            s_seen.Remove(steamIDLobby.m_SteamID);
+            var empty = false;
+            Update(steamIDLobby, lobby =>
+            {
+                lobby.Members.RemoveAll(m => m.Id == SteamUser.Id);
+                if (lobby.Owner == SteamUser.Id && lobby.Members.Count > 0) lobby.Owner = lobby.Members[0].Id;
+                empty = lobby.Members.Count == 0;
+                return true;
+            });
+            if (empty) File.Delete(FileOf(steamIDLobby.m_SteamID));
+        }
+
+        // Friends-only lobbies are listed to everyone on this machine, private and invisible ones to nobody.
+        public static SteamAPICall_t RequestLobbyList()
+        {
+            var files = Directory.Exists(Folder) ? Directory.GetFiles(Folder, "*.json") : Array.Empty<string>();
+            s_listed = files
+                .Select(file => ulong.TryParse(Path.GetFileNameWithoutExtension(file), out var id) ? id : 0)
+                .Select(id => (Id: id, Lobby: Load(id)))
+                .Where(l => l.Lobby != null && (l.Lobby.Type == ELobbyType.k_ELobbyTypePublic || l.Lobby.Type == ELobbyType.k_ELobbyTypeFriendsOnly)
+                    && s_filters.All(f => l.Lobby.Data.TryGetValue(f.Key, out var value) && value == f.Value))
+                .Take(s_maxResults).Select(l => l.Id).ToList();
+            // As in Steam, the filters hold for one request.
+            s_filters.Clear();
+            s_maxResults = 50;
+            return SteamAPI.PostResult(new LobbyMatchList_t { m_nLobbiesMatching = (uint)s_listed.Count });
+        }
+
+        public static void AddRequestLobbyListStringFilter(string pchKeyToMatch, string pchValueToMatch, ELobbyComparison eComparisonType) =>
+            s_filters.Add(new KeyValuePair<string, string>(pchKeyToMatch, pchValueToMatch));
+        public static void AddRequestLobbyListResultCountFilter(int cMaxResults) => s_maxResults = cMaxResults;
+        public static CSteamID GetLobbyByIndex(int iLobby) => iLobby >= 0 && iLobby < s_listed.Count ? new CSteamID(s_listed[iLobby]) : CSteamID.Nil;
+        public static CSteamID GetLobbyOwner(CSteamID steamIDLobby) => new CSteamID(Load(steamIDLobby.m_SteamID)?.Owner ?? 0);
+        public static int GetNumLobbyMembers(CSteamID steamIDLobby) => Load(steamIDLobby.m_SteamID)?.Members.Count ?? 0;
+        public static CSteamID GetLobbyMemberByIndex(CSteamID steamIDLobby, int iMember) =>
+            new CSteamID(Load(steamIDLobby.m_SteamID)?.Members.ElementAtOrDefault(iMember)?.Id ?? 0);
+        public static string GetLobbyData(CSteamID steamIDLobby, string pchKey) =>
+            Load(steamIDLobby.m_SteamID)?.Data.GetValueOrDefault(pchKey) ?? string.Empty;
+
+        // Only the owner sets the lobby's data, as in Steam.
+        public static bool SetLobbyData(CSteamID steamIDLobby, string pchKey, string pchValue) => Update(steamIDLobby, lobby =>
+        {
+            if (lobby.Owner != SteamUser.Id) return false;
+            lobby.Data[pchKey] = pchValue;
+            return true;
+        });
+
+        public static string GetLobbyMemberData(CSteamID steamIDLobby, CSteamID steamIDUser, string pchKey) =>
+            Load(steamIDLobby.m_SteamID)?.Members.Find(m => m.Id == steamIDUser.m_SteamID)?.Data.GetValueOrDefault(pchKey) ?? string.Empty;
+
+        public static void SetLobbyMemberData(CSteamID steamIDLobby, string pchKey, string pchValue) => Update(steamIDLobby, lobby =>
+        {
+            var member = lobby.Members.Find(m => m.Id == SteamUser.Id);
+            if (member == null) return false;
+            member.Data[pchKey] = pchValue;
+            return true;
+        });
+
+        internal static string MemberName(ulong user) =>
+            s_seen.Keys.Select(Load).SelectMany(l => l?.Members ?? new List<Member>()).FirstOrDefault(m => m.Id == user)?.Name;
+
+        internal static void Poll()
+        {
+            foreach (var id in s_seen.Keys.ToList())
+            {
+                var now = Load(id);
+                var before = s_seen[id];
+                if (now == null) { s_seen.Remove(id); continue; }
+                s_seen[id] = now;
+                if (now.MembersKey != before.MembersKey) SteamAPI.Post(new LobbyChatUpdate_t { m_ulSteamIDLobby = id });
+                if (now.DataKey != before.DataKey) SteamAPI.Post(new LobbyDataUpdate_t { m_ulSteamIDLobby = id });
+            }
+        }
+
+        private static Lobby Load(ulong lobby)
+        {
+            for (var attempt = 0; ; attempt++)
+            {
+                try { return JsonSerializer.Deserialize<Lobby>(File.ReadAllText(FileOf(lobby))); }
+                catch (FileNotFoundException) { return null; }
+                catch (DirectoryNotFoundException) { return null; }
+                // Another client is writing it.
+                catch (Exception e) when ((e is IOException || e is JsonException) && attempt < 100) { Thread.Sleep(5); }
+            }
+        }
+
+        // Changes the lobby's file under an exclusive lock, so that clients on this machine don't overwrite each other.
+        private static bool Update(CSteamID steamIDLobby, Func<Lobby, bool> change)
+        {
+            for (var attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    using var file = new FileStream(FileOf(steamIDLobby.m_SteamID), FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+                    var bytes = new byte[file.Length];
+                    file.ReadExactly(bytes);
+                    var lobby = JsonSerializer.Deserialize<Lobby>(bytes);
+                    if (!change(lobby)) return false;
+                    file.Position = 0;
+                    file.SetLength(0);
+                    JsonSerializer.Serialize(file, lobby);
+                    return true;
+                }
+                catch (FileNotFoundException) { return false; }
+                catch (DirectoryNotFoundException) { return false; }
+                catch (Exception e) when ((e is IOException || e is JsonException) && attempt < 100) { Thread.Sleep(5); }
+            }
+        }
     }
 }
 
