@@ -1,0 +1,136 @@
+extern alias backend;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Elbevo.Services.Implementations;
+using Elbevo.Services.Implementations.Steam;
+using Elbevo.Services.Interfaces;
+using Elbevo.Services.Models.GameApi;
+using Steamworks;
+using Xunit;
+using Backend = backend::GameApiServer.Backend;
+
+namespace Elbevo.Tests.Lobby
+{
+    // Two Steam users on this machine (one lobby folder of their own per test) and the backend stand-in on loopback.
+    public class LobbyTests : IDisposable
+    {
+        private const string HostId = "76561190000000101", GuestId = "76561190000000102";
+        private static readonly string[] Settings = { "ELBEVO_STEAM_DIR", "ELBEVO_STEAM_ID", "ELBEVO_STEAM_NAME" };
+        private readonly string[] _before = Settings.Select(Environment.GetEnvironmentVariable).ToArray();
+        private readonly string _steamDir = Path.Combine(Path.GetTempPath(), "elbevo-lobby-" + Guid.NewGuid().ToString("N"));
+        private readonly List<(string Id, string Name, SteamLobbyService Lobby)> _clients = new List<(string, string, SteamLobbyService)>();
+        private readonly Backend _backend;
+        private readonly string _baseUrl;
+
+        public LobbyTests()
+        {
+            Environment.SetEnvironmentVariable("ELBEVO_STEAM_DIR", _steamDir);
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            _backend = new Backend(port, AppContext.BaseDirectory);
+            _baseUrl = "http://127.0.0.1:" + port + "/";
+        }
+
+        public void Dispose()
+        {
+            foreach (var client in _clients)
+            {
+                As(client.Id, client.Name);
+                client.Lobby.Dispose();
+            }
+            _backend.Dispose();
+            for (var i = 0; i < Settings.Length; i++) Environment.SetEnvironmentVariable(Settings[i], _before[i]);
+            Directory.Delete(_steamDir, true);
+        }
+
+        [Fact]
+        public void HostingCreatesTheMatchAndWritesTheLobby()
+        {
+            var (flow, lobby, api) = Client(HostId, "Hanna");
+
+            OnMainThread(async () => { await flow.HostAsync("Canyon", 3, false, 0, 10, false, 1); return 0; });
+            var status = OnMainThread(() => api.GetStatus(Guid.Parse(lobby.GetData("match"))));
+
+            Assert.True(flow.IsHost);
+            Assert.Equal(("Canyon", "3", "1", "0"), (lobby.GetData("map"), lobby.GetData("maxplayers"), lobby.GetData("botcount"), lobby.GetData("botteams")));
+            Assert.Equal((MatchState.Gathering, "Canyon", 3, 1), (status.State, status.MapName, status.MaxPlayers, status.BotCount));
+            Assert.Equal(ulong.Parse(HostId), status.Players.Single().SteamId);
+        }
+
+        [Fact]
+        public void AnotherUsersLobbyIsListedJoinedAndSharesTeamChanges()
+        {
+            var host = Client(HostId, "Hanna").Flow;
+            OnMainThread(async () => { await host.HostAsync("Canyon", 4, false, 0, 10, false, 0); return 0; });
+            LobbyStateDto hostSees = null;
+            host.OnLobbyStateChanged += state => hostSees = state;
+
+            var guest = Client(GuestId, "Gustav").Flow;
+            var listed = OnMainThread(() => guest.GetLobbyListAsync()).Lobbies.Single();
+            Assert.Equal(("Canyon", "Hanna", 1, 4), (listed.Value.MapName, listed.Value.HostName, listed.Value.NumPlayers, listed.Value.MaxPlayers));
+            OnMainThread(async () => { await guest.JoinAsync(listed.Key); await guest.SetTeamAsync(3); return 0; });
+            Pump(() => hostSees?.Players.Count == 2 && hostSees.Players[1].Team == 3);
+
+            Assert.Equal(new[] { ("Hanna", (byte)1), ("Gustav", (byte)3) }, hostSees.Players.Select(p => (p.PlayerName, p.Team)));
+        }
+
+        private (MatchFlowService Flow, SteamLobbyService Lobby, GameApiClient Api) Client(string steamId, string name)
+        {
+            As(steamId, name);
+            var platform = new PlatformAuthClient(_baseUrl);
+            var api = new GameApiClient(new ApiClient(_baseUrl, platform), platform);
+            var lobby = new SteamLobbyService();
+            _clients.Add((steamId, name, lobby));
+            return (new MatchFlowService(lobby, api, new NoDiscord()), lobby, api);
+        }
+
+        private static void As(string steamId, string name)
+        {
+            Environment.SetEnvironmentVariable("ELBEVO_STEAM_ID", steamId);
+            Environment.SetEnvironmentVariable("ELBEVO_STEAM_NAME", name);
+        }
+
+        // Runs the work as on Unity's main thread: its continuations and Steam's callbacks take turns on this thread.
+        private static T OnMainThread<T>(Func<Task<T>> work)
+        {
+            Task<T> task = null;
+            Pump(() => (task ??= work()).IsCompleted);
+            return task.GetAwaiter().GetResult();
+        }
+
+        private static void Pump(Func<bool> done)
+        {
+            var previous = SynchronizationContext.Current;
+            var mainThread = UnityEngine.Host.Engine.Context;
+            SynchronizationContext.SetSynchronizationContext(mainThread);
+            try
+            {
+                for (var deadline = DateTime.UtcNow.AddSeconds(30); !done(); Thread.Sleep(5))
+                {
+                    if (DateTime.UtcNow > deadline) throw new TimeoutException();
+                    mainThread.Drain();
+                    SteamAPI.RunCallbacks();
+                }
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+        }
+
+        private sealed class NoDiscord : IDiscordService
+        {
+            public void PublishLobbyStatus(string mapName, int membersCount, int maxPlayers) { }
+            public void PublishMenuStatus() { }
+            public void PublishIngameStatus(string mapName, int membersCount) { }
+        }
+    }
+}
