@@ -215,8 +215,8 @@ namespace Steamworks
             public ulong Owner { get; set; }
             public List<Member> Members { get; set; } = new List<Member>();
             public Dictionary<string, string> Data { get; set; } = new Dictionary<string, string>();
-            public string MembersKey => Owner + ":" + string.Join(",", Members.Select(m => m.Id));
-            public string DataKey => JsonSerializer.Serialize(Data) + JsonSerializer.Serialize(Members.Select(m => m.Data));
+            internal string MembersKey() => Owner + ":" + string.Join(",", Members.Select(m => m.Id));
+            internal string DataKey() => JsonSerializer.Serialize(Data) + JsonSerializer.Serialize(Members.Select(m => m.Data));
         }
 
         // The lobbies this client is in, as last seen.
@@ -332,8 +332,8 @@ namespace Steamworks
                 var before = s_seen[id];
                 if (now == null) { s_seen.Remove(id); continue; }
                 s_seen[id] = now;
-                if (now.MembersKey != before.MembersKey) SteamAPI.Post(new LobbyChatUpdate_t { m_ulSteamIDLobby = id });
-                if (now.DataKey != before.DataKey) SteamAPI.Post(new LobbyDataUpdate_t { m_ulSteamIDLobby = id });
+                if (now.MembersKey() != before.MembersKey()) SteamAPI.Post(new LobbyChatUpdate_t { m_ulSteamIDLobby = id });
+                if (now.DataKey() != before.DataKey()) SteamAPI.Post(new LobbyDataUpdate_t { m_ulSteamIDLobby = id });
             }
         }
 

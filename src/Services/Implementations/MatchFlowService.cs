@@ -232,9 +232,11 @@ namespace Elbevo.Services.Implementations
         private void HandleLobbyLeft()
         {
             StopPolling();
+            // LeaveAsync clears the match before leaving: only a leave it did not start closes the lobby.
+            bool closed = _matchId != Guid.Empty;
             _matchId = Guid.Empty;
             ResetSkins();
-            OnLobbyClosed?.Invoke();
+            if (closed) OnLobbyClosed?.Invoke();
         }
 
         private static byte ParseTeam(string raw, int memberIndex)
