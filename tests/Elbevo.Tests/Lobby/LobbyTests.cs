@@ -82,6 +82,20 @@ namespace Elbevo.Tests.Lobby
             Assert.Equal(new[] { ("Hanna", (byte)1), ("Gustav", (byte)3) }, hostSees.Players.Select(p => (p.PlayerName, p.Team)));
         }
 
+        [Fact]
+        public void LeavingYourselfDoesNotReportTheLobbyClosed()
+        {
+            var host = Client(HostId, "Hanna").Flow;
+            OnMainThread(async () => { await host.HostAsync("Canyon", 2, false, 0, 10, false, 0); return 0; });
+            var closed = false;
+            host.OnLobbyClosed += () => closed = true;
+
+            OnMainThread(async () => { await host.LeaveAsync(); return 0; });
+
+            Assert.False(closed);
+            Assert.Empty(OnMainThread(() => host.GetLobbyListAsync()).Lobbies);
+        }
+
         private (MatchFlowService Flow, SteamLobbyService Lobby, GameApiClient Api) Client(string steamId, string name)
         {
             As(steamId, name);
