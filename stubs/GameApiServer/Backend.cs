@@ -183,10 +183,11 @@ namespace GameApiServer
                 {
                     MatchId = Guid.NewGuid(), State = MatchState.Gathering, MapName = settings.MapName, WeaponSet = settings.WeaponSet,
                     MaxPlayers = settings.MaxPlayers, MatchDurationMinutes = settings.MatchDurationMinutes, FriendlyFire = settings.FriendlyFire,
-                    BotCount = settings.BotCount, BotTeams = Enumerable.Range(0, settings.BotCount).Select(i => (byte)(i % 2)).ToList()
+                    BotCount = settings.BotCount, BotTeams = new byte[settings.BotCount].ToList()
                 }
             };
-            match.Teams[host] = 0;
+            // Teams as the client counts them: from 1 in the order of joining, 0 = a bot not yet given one.
+            match.Teams[host] = 1;
             _matches[match.Status.MatchId] = match;
             return new CreateMatchResultDto { MatchId = match.Status.MatchId };
         }
@@ -214,7 +215,7 @@ namespace GameApiServer
             {
                 if (status.State != MatchState.Gathering) throw new Refusal(409, "The match has already started.");
                 if (!match.Teams.ContainsKey(player) && match.Teams.Count >= status.MaxPlayers) throw new Refusal(409, "The match is full.");
-                if (!match.Teams.ContainsKey(player)) match.Teams[player] = (byte)(match.Teams.Count % 2);
+                if (!match.Teams.ContainsKey(player)) match.Teams[player] = (byte)(match.Teams.Count + 1);
                 return string.Empty;
             }
             if (!match.Teams.ContainsKey(player)) throw new Refusal(403, "You are not in this match.");
@@ -232,9 +233,12 @@ namespace GameApiServer
                 case "leave":
                     match.Teams.Remove(player);
                     if (match.Teams.Count == 0) _matches.Remove(status.MatchId);
+                    // As the Steam lobby does, the host leaving passes the match on.
+                    else if (player == match.Host) match.Host = match.Teams.Keys.First();
                     return string.Empty;
                 case "start":
                     if (player != match.Host) throw new Refusal(403, "Only the host starts the match.");
+                    if (status.State != MatchState.Gathering) throw new Refusal(409, "The match has already started.");
                     StartGameServer(match);
                     return string.Empty;
             }
