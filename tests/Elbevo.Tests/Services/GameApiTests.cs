@@ -27,13 +27,19 @@ namespace Elbevo.Tests.Services
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            // Steam's purchase dialog and the backend meet in a folder of this test's own.
+            Environment.SetEnvironmentVariable("ELBEVO_STEAM_DIR", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "elbevo-steam-" + port));
             _backend = new Backend(port, AppContext.BaseDirectory);
             string baseUrl = "http://127.0.0.1:" + port + "/";
             var platform = new PlatformAuthClient(baseUrl);
             _client = new GameApiClient(new ApiClient(baseUrl, platform), platform);
         }
 
-        public void Dispose() => _backend.Dispose();
+        public void Dispose()
+        {
+            _backend.Dispose();
+            Environment.SetEnvironmentVariable("ELBEVO_STEAM_DIR", null);
+        }
 
         [Fact]
         public void InitThenGetInitPlayerDataDeliversThePlayersData()
