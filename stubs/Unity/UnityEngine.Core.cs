@@ -363,7 +363,9 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public static Collider[] OverlapSphere(Vector3 position, float radius) => Array.Empty<Collider>();
+        // Colliders count as points at their transform.
+        public static Collider[] OverlapSphere(Vector3 position, float radius)
+            => Object.FindObjectsByType<Collider>(FindObjectsSortMode.None).Where(c => Vector3.Distance(c.transform.position, position) <= radius).ToArray();
     }
 
     public static class Gizmos

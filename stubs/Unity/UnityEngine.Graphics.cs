@@ -149,17 +149,31 @@ namespace UnityEngine
 
     public sealed class ParticleSystem : Component
     {
-        public MainModule main => default;
+        MinMaxGradient _startColor = new MinMaxGradient(Color.white);
+        public MainModule main => new MainModule { _system = this };
         public struct MainModule
         {
+            internal ParticleSystem _system;
             public float duration => default;
             public MinMaxCurve startLifetime => default;
+            public MinMaxGradient startColor { get => _system._startColor; set => _system._startColor = value; }
         }
         public struct MinMaxCurve { public float constantMax => default; }
+        public struct MinMaxGradient
+        {
+            public Color color { get; set; }
+            public MinMaxGradient(Color color) { this.color = color; }
+            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
+        }
     }
 
     // Reached only through the missing game base class CharacterBase (inferred types).
-    public class Animator : Behaviour { public void Rebind() { } }
+    public class Animator : Behaviour
+    {
+        public void Rebind() { }
+        public void SetFloat(string name, float value) { }
+        public void SetTrigger(string name) { }
+    }
 
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 
@@ -196,15 +210,28 @@ namespace UnityEngine
 
 namespace UnityEngine.AI
 {
-    // Reached only through the missing game base class CharacterBase (inferred types).
-    public sealed class NavMeshAgent : Behaviour
+    // Walks straight to its destination at its speed (no NavMesh: every straight path is free); the player
+    // loop moves it like a script.
+    public sealed class NavMeshAgent : MonoBehaviour
     {
-        public bool pathPending => default;
-        public float remainingDistance => default;
+        Vector3? _destination;
+        public float speed { get; set; } = 3.5f;
+        public bool pathPending => false;
+        public float remainingDistance => _destination is { } d ? Vector3.Distance(transform.position, d) : 0f;
         public float stoppingDistance { get; set; }
-        public bool hasPath => default;
+        public bool hasPath => _destination != null;
         public Vector3 velocity { get; set; }
-        public bool SetDestination(Vector3 target) => default;
+        public bool SetDestination(Vector3 target) { _destination = target; return true; }
+
+        void Update()
+        {
+            if (_destination is not { } d) return;
+            var step = d - transform.position;
+            var move = Mathf.Min(speed * Time.deltaTime, step.magnitude);
+            velocity = move > 0f ? Vector3.Normalize(step) * speed : Vector3.zero;
+            transform.position += Vector3.Normalize(step) * move;
+            if (remainingDistance <= Mathf.Max(stoppingDistance, 0.001f)) { _destination = null; velocity = Vector3.zero; }
+        }
     }
 }
 

@@ -153,8 +153,8 @@ namespace Elbevo.UI.Screens
                 ConfirmationSeverity.Warning,
                 () => OnLeaveConfirmed(),
                 onCancel: () => FocusDeferred(_leaveButton),
-                confirm: Localization.Get("pause.leaveconfirm.confirm"),
-                cancel: Localization.Get("ui.cancel"));
+                confirmLabel: Localization.Get("pause.leaveconfirm.confirm"),
+                cancelLabel: Localization.Get("ui.cancel"));
         }
 
         private void OnLeaveConfirmed()
