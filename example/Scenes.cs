@@ -14,6 +14,7 @@ namespace Elbevo.Example
         public static void Register()
         {
             Engine.SceneBuilders["Boot"] = Boot;
+            GameScene.Register();
         }
 
         static InputActionAsset PlayerActions()

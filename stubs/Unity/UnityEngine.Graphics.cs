@@ -6,8 +6,10 @@ namespace UnityEngine
 {
     public class Renderer : Component
     {
+        Material _material;
         public bool enabled { get; set; }
-        public Material material { get; set; }
+        // As in Unity, the first read makes the renderer its own copy of the shared material.
+        public Material material { get => _material ??= new Material(sharedMaterial) { name = sharedMaterial?.name + " (Instance)" }; set => _material = value; }
         public Material[] materials { get; set; }
         public Material sharedMaterial { get; set; }
         public Material[] sharedMaterials { get; set; }

@@ -15,7 +15,7 @@ namespace UnityEngine.UI
     public class Selectable : UIBehaviour { }
     public class Button : Selectable
     {
-        public ButtonClickedEvent onClick { get; set; }
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
         public class ButtonClickedEvent : Events.UnityEvent { }
     }
 }

@@ -1,0 +1,179 @@
+// The GameScene as the editor holds it (match controller, pools with their prefabs, world and map renderers, cameras,
+// the HUD and end screen on their documents, the debug HUD, the day/night light) and each shipped map's decoration
+// scene (theme, cutout, arena lift, music pulse, fire, rotating decoration). Art is blank placeholders.
+using System;
+using System.IO;
+using System.Linq;
+using Elbevo.Boot;
+using Elbevo.Core.ECS.Types;
+using Elbevo.Core.Maps;
+using Elbevo.Game;
+using Elbevo.Game.Gameplay;
+using Elbevo.Game.Gameplay.Hellmet;
+using Elbevo.Game.Utils;
+using Elbevo.Services;
+using Elbevo.Services.Installers;
+using Elbevo.UI.Screens;
+using TMPro;
+using Unity.Cinemachine;
+using UnityEngine;
+using UnityEngine.Animations.Rigging;
+using UnityEngine.Host;
+using UnityEngine.UI;
+using UnityEngine.UIElements;
+using Button = UnityEngine.UI.Button;
+
+namespace Elbevo.Example
+{
+    public static class GameScene
+    {
+        public static void Register()
+        {
+            Engine.SceneBuilders["GameScene"] = Build;
+            foreach (var map in MapCatalog.Names) Engine.SceneBuilders[$"Assets/Scenes/Maps/{map}.unity"] = MapDecoration;
+        }
+
+        static void Build()
+        {
+            new GameObject("SceneScope").AddComponent<GameSceneInstaller>();
+            new GameObject("EnsureBootLoaded").AddComponent<EnsureBootLoaded>();
+            new GameObject("MatchData").AddComponent<MatchData>();
+
+            var pool = new GameObject("ObjectPool").AddComponent<ObjectPool>()
+                .Set("numBoxes", 30).Set("numItems", 20).Set("numProjectiles", 10).Set("numVehicles", 4).Set("numTowers", 8)
+                .Set("boxScript", Engine.Prefab("Box", Box).GetComponent<BoxScript>())
+                .Set("hellmetController", Engine.Prefab("Hellmet", Hellmet).GetComponent<HellmetController>())
+                .Set("itemPrefab", Engine.Prefab("Item", go => go.AddComponent<Item>()
+                    .Set("typeVisuals", Enum.GetNames(typeof(ItemType)).Select(n => Child(go, n)).ToArray())
+                    .gameObject.AddComponent<ConstantRotator>()).GetComponent<Item>())
+                .Set("projectile", Engine.Prefab("Projectile", go => go.AddComponent<ProjectileScript>()).GetComponent<ProjectileScript>())
+                .Set("hitScan", Engine.Prefab("HitScan", go => go.AddComponent<HitScanScript>().Set("tracer", Child(go, "Tracer").transform)).GetComponent<HitScanScript>())
+                .Set("vehicle", Engine.Prefab("Tank", Vehicle).GetComponent<VehicleScript>())
+                .Set("baseManager", Engine.Prefab("Base", go => go.AddComponent<BaseManager>().Set("surface", go.AddComponent<MeshRenderer>())).GetComponent<BaseManager>())
+                .Set("baseHouse", Engine.Prefab("BaseHouse", BaseHouse).GetComponent<BaseHouse>())
+                .Set("towerPrefab", Engine.Prefab("Tower", go => go.AddComponent<TowerScript>()
+                    .Set("surface", go.AddComponent<MeshRenderer>()).Set("head", Child(go, "Head").transform)).GetComponent<TowerScript>());
+
+            var map = new GameObject("Map");
+            var terrain = map.AddComponent<MeshRenderer>();
+            terrain.sharedMaterial = new Material(null) { name = "TerrainSplat" };
+            var mapRenderer = map.AddComponent<MapRenderer>().Set("meshRenderer", terrain)
+                .Set("meshCollider", map.AddComponent<MeshCollider>()).Set("meshFilter", map.AddComponent<MeshFilter>())
+                .Set("detailScatter", map.AddComponent<TerrainDetailScatter>());
+            var edge = new GameObject("MapEdgeWall");
+            var edgeWall = edge.AddComponent<MapEdgeWall>().Set("meshFilter", edge.AddComponent<MeshFilter>()).Set("meshRenderer", edge.AddComponent<MeshRenderer>());
+            var music = new GameObject("MapMusic").AddComponent<MapMusic>().Set("playOnStart", false);
+            var worldRenderer = new GameObject("WorldRenderer").AddComponent<WorldRenderer>()
+                .Set("mapRenderer", mapRenderer).Set("edgeWall", edgeWall).Set("mapMusic", music);
+
+            var brain = new GameObject("Main Camera");
+            var camera = brain.AddComponent<Camera>();
+            new GameObject("CameraManager").AddComponent<CameraManager>()
+                .Set("farCam", new GameObject("FarCam").AddComponent<CinemachineCamera>())
+                .Set("nearCam", new GameObject("NearCam").AddComponent<CinemachineCamera>())
+                .Set("audioListener", new GameObject("AudioListener").AddComponent<AudioListener>().transform)
+                .Set("brainCamera", brain.transform);
+            new GameObject("Sun").AddComponent<DayNightCycle>();
+
+            var rewardIcons = new RewardIconSet()
+                .Set("hellmetIcon", new Sprite()).Set("superHellmetIcon", new Sprite()).Set("cancelIcon", new Sprite())
+                .Set("itemIcons", Enum.GetValues(typeof(ItemType)).Cast<ItemType>().Skip(1).Select(i => new RewardIconSet.ItemIcon { item = i, icon = new Sprite() }).ToArray())
+                .Set("vehicleIcons", new[] { new RewardIconSet.VehicleIcon { vehicle = VehicleType.Tank, icon = new Sprite() } });
+            var hud = Document<IngameHud>("IngameHud", "IngameHud").Set("rewardIcons", rewardIcons)
+                .Set("weaponIcons", Enum.GetValues(typeof(WeaponType)).Cast<WeaponType>().Skip(1).Select(w => new IngameHud.WeaponIcon { weapon = w, icon = new Sprite() }).ToArray());
+            var endScreen = Document<EndScreen>("EndScreen", "EndScreen");
+
+            // Das uGUI-Debug-Panel: Adressfeld, Verbinden, Start.
+            var canvas = new GameObject("DebugCanvas");
+            canvas.AddComponent<Canvas>();
+            var startButton = Child(canvas, "StartButton").AddComponent<Button>();
+            var debugHud = canvas.AddComponent<HUD>()
+                .Set("ipPort", Child(canvas, "IpPort").AddComponent<TMP_InputField>())
+                .Set("startButton", startButton)
+                .Set("connectButton", Child(canvas, "ConnectButton").AddComponent<Button>())
+                .Set("pickDeviceText", Child(canvas, "PickDeviceText"));
+
+            new GameObject("MatchController").AddComponent<MatchController>()
+                .Set("worldRenderer", worldRenderer).Set("ingameHud", hud).Set("endScreen", endScreen)
+                .Set("debugHud", debugHud).Set("startButton", startButton).Set("brainCamera", camera);
+        }
+
+        /// <summary>A map's decoration scene: the theme on a root object, and the map-scene helpers.</summary>
+        static void MapDecoration()
+        {
+            new GameObject("Theme").AddComponent<MapThemeProvider>().Set("theme", new MapTheme().Set("music", new AudioClip { name = "MapTheme" }));
+            new GameObject("Cutout").AddComponent<TerrainCutoutArea>();
+            var lift = new GameObject("ArenaLift");
+            lift.AddComponent<ArenaLift>().Set("chains", new[] { Child(lift, "Chain").transform });
+            var speaker = new GameObject("Speaker");
+            speaker.AddComponent<MusicPulse>().Set("pulseLight", speaker.AddComponent<Light>());
+            var fire = new GameObject("Fire");
+            fire.AddComponent<FireFlicker>().Set("flickerLight", fire.AddComponent<Light>());
+            var lamp = new GameObject("Lamp");
+            lamp.AddComponent<LightShake>().Set("target", lamp.transform);
+            new GameObject("Windmill").AddComponent<ConstantRotator>();
+        }
+
+        static T Document<T>(string name, string uxml) where T : Component
+        {
+            var go = new GameObject(name);
+            go.AddComponent<UIDocument>().visualTreeAsset = VisualTreeAsset.Load(ExampleHost.DataFile("UI/Views/" + uxml + ".uxml"));
+            return go.AddComponent<T>();
+        }
+
+        // The hellmet as its prefab holds it: the smoothed visual with the animator, its weapons, rigs and renderers.
+        static void Hellmet(GameObject go)
+        {
+            var visual = Child(go, "Visual");
+            var hellmet = go.AddComponent<HellmetController>()
+                .Set("visualObject", visual.AddComponent<PositionSmoother>())
+                .Set("hellmetAnimator", visual.AddComponent<HellmetAnimator>().Set("animator", visual.AddComponent<Animator>()));
+            foreach (var weapon in new[] { "granade", "bazooka", "pistole", "mortar", "rifle", "shotgun" })
+                hellmet.Set(weapon, Child(visual, weapon));
+            foreach (var rig in new[] { "bazookaRig", "pistoleRig", "boxRig", "rifleRig", "shotgunRig" })
+                hellmet.Set(rig, Child(visual, rig).AddComponent<Rig>());
+            foreach (var part in new[] { "Helmet", "Face", "Body", "Legs" })
+                hellmet.Set(part.ToLowerInvariant() + "Renderer", Child(visual, part).AddComponent<SkinnedMeshRenderer>());
+            var super = Child(visual, "SuperEffect");
+            super.SetActive(false);
+            hellmet.Set("superParticleEffect", super)
+                .Set("superParticleColorTinter", super.AddComponent<ParticleTeamColorTinter>().Set("systems", new[] { super.AddComponent<ParticleSystem>() }))
+                .Set("hitParticlePrefab", Engine.Prefab("HitParticle", p => p.AddComponent<ParticleSystem>().gameObject.AddComponent<SelfDestruct>()));
+        }
+
+        static void Box(GameObject go)
+        {
+            var visual = Child(go, "Visual");
+            go.AddComponent<BoxScript>().Set("visualObject", visual.AddComponent<PositionSmoother>()).Set("boxRotator", visual.AddComponent<BoxRotator>());
+        }
+
+        static void BaseHouse(GameObject go)
+        {
+            var fire = go.AddComponent<DamageFireEffects>()
+                .Set("fireEffectPrefabs", new[] { Engine.Prefab("Fire", f => f.AddComponent<ParticleSystem>()) })
+                .Set("fireSpawnPoints", new[] { Child(go, "Fire0").transform, Child(go, "Fire1").transform });
+            go.AddComponent<BaseHouse>().Set("surface", go.AddComponent<MeshRenderer>()).Set("fireEffects", fire)
+                .Set("explosion", Engine.Prefab("Explosion", e => e.AddComponent<UVScrollOnce>().gameObject.AddComponent<SelfDestruct>()));
+        }
+
+        static void Vehicle(GameObject go)
+        {
+            var visual = Child(go, "Visual");
+            var turret = Child(visual, "Turret");
+            var barrel = Child(turret, "Barrel");
+            var muzzle = Child(barrel, "Muzzle");
+            muzzle.SetActive(false);
+            go.AddComponent<VehicleScript>().Set("visualObject", visual.AddComponent<VehicleVisual>()
+                .Set("hellmetAttachPoint", Child(visual, "Seat").transform).Set("turret", turret.transform)
+                .Set("barrel", barrel.transform).Set("muzzleFlash", muzzle));
+            visual.AddComponent<RotationSmoother>();
+        }
+
+        static GameObject Child(GameObject parent, string name)
+        {
+            var child = new GameObject(name);
+            child.transform.SetParent(parent.transform, false);
+            return child;
+        }
+    }
+}

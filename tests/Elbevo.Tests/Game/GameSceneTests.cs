@@ -1,0 +1,75 @@
+using System.Linq;
+using System.Reflection;
+using Elbevo.Core.ECS.Entities;
+using Elbevo.Example;
+using Elbevo.Game;
+using Elbevo.Tests.Boot;
+using UnityEngine;
+using UnityEngine.Host;
+using UnityEngine.SceneManagement;
+using UnityEngine.UIElements;
+using Xunit;
+using Button = UnityEngine.UI.Button;
+
+namespace Elbevo.Tests.Game
+{
+    public class GameSceneTests
+    {
+        /// <summary>GameScene started directly: a device is picked, then the debug HUD's start button.</summary>
+        static void StartLocalMatch()
+        {
+            BootTests.UseFreshData();
+            ExampleHost.Start("GameScene");
+            Frames(2);
+            InputHost.Press("Attack");
+            Object.FindObjectsByType<Button>(FindObjectsSortMode.None).Single(b => b.name == "StartButton").onClick.Invoke();
+            Frames(30);
+        }
+
+        static void Frames(int count) { for (var i = 0; i < count; i++) Engine.Frame(1f / 60f); }
+
+        static string Text(string name) => ((TextElement)UIToolkitHost.Find(name)).text;
+
+        [Fact]
+        public void HudStart_PlaysLocalMatch_EndScreenShowsResult_QuitReturnsToMenu()
+        {
+            StartLocalMatch();
+            var controller = Object.FindFirstObjectByType<MatchController>();
+            var ring = (World[])typeof(MatchController).GetField("_stateData", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(controller);
+            var newest = ring.OrderByDescending(w => w._tick).First();
+
+            Assert.True(newest._tick > 20);
+            Assert.Equal(newest._hellmetCount, ObjectPool.Instance.HellmetPool.GetAllActive().Count);
+            Assert.Matches(@"^\d+:\d\d$", Text("timeLabel"));
+            Assert.Equal("100", Text("healthLabel"));
+            Assert.Null(UIToolkitHost.Find("endScreen"));
+
+            // The bot's base falls: the local player is the last one standing.
+            newest._bases[1]._isOut = true;
+            Frames(5);
+            Assert.Equal("SIEG!", Text("labelText"));
+
+            UIToolkitHost.Click("quitButton");
+            Frames(2);
+            Assert.True(SceneManager.GetSceneByName("MainMenu").isLoaded);
+            Assert.False(SceneManager.GetSceneByName("GameScene").isLoaded);
+            Assert.False(SceneManager.GetSceneByPath("Assets/Scenes/Maps/Prototype.unity").isLoaded);
+            ExampleHost.Stop();
+        }
+
+        [Fact]
+        public void MenuAction_OpensPauseMenu_LeavingReturnsToMenu()
+        {
+            StartLocalMatch();
+            InputHost.Press("Menu");
+            Assert.NotNull(UIToolkitHost.Find("pauseMenu"));
+
+            UIToolkitHost.Click("leaveGameButton");
+            UIToolkitHost.Click("confirmationConfirmButton");
+            Frames(2);
+            Assert.True(SceneManager.GetSceneByName("MainMenu").isLoaded);
+            Assert.False(SceneManager.GetSceneByName("GameScene").isLoaded);
+            ExampleHost.Stop();
+        }
+    }
+}
