@@ -74,6 +74,7 @@ namespace Elbevo.Example
                 .Set("audioListener", new GameObject("AudioListener").AddComponent<AudioListener>().transform)
                 .Set("brainCamera", brain.transform);
             new GameObject("Sun").AddComponent<DayNightCycle>();
+            new GameObject("TargetCursor").AddComponent<Cursor>();
 
             var rewardIcons = new RewardIconSet()
                 .Set("hellmetIcon", new Sprite()).Set("superHellmetIcon", new Sprite()).Set("cancelIcon", new Sprite())
@@ -128,6 +129,7 @@ namespace Elbevo.Example
             var hellmet = go.AddComponent<HellmetController>()
                 .Set("visualObject", visual.AddComponent<PositionSmoother>())
                 .Set("hellmetAnimator", visual.AddComponent<HellmetAnimator>().Set("animator", visual.AddComponent<Animator>()));
+            visual.AddComponent<AnimationEventHandler>();
             foreach (var weapon in new[] { "granade", "bazooka", "pistole", "mortar", "rifle", "shotgun" })
                 hellmet.Set(weapon, Child(visual, weapon));
             foreach (var rig in new[] { "bazookaRig", "pistoleRig", "boxRig", "rifleRig", "shotgunRig" })
