@@ -10,9 +10,11 @@ namespace UnityEngine
         public bool enabled { get; set; }
         // As in Unity, the first read makes the renderer its own copy of the shared material.
         public Material material { get => _material ??= new Material(sharedMaterial) { name = sharedMaterial?.name + " (Instance)" }; set => _material = value; }
-        public Material[] materials { get; set; }
+        // Never null, as in Unity; materials are the renderer's own copies of the shared ones.
+        Material[] _sharedMaterials = System.Array.Empty<Material>(), _materials;
+        public Material[] materials { get => _materials ??= _sharedMaterials.Select(m => m ? new Material(m) { name = m.name + " (Instance)" } : m).ToArray(); set => _materials = value; }
         public Material sharedMaterial { get; set; }
-        public Material[] sharedMaterials { get; set; }
+        public Material[] sharedMaterials { get => _sharedMaterials; set { _sharedMaterials = value ?? System.Array.Empty<Material>(); _materials = null; } }
         public void GetPropertyBlock(MaterialPropertyBlock properties) { }
         public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) { }
         public void SetPropertyBlock(MaterialPropertyBlock properties) { }
