@@ -115,6 +115,14 @@ namespace Elbevo.Example
             new GameObject("Windmill").AddComponent<ConstantRotator>();
         }
 
+        /// <summary>The debug HUD is uGUI: a click reaches its shown buttons by object name.</summary>
+        public static bool Click(string name)
+        {
+            var button = UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None).FirstOrDefault(b => b.name == name);
+            button?.onClick.Invoke();
+            return button;
+        }
+
         static T Document<T>(string name, string uxml) where T : Component
         {
             var go = new GameObject(name);

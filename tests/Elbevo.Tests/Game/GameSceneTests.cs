@@ -9,7 +9,6 @@ using UnityEngine.Host;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
 using Xunit;
-using Button = UnityEngine.UI.Button;
 
 namespace Elbevo.Tests.Game
 {
@@ -22,7 +21,7 @@ namespace Elbevo.Tests.Game
             ExampleHost.Start("GameScene");
             Frames(2);
             InputHost.Press("Attack");
-            Object.FindObjectsByType<Button>(FindObjectsSortMode.None).Single(b => b.name == "StartButton").onClick.Invoke();
+            Assert.True(GameScene.Click("StartButton"));
             Frames(30);
         }
 
