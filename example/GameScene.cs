@@ -136,7 +136,7 @@ namespace Elbevo.Example
             var visual = Child(go, "Visual");
             var hellmet = go.AddComponent<HellmetController>()
                 .Set("visualObject", visual.AddComponent<PositionSmoother>())
-                .Set("hellmetAnimator", visual.AddComponent<HellmetAnimator>().Set("animator", visual.AddComponent<Animator>()));
+                .Set("hellmetAnimator", go.AddComponent<HellmetAnimator>().Set("body", visual.transform));
             visual.AddComponent<AnimationEventHandler>();
             foreach (var weapon in new[] { "granade", "bazooka", "pistole", "mortar", "rifle", "shotgun" })
                 hellmet.Set(weapon, Child(visual, weapon));
@@ -147,7 +147,7 @@ namespace Elbevo.Example
             var super = Child(visual, "SuperEffect");
             super.SetActive(false);
             hellmet.Set("superParticleEffect", super)
-                .Set("superParticleColorTinter", super.AddComponent<ParticleTeamColorTinter>().Set("systems", new[] { super.AddComponent<ParticleSystem>() }))
+                .Set("superParticleColorTinter", super.AddComponent<ParticleTeamColorTinter>().Set("tintedRenderers", new Renderer[] { super.AddComponent<MeshRenderer>() }))
                 .Set("hitParticlePrefab", Engine.Prefab("HitParticle", p => p.AddComponent<ParticleSystem>().gameObject.AddComponent<SelfDestruct>()));
         }
 

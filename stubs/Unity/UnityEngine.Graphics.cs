@@ -153,31 +153,17 @@ namespace UnityEngine
 
     public sealed class ParticleSystem : Component
     {
-        MinMaxGradient _startColor = new MinMaxGradient(Color.white);
-        public MainModule main => new MainModule { _system = this };
+        public MainModule main => default;
         public struct MainModule
         {
-            internal ParticleSystem _system;
             public float duration => default;
             public MinMaxCurve startLifetime => default;
-            public MinMaxGradient startColor { get => _system._startColor; set => _system._startColor = value; }
         }
         public struct MinMaxCurve { public float constantMax => default; }
-        public struct MinMaxGradient
-        {
-            public Color color { get; set; }
-            public MinMaxGradient(Color color) { this.color = color; }
-            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-        }
     }
 
     // Reached only through the missing game base class CharacterBase (inferred types).
-    public class Animator : Behaviour
-    {
-        public void Rebind() { }
-        public void SetFloat(string name, float value) { }
-        public void SetTrigger(string name) { }
-    }
+    public class Animator : Behaviour { public void Rebind() { } }
 
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 

@@ -3,24 +3,43 @@ using UnityEngine;
 namespace Elbevo.Game.Gameplay.Hellmet
 {
     /// <summary>
-    /// Drives the hellmet's Animator from the simulation: run/idle blend from the velocity, the
-    /// melee swing, and idle while sitting in a vehicle.
+    /// Bewegt die sichtbare Figur aus der simulierten Geschwindigkeit: Vorneigung beim Laufen,
+    /// ein kurzer Schwung beim Nahkampf. Ohne body bleibt alles stehen.
     /// </summary>
     public class HellmetAnimator : MonoBehaviour
     {
-        private static readonly string SpeedParameter = "Speed";
-        private static readonly string MeleeTrigger = "Melee";
+        [SerializeField] private Transform body;
+        [Tooltip("Grad Vorneigung je Meter pro Sekunde.")]
+        [SerializeField] private float leanPerSpeed = 2f;
+        [SerializeField] private float maxLean = 15f;
+        [SerializeField] private float meleeDuration = 0.25f;
+        [SerializeField] private float meleeAngle = 30f;
 
-        [SerializeField] private Animator animator;
+        private float _speed;
+        private float _meleeTimer;
 
         public void SetVelocity(Vector3 velocity)
         {
-            // Only the ground speed counts; jumping and falling do not run the legs.
-            animator.SetFloat(SpeedParameter, new Vector3(velocity.x, 0f, velocity.z).magnitude);
+            _speed = new Vector2(velocity.x, velocity.z).magnitude;
         }
 
-        public void StopAnimation() => animator.SetFloat(SpeedParameter, 0f);
+        public void StopAnimation()
+        {
+            _speed = 0f;
+            _meleeTimer = 0f;
+        }
 
-        public void DoMeleeHit() => animator.SetTrigger(MeleeTrigger);
+        public void DoMeleeHit()
+        {
+            _meleeTimer = meleeDuration;
+        }
+
+        private void Update()
+        {
+            if (!body) return;
+            _meleeTimer = Mathf.Max(0f, _meleeTimer - Time.deltaTime);
+            var swing = meleeDuration > 0f ? Mathf.Sin(_meleeTimer / meleeDuration * Mathf.PI) * meleeAngle : 0f;
+            body.localRotation = Quaternion.Euler(Mathf.Min(_speed * leanPerSpeed, maxLean) + swing, 0f, 0f);
+        }
     }
 }

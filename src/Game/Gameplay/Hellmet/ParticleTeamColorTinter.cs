@@ -3,19 +3,18 @@ using UnityEngine;
 namespace Elbevo.Game.Gameplay.Hellmet
 {
     /// <summary>
-    /// Faerbt die Teilsysteme des Superhellmet-Effekts (glow, plasma, electricArcs, flares) auf
-    /// die Teamfarbe um; die Helligkeit (Alpha) jedes Systems bleibt erhalten.
+    /// Faerbt die Teile eines Partikeleffekts (glow, plasma, electricArcs, flares) auf die Teamfarbe um.
     /// </summary>
     public class ParticleTeamColorTinter : MonoBehaviour
     {
-        [SerializeField] private ParticleSystem[] systems;
+        [Tooltip("Die Renderer der Partikelsysteme, die die Teamfarbe annehmen.")]
+        [SerializeField] private Renderer[] tintedRenderers = new Renderer[0];
 
         public void SetColor(Color color)
         {
-            foreach (var system in systems)
+            foreach (var tinted in tintedRenderers)
             {
-                var main = system.main;
-                main.startColor = new Color(color.r, color.g, color.b, main.startColor.color.a);
+                if (tinted && tinted.material) tinted.material.color = color;
             }
         }
     }
