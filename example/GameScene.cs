@@ -35,6 +35,13 @@ namespace Elbevo.Example
 
         static void Build()
         {
+            // The skins a directly started match needs; the menu registers the others when it loads.
+            foreach (var skin in new[] { HellmetController.DefaultSkin, "Default" })
+                Engine.RegisterResource("Skins/" + skin, Engine.Prefab(skin, go =>
+                {
+                    foreach (var part in new[] { "Helmet", "Face", "Body", "Legs" })
+                        Child(go, part).AddComponent<SkinnedMeshRenderer>().sharedMesh = new Mesh { name = skin + " " + part };
+                }));
             new GameObject("SceneScope").AddComponent<GameSceneInstaller>();
             new GameObject("EnsureBootLoaded").AddComponent<EnsureBootLoaded>();
             new GameObject("MatchData").AddComponent<MatchData>();

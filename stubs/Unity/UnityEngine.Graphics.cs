@@ -106,8 +106,9 @@ namespace UnityEngine
 
     public sealed class Camera : Behaviour
     {
-        public static Camera main => default;
-        public static Camera[] allCameras => default;
+        // No tags here: the main camera is the enabled one named as the editor names it.
+        public static Camera main => allCameras.FirstOrDefault(c => c.name == "Main Camera");
+        public static Camera[] allCameras => FindObjectsByType<Camera>(FindObjectsSortMode.None).Where(c => c.isActiveAndEnabled).ToArray();
         public RenderTexture targetTexture { get; set; }
         public Ray ScreenPointToRay(Vector3 pos) => default;
     }
