@@ -61,7 +61,7 @@ namespace Elbevo.Example
                 case "press": InputHost.Press(parts[1]); break;
                 case "hold": InputHost.Hold(parts[1], parts.Length > 3 ? new Vector2(F(2), F(3)) : parts.Length > 2 ? F(2) : 1f); break;
                 case "release": InputHost.Release(parts[1]); break;
-                case "click": Ui(() => UIToolkitHost.Click(parts[1])); break;
+                case "click": Ui(() => { if (!GameScene.Click(parts[1])) UIToolkitHost.Click(parts[1]); }); break;
                 case "toggle": Ui(() => UIToolkitHost.Toggle(parts[1])); break;
                 case "set": Ui(() => UIToolkitHost.Set(parts[1], parts[2])); break;
                 case "type": Ui(() => UIToolkitHost.Type(parts[1], string.Join(" ", parts[2..]))); break;

@@ -15,6 +15,7 @@ namespace Elbevo.Example
         {
             Engine.SceneBuilders["Boot"] = Boot;
             Engine.SceneBuilders["MainMenu"] = MainMenuScene.Build;
+            GameScene.Register();
         }
 
         static InputActionAsset PlayerActions()

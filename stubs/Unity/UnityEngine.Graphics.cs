@@ -6,11 +6,15 @@ namespace UnityEngine
 {
     public class Renderer : Component
     {
+        Material _material;
         public bool enabled { get; set; }
-        public Material material { get; set; }
-        public Material[] materials { get; set; }
+        // As in Unity, the first read makes the renderer its own copy of the shared material.
+        public Material material { get => _material ??= new Material(sharedMaterial) { name = sharedMaterial?.name + " (Instance)" }; set => _material = value; }
+        // Never null, as in Unity; materials are the renderer's own copies of the shared ones.
+        Material[] _sharedMaterials = System.Array.Empty<Material>(), _materials;
+        public Material[] materials { get => _materials ??= _sharedMaterials.Select(m => m ? new Material(m) { name = m.name + " (Instance)" } : m).ToArray(); set => _materials = value; }
         public Material sharedMaterial { get; set; }
-        public Material[] sharedMaterials { get; set; }
+        public Material[] sharedMaterials { get => _sharedMaterials; set { _sharedMaterials = value ?? System.Array.Empty<Material>(); _materials = null; } }
         public void GetPropertyBlock(MaterialPropertyBlock properties) { }
         public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) { }
         public void SetPropertyBlock(MaterialPropertyBlock properties) { }
@@ -102,8 +106,9 @@ namespace UnityEngine
 
     public sealed class Camera : Behaviour
     {
-        public static Camera main => default;
-        public static Camera[] allCameras => default;
+        // No tags here: the main camera is the enabled one named as the editor names it.
+        public static Camera main => allCameras.FirstOrDefault(c => c.name == "Main Camera");
+        public static Camera[] allCameras => FindObjectsByType<Camera>(FindObjectsSortMode.None).Where(c => c.isActiveAndEnabled).ToArray();
         public RenderTexture targetTexture { get; set; }
         public Ray ScreenPointToRay(Vector3 pos) => default;
     }
@@ -196,15 +201,28 @@ namespace UnityEngine
 
 namespace UnityEngine.AI
 {
-    // Reached only through the missing game base class CharacterBase (inferred types).
-    public sealed class NavMeshAgent : Behaviour
+    // Walks straight to its destination at its speed (no NavMesh: every straight path is free); the player
+    // loop moves it like a script.
+    public sealed class NavMeshAgent : MonoBehaviour
     {
-        public bool pathPending => default;
-        public float remainingDistance => default;
+        Vector3? _destination;
+        public float speed { get; set; } = 3.5f;
+        public bool pathPending => false;
+        public float remainingDistance => _destination is { } d ? Vector3.Distance(transform.position, d) : 0f;
         public float stoppingDistance { get; set; }
-        public bool hasPath => default;
+        public bool hasPath => _destination != null;
         public Vector3 velocity { get; set; }
-        public bool SetDestination(Vector3 target) => default;
+        public bool SetDestination(Vector3 target) { _destination = target; return true; }
+
+        void Update()
+        {
+            if (_destination is not { } d) return;
+            var step = d - transform.position;
+            var move = Mathf.Min(speed * Time.deltaTime, step.magnitude);
+            velocity = move > 0f ? Vector3.Normalize(step) * speed : Vector3.zero;
+            transform.position += Vector3.Normalize(step) * move;
+            if (remainingDistance <= Mathf.Max(stoppingDistance, 0.001f)) { _destination = null; velocity = Vector3.zero; }
+        }
     }
 }
 
