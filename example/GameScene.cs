@@ -130,6 +130,21 @@ namespace Elbevo.Example
             return button;
         }
 
+        /// <summary>Types into the debug HUD's shown input field of that name.</summary>
+        public static bool Type(string name, string text)
+        {
+            var field = UnityEngine.Object.FindObjectsByType<TMP_InputField>(FindObjectsSortMode.None).FirstOrDefault(f => f.name == name);
+            if (field) field.text += text;
+            return field;
+        }
+
+        /// <summary>The shown uGUI controls of the debug HUD, for the screen command.</summary>
+        public static string Dump()
+        {
+            var shown = UnityEngine.Object.FindObjectsByType<Selectable>(FindObjectsSortMode.None);
+            return shown.Length == 0 ? "" : string.Concat(shown.Select(c => $"{c.GetType().Name} {c.name}{(c is TMP_InputField f ? $" \"{f.text}\"" : "")}\n").Prepend("== HUD (uGUI) ==\n"));
+        }
+
         static T Document<T>(string name, string uxml) where T : Component
         {
             var go = new GameObject(name);

@@ -64,8 +64,8 @@ namespace Elbevo.Example
                 case "click": Ui(() => { if (!GameScene.Click(parts[1])) UIToolkitHost.Click(parts[1]); }); break;
                 case "toggle": Ui(() => UIToolkitHost.Toggle(parts[1])); break;
                 case "set": Ui(() => UIToolkitHost.Set(parts[1], parts[2])); break;
-                case "type": Ui(() => UIToolkitHost.Type(parts[1], string.Join(" ", parts[2..]))); break;
-                case "screen": Console.Write(UIToolkitHost.Dump()); break;
+                case "type": Ui(() => { if (!GameScene.Type(parts[1], string.Join(" ", parts[2..]))) UIToolkitHost.Type(parts[1], string.Join(" ", parts[2..])); }); break;
+                case "screen": Console.Write(UIToolkitHost.Dump() + GameScene.Dump()); break;
                 case "wait": return F(1);
                 case "quit": Application.Quit(); break;
                 default: Console.WriteLine($"Unknown command: {line}"); break;

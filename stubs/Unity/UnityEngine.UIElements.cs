@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
 namespace UnityEngine.UIElements
@@ -133,7 +134,8 @@ namespace UnityEngine.UIElements
         }
 
         // No layout: display mirrors the inline value (unset counts as Flex), sizes the inline pixel value (else NaN).
-        DisplayStyle IResolvedStyle.display => _style.display.keyword == StyleKeyword.Undefined ? _style.display.value : DisplayStyle.Flex;
+        DisplayStyle IResolvedStyle.display => _style.display.keyword == StyleKeyword.Undefined ? _style.display.value
+            : _classes.Any(VisualTreeAsset.HiddenClasses.Contains) ? DisplayStyle.None : DisplayStyle.Flex;
         float IResolvedStyle.width => Pixels(_style.width);
         float IResolvedStyle.height => Pixels(_style.height);
         private static float Pixels(StyleLength l) => l.keyword == StyleKeyword.Undefined && l.value.unit == LengthUnit.Pixel ? l.value.value : float.NaN;
@@ -250,7 +252,17 @@ namespace UnityEngine.UIElements
 
         /// <summary>The host's part: an asset from UXML text, or from a .uxml file.</summary>
         public static VisualTreeAsset FromUxml(string uxml) => new VisualTreeAsset { _uxml = XElement.Parse(uxml) };
-        public static VisualTreeAsset Load(string path) => new VisualTreeAsset { _uxml = XElement.Parse(File.ReadAllText(path)), name = Path.GetFileNameWithoutExtension(path) };
+        public static VisualTreeAsset Load(string path)
+        {
+            var asset = new VisualTreeAsset { _uxml = XElement.Parse(File.ReadAllText(path)), name = Path.GetFileNameWithoutExtension(path) };
+            // Of a style sheet, only the class rules that hide (display: none) are kept.
+            foreach (var style in asset._uxml.Elements().Where(x => x.Name.LocalName == "Style"))
+                foreach (Match m in Regex.Matches(File.ReadAllText(Path.Combine(Path.GetDirectoryName(path), (string)style.Attribute("src"))), @"\.([\w-]+)\s*\{[^}]*display\s*:\s*none"))
+                    HiddenClasses.Add(m.Groups[1].Value);
+            return asset;
+        }
+
+        internal static readonly HashSet<string> HiddenClasses = new();
 
         public void CloneTree(VisualElement target)
         {
