@@ -43,6 +43,14 @@ namespace Elbevo.Tests.Game
             Assert.Equal("100", Text("healthLabel"));
             Assert.Null(UIToolkitHost.Find("endScreen"));
 
+            // Held input moves the player's hellmet.
+            var before = newest._elbevo[0]._position;
+            InputHost.Hold("Move", new Vector2(0, 1));
+            Frames(30);
+            InputHost.Release("Move");
+            newest = ring.OrderByDescending(w => w._tick).First();
+            Assert.True(System.Numerics.Vector3.Distance(before, newest._elbevo[0]._position) > 0.5f);
+
             // The bot's base falls: the local player is the last one standing.
             newest._bases[1]._isOut = true;
             Frames(5);
