@@ -27,8 +27,8 @@ namespace Elbevo.Core.ECS.Entities
         }
 
         /// <summary>
-        /// Writes what this client does not predict, the other players' hellmets and build orders
-        /// (decided by the server on inputs this client never sees), from the snapshot into this frame.
+        /// Writes what this client does not predict, the other players' hellmets, the boxes they carry
+        /// and their build orders (decided by the server on inputs this client never sees), from the snapshot into this frame.
         /// </summary>
         public void ApplyUnpredicted(ReconcileData d, byte localPlayerId)
         {
@@ -40,6 +40,14 @@ namespace Elbevo.Core.ECS.Entities
                 if (s._elbevo[i]._baseId == localPlayerId) continue;
                 int own = IndexOf(_elbevo, _hellmetCount, s._elbevo[i]._id);
                 if (own >= 0) _elbevo[own] = s._elbevo[i];
+            }
+            // The boxes those hellmets carry move with them.
+            for (int i = 0; i < s._boxCount; i++)
+            {
+                int carrier = IndexOf(s._elbevo, s._hellmetCount, s._boxes[i]._hellmetId);
+                if (carrier < 0 || s._elbevo[carrier]._baseId == localPlayerId) continue;
+                int own = IndexOf(_boxes, _boxCount, s._boxes[i]._id);
+                if (own >= 0) _boxes[own] = s._boxes[i];
             }
         }
 
