@@ -22,6 +22,7 @@ using UnityEngine.Host;
 using UnityEngine.UI;
 using UnityEngine.UIElements;
 using Button = UnityEngine.UI.Button;
+using static Elbevo.Example.Scenes;
 
 namespace Elbevo.Example
 {
@@ -35,13 +36,6 @@ namespace Elbevo.Example
 
         static void Build()
         {
-            // The skins a directly started match needs; the menu registers the others when it loads.
-            foreach (var skin in new[] { HellmetController.DefaultSkin, "Default" })
-                Engine.RegisterResource("Skins/" + skin, Engine.Prefab(skin, go =>
-                {
-                    foreach (var part in new[] { "Helmet", "Face", "Body", "Legs" })
-                        Child(go, part).AddComponent<SkinnedMeshRenderer>().sharedMesh = new Mesh { name = skin + " " + part };
-                }));
             new GameObject("SceneScope").AddComponent<GameSceneInstaller>();
             new GameObject("EnsureBootLoaded").AddComponent<EnsureBootLoaded>();
             new GameObject("MatchData").AddComponent<MatchData>();
@@ -145,34 +139,6 @@ namespace Elbevo.Example
             return shown.Length == 0 ? "" : string.Concat(shown.Select(c => $"{c.GetType().Name} {c.name}{(c is TMP_InputField f ? $" \"{f.text}\"" : "")}\n").Prepend("== HUD (uGUI) ==\n"));
         }
 
-        static T Document<T>(string name, string uxml) where T : Component
-        {
-            var go = new GameObject(name);
-            go.AddComponent<UIDocument>().visualTreeAsset = VisualTreeAsset.Load(ExampleHost.DataFile("UI/Views/" + uxml + ".uxml"));
-            return go.AddComponent<T>();
-        }
-
-        // The hellmet as its prefab holds it: the smoothed visual with the animator, its weapons, rigs and renderers.
-        static void Hellmet(GameObject go)
-        {
-            var visual = Child(go, "Visual");
-            var hellmet = go.AddComponent<HellmetController>()
-                .Set("visualObject", visual.AddComponent<PositionSmoother>())
-                .Set("hellmetAnimator", go.AddComponent<HellmetAnimator>().Set("body", visual.transform));
-            visual.AddComponent<AnimationEventHandler>();
-            foreach (var weapon in new[] { "granade", "bazooka", "pistole", "mortar", "rifle", "shotgun" })
-                hellmet.Set(weapon, Child(visual, weapon));
-            foreach (var rig in new[] { "bazookaRig", "pistoleRig", "boxRig", "rifleRig", "shotgunRig" })
-                hellmet.Set(rig, Child(visual, rig).AddComponent<Rig>());
-            foreach (var part in new[] { "Helmet", "Face", "Body", "Legs" })
-                hellmet.Set(part.ToLowerInvariant() + "Renderer", Child(visual, part).AddComponent<SkinnedMeshRenderer>());
-            var super = Child(visual, "SuperEffect");
-            super.SetActive(false);
-            hellmet.Set("superParticleEffect", super)
-                .Set("superParticleColorTinter", super.AddComponent<ParticleTeamColorTinter>().Set("tintedRenderers", new Renderer[] { super.AddComponent<MeshRenderer>() }))
-                .Set("hitParticlePrefab", Engine.Prefab("HitParticle", p => p.AddComponent<ParticleSystem>().gameObject.AddComponent<SelfDestruct>()));
-        }
-
         static void Box(GameObject go)
         {
             var visual = Child(go, "Visual");
@@ -199,13 +165,6 @@ namespace Elbevo.Example
                 .Set("hellmetAttachPoint", Child(visual, "Seat").transform).Set("turret", turret.transform)
                 .Set("barrel", barrel.transform).Set("muzzleFlash", muzzle));
             visual.AddComponent<RotationSmoother>();
-        }
-
-        static GameObject Child(GameObject parent, string name)
-        {
-            var child = new GameObject(name);
-            child.transform.SetParent(parent.transform, false);
-            return child;
         }
     }
 }

@@ -1,5 +1,5 @@
 // The MainMenu scene as the editor holds it (UIManager, ScreenManager on its UIDocument, the preview hellmet, the camera
-// flow and lobby lineup, MapMusic, EnsureBootLoaded), the Boot scene's dialog views, and the skin prefabs in Resources.
+// flow and lobby lineup, MapMusic, EnsureBootLoaded), and the Boot scene's dialog views.
 using System;
 using Elbevo.Boot;
 using Elbevo.Game.Gameplay.Hellmet;
@@ -12,16 +12,14 @@ using Elbevo.UI.Views;
 using UnityEngine;
 using UnityEngine.Host;
 using UnityEngine.UIElements;
+using static Elbevo.Example.Scenes;
 
 namespace Elbevo.Example
 {
     public static class MainMenuScene
     {
-        static readonly string[] Skins = { HellmetController.DefaultSkin, "Default", "Knight", "Pirate", "Robot" };
-
         public static void Build()
         {
-            foreach (var skin in Skins) Engine.RegisterResource("Skins/" + skin, Engine.Prefab(skin, go => SkinParts(go, skin)));
             var hellmetPrefab = Engine.Prefab("Hellmet", Hellmet).GetComponent<HellmetController>();
             var previewPrefab = Engine.Prefab("Preview", go =>
             {
@@ -61,38 +59,6 @@ namespace Elbevo.Example
         {
             Document<ConfirmationBoxController>("ConfirmationBox", "ConfirmationBox");
             Document<ProgressIndicatorController>("ProgressIndicator", "ProgressIndicator");
-        }
-
-        static T Document<T>(string name, string uxml) where T : Component
-        {
-            var go = new GameObject(name);
-            go.AddComponent<UIDocument>().visualTreeAsset = VisualTreeAsset.Load(ExampleHost.DataFile("UI/Views/" + uxml + ".uxml"));
-            return go.AddComponent<T>();
-        }
-
-        // The hellmet as its prefab holds it: the smoothed visual with the animator and the four skin renderers.
-        static void Hellmet(GameObject go)
-        {
-            var visual = Child(go, "Visual");
-            var hellmet = go.AddComponent<HellmetController>()
-                .Set("visualObject", visual.AddComponent<PositionSmoother>())
-                .Set("hellmetAnimator", go.AddComponent<HellmetAnimator>().Set("body", visual.transform));
-            foreach (var part in new[] { "Helmet", "Face", "Body", "Legs" })
-                hellmet.Set(part.ToLowerInvariant() + "Renderer", Child(visual, part).AddComponent<SkinnedMeshRenderer>());
-        }
-
-        // A blank skin: one renderer per slot, each with an empty mesh named after the skin.
-        static void SkinParts(GameObject go, string skin)
-        {
-            foreach (var part in new[] { "Helmet", "Face", "Body", "Legs" })
-                Child(go, part).AddComponent<SkinnedMeshRenderer>().sharedMesh = new Mesh { name = skin + " " + part };
-        }
-
-        static GameObject Child(GameObject parent, string name)
-        {
-            var child = new GameObject(name);
-            child.transform.SetParent(parent.transform, false);
-            return child;
         }
     }
 }
