@@ -194,7 +194,7 @@ namespace Elbevo.UI.Screens
 				}
 				else
 				{
-					ConnectToServices();
+					OnInputConnected();
 				}
 			}
 			else

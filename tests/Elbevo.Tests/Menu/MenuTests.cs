@@ -62,12 +62,12 @@ namespace Elbevo.Tests.Menu
             Assert.True(done());
         }
 
-        private void Start(bool eulaAccepted = true)
+        private void Start(bool eulaAccepted = true, int framesBeforePress = 5)
         {
             if (eulaAccepted) EulaAcceptance.MarkAccepted();
             ExampleHost.Start("Boot");
             Engine.LogHandler = _log.Add;
-            for (var i = 0; i < 5; i++) Engine.Frame(0.02f);
+            for (var i = 0; i < framesBeforePress; i++) Engine.Frame(0.02f);
             InputHost.Press("Jump");
             if (eulaAccepted) Until(() => Text("currencyLabel") == "1000 COINS");
         }
@@ -84,7 +84,8 @@ namespace Elbevo.Tests.Menu
         [Fact]
         public void EulaConfirmStoresTheAcceptanceAndSignsIn()
         {
-            Start(eulaAccepted: false);
+            // The press comes before the menu has started: the EULA still comes first.
+            Start(eulaAccepted: false, framesBeforePress: 0);
             Until(() => Text("confirmationHeader") == "EULA");
 
             UIToolkitHost.Click("confirmationConfirmButton");
