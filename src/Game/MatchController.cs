@@ -29,6 +29,7 @@ namespace Elbevo.Game
         [Inject] private NetworkManager _networkManager;
         [Inject] private IConnectionInfoProvider _connectionInfoProvider;
         [Inject] private IInputHandler _inputHandler;
+        [Inject] private IMatchFlow _matchFlow;
 
         [SerializeField] private WorldRenderer worldRenderer;
         [SerializeField] private IngameHud ingameHud;
@@ -216,10 +217,12 @@ namespace Elbevo.Game
             endScreen.ShowResult(result, _session.LocalPlayerId);
         }
 
-        /// <summary>Zurueck ins Hauptmenue: Kulisse und GameScene entladen, MainMenu laden.</summary>
+        /// <summary>Zurueck ins Hauptmenue: Lobby und Partie verlassen, Kulisse und GameScene entladen, MainMenu laden.</summary>
         private void Leave()
         {
             _running = false;
+            // Das Menue zeigt danach keine Lobby; wer darin bliebe, wuerde beim naechsten Lobby-Update erneut zugeteilt.
+            _ = _matchFlow.LeaveAsync();
             worldRenderer.UnloadMapVisuals();
             SceneManager.LoadScene(MainMenuSceneName, LoadSceneMode.Additive);
             SceneManager.UnloadSceneAsync(gameObject.scene);
