@@ -7,11 +7,17 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using Elbevo.Example;
+using Elbevo.Game;
+using Elbevo.Services;
 using Elbevo.Services.Implementations;
 using Elbevo.Services.Implementations.Steam;
 using Elbevo.Services.Interfaces;
 using Elbevo.Services.Models.GameApi;
+using Elbevo.Tests.Boot;
 using Steamworks;
+using UnityEngine.Host;
+using UnityEngine.UIElements;
 using Xunit;
 using Backend = backend::GameApiServer.Backend;
 
@@ -35,7 +41,7 @@ namespace Elbevo.Tests.Lobby
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            _backend = new Backend(port, AppContext.BaseDirectory);
+            _backend = new Backend(port, Path.Combine(AppContext.BaseDirectory, "maps"));
             _baseUrl = "http://127.0.0.1:" + port + "/";
         }
 
@@ -94,6 +100,51 @@ namespace Elbevo.Tests.Lobby
 
             Assert.False(closed);
             Assert.Empty(OnMainThread(() => host.GetLobbyListAsync()).Lobbies);
+        }
+
+        [Fact]
+        public void LeavingTheMatchForTheMenuLeavesItsLobby()
+        {
+            // Staying in the lobby, with "started" still set, sent the player back to the match on its next change.
+            As(HostId, "Hanna");
+            Environment.SetEnvironmentVariable("ELBEVO_BACKEND_URL", _baseUrl);
+            BootTests.UseFreshData();
+            EulaAcceptance.MarkAccepted();
+            ExampleHost.Start("Boot");
+            try
+            {
+                InputHost.Press("Jump");
+                Frames(() => (UIToolkitHost.Find("hostButton") as VisualElement)?.enabledInHierarchy == true);
+                UIToolkitHost.Click("hostButton");
+                UIToolkitHost.Click("confirmCreateLobbyButton");
+                Frames(() => UIToolkitHost.Find("startGameButton") != null);
+                UIToolkitHost.Click("startGameButton");
+                Frames(() => !string.IsNullOrEmpty((UIToolkitHost.Find("timeLabel") as TextElement)?.text));
+                InputHost.Press("Menu");
+                Frames(() => UIToolkitHost.Find("leaveGameButton") != null);
+                UIToolkitHost.Click("leaveGameButton");
+                UIToolkitHost.Click("confirmationConfirmButton");
+                Frames(() => UIToolkitHost.Find("hostButton") != null);
+
+                Assert.False(ExampleHost.Root.Resolve<IMatchFlow>().IsInLobby);
+                Assert.Empty(OnMainThread(() => Client(GuestId, "Gustav").Flow.GetLobbyListAsync()).Lobbies);
+            }
+            finally
+            {
+                ExampleHost.Stop();
+                Environment.SetEnvironmentVariable("ELBEVO_BACKEND_URL", null);
+            }
+        }
+
+        private static void Frames(Func<bool> done)
+        {
+            for (var i = 0; i < 400 && !done(); i++)
+            {
+                Engine.Frame(0.02f);
+                SteamAPI.RunCallbacks();
+                Thread.Sleep(5);
+            }
+            Assert.True(done());
         }
 
         private (MatchFlowService Flow, SteamLobbyService Lobby, GameApiClient Api) Client(string steamId, string name)
