@@ -57,7 +57,7 @@ namespace Elbevo.Example
 
             var map = new GameObject("Map");
             var terrain = map.AddComponent<MeshRenderer>();
-            terrain.sharedMaterial = new Material(null) { name = "TerrainSplat" };
+            terrain.sharedMaterial = new Material(null) { name = "TerrainSplat" }.Set("_shaderProperties", new[] { "_Control", "_WalkMask" });
             var mapRenderer = map.AddComponent<MapRenderer>().Set("meshRenderer", terrain)
                 .Set("meshCollider", map.AddComponent<MeshCollider>()).Set("meshFilter", map.AddComponent<MeshFilter>())
                 .Set("detailScatter", map.AddComponent<TerrainDetailScatter>());

@@ -40,10 +40,11 @@ namespace Elbevo.Example
             var waitUntil = 0.0;
             while (!Engine.QuitRequested)
             {
+                // A frame first: the scene's Awake and Start have run before the first command.
                 var now = clock.Elapsed.TotalSeconds;
-                if (now >= waitUntil && lines.TryTake(out var line)) waitUntil = now + Run(line.Trim());
                 Engine.Frame((float)Math.Max(now - last, 0));
                 last = now;
+                if (now >= waitUntil && lines.TryTake(out var line)) waitUntil = now + Run(line.Trim());
                 Thread.Sleep(TimeSpan.FromSeconds(FrameSeconds));
             }
             ExampleHost.Stop();
@@ -61,6 +62,7 @@ namespace Elbevo.Example
                 case "press": InputHost.Press(parts[1]); break;
                 case "hold": InputHost.Hold(parts[1], parts.Length > 3 ? new Vector2(F(2), F(3)) : parts.Length > 2 ? F(2) : 1f); break;
                 case "release": InputHost.Release(parts[1]); break;
+                case "point": InputHost.PointAt(F(1), F(2)); break;
                 case "click": Ui(() => { if (!GameScene.Click(parts[1])) UIToolkitHost.Click(parts[1]); }); break;
                 case "toggle": Ui(() => UIToolkitHost.Toggle(parts[1])); break;
                 case "set": Ui(() => UIToolkitHost.Set(parts[1], parts[2])); break;

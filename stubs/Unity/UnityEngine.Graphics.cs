@@ -29,10 +29,12 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        public Material(Material source) { }
+        // The host's part: the property names of the material's shader.
+        [SerializeField] private string[] _shaderProperties = System.Array.Empty<string>();
+        public Material(Material source) { if (source != null) _shaderProperties = source._shaderProperties; }
         public Color color { get; set; }
-        public bool HasProperty(string name) => default;
-        public bool HasProperty(int nameID) => default;
+        public bool HasProperty(string name) => System.Array.IndexOf(_shaderProperties, name) >= 0;
+        public bool HasProperty(int nameID) => System.Array.Exists(_shaderProperties, p => Shader.PropertyToID(p) == nameID);
         public Color GetColor(int nameID) => default;
         public void SetColor(int nameID, Color value) { }
         public void SetFloat(int nameID, float value) { }
@@ -52,7 +54,7 @@ namespace UnityEngine
 
     public sealed class Shader : Object
     {
-        public static int PropertyToID(string name) => default;
+        public static int PropertyToID(string name) => name.GetHashCode();
         public static void SetGlobalFloat(int nameID, float value) { }
         public static void SetGlobalVector(int nameID, Vector4 value) { }
     }

@@ -282,6 +282,9 @@ namespace UnityEngine.UIElements
             e.name = Attr("name");
             foreach (var c in (Attr("class") ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries)) e.AddToClassList(c);
             if ((Attr("style") ?? "").Replace(" ", "").Contains("display:none")) e.style.display = DisplayStyle.None;
+            float? Px(string key) => Regex.Match(Attr("style") ?? "", $@"(?<![\w-]){key}\s*:\s*([\d.]+)px") is { Success: true } m ? float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) : null;
+            if (Px("width") is { } width) e.style.width = width;
+            if (Px("height") is { } height) e.style.height = height;
             switch (e)
             {
                 case TextElement t when Attr("text") != null: t.text = Attr("text"); break;

@@ -41,6 +41,8 @@ namespace Elbevo.Tests.Game
             Assert.Equal(newest._hellmetCount, ObjectPool.Instance.HellmetPool.GetAllActive().Count);
             Assert.Matches(@"^\d+:\d\d$", Text("timeLabel"));
             Assert.Equal("100", Text("healthLabel"));
+            // The minimap places its markers (bases, boxes, hellmets) beside the terrain image.
+            Assert.True(UIToolkitHost.Find("minimapContent").Children().Count() > 1);
             Assert.Null(UIToolkitHost.Find("endScreen"));
 
             // Held input moves the player's hellmet.
