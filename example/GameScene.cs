@@ -48,7 +48,8 @@ namespace Elbevo.Example
                     .Set("typeVisuals", Enum.GetNames(typeof(ItemType)).Select(n => Child(go, n)).ToArray())
                     .gameObject.AddComponent<ConstantRotator>()).GetComponent<Item>())
                 .Set("projectile", Engine.Prefab("Projectile", go => go.AddComponent<ProjectileScript>()).GetComponent<ProjectileScript>())
-                .Set("hitScan", Engine.Prefab("HitScan", go => go.AddComponent<HitScanScript>().Set("tracer", Child(go, "Tracer").transform)).GetComponent<HitScanScript>())
+                .Set("hitScan", Engine.Prefab("HitScan", go => go.AddComponent<HitScanScript>().Set("tracer", Child(go, "Tracer").transform)
+                    .Set("shotSounds", Enum.GetNames(typeof(WeaponType)).Select(n => new AudioClip { name = n }).ToArray())).GetComponent<HitScanScript>())
                 .Set("vehicle", Engine.Prefab("Tank", Vehicle).GetComponent<VehicleScript>())
                 .Set("baseManager", Engine.Prefab("Base", go => go.AddComponent<BaseManager>().Set("surface", go.AddComponent<MeshRenderer>())).GetComponent<BaseManager>())
                 .Set("baseHouse", Engine.Prefab("BaseHouse", BaseHouse).GetComponent<BaseHouse>())
@@ -142,7 +143,8 @@ namespace Elbevo.Example
         static void Box(GameObject go)
         {
             var visual = Child(go, "Visual");
-            go.AddComponent<BoxScript>().Set("visualObject", visual.AddComponent<PositionSmoother>()).Set("boxRotator", visual.AddComponent<BoxRotator>());
+            go.AddComponent<BoxScript>().Set("visualObject", visual.AddComponent<PositionSmoother>()).Set("boxRotator", visual.AddComponent<BoxRotator>())
+                .Set("boxDestroySound", new AudioClip { name = "BoxDestroy" });
         }
 
         static void BaseHouse(GameObject go)
@@ -150,7 +152,7 @@ namespace Elbevo.Example
             var fire = go.AddComponent<DamageFireEffects>()
                 .Set("fireEffectPrefabs", new[] { Engine.Prefab("Fire", f => f.AddComponent<ParticleSystem>()) })
                 .Set("fireSpawnPoints", new[] { Child(go, "Fire0").transform, Child(go, "Fire1").transform });
-            go.AddComponent<BaseHouse>().Set("surface", go.AddComponent<MeshRenderer>()).Set("fireEffects", fire)
+            go.AddComponent<BaseHouse>().Set("surface", go.AddComponent<MeshRenderer>()).Set("fireEffects", fire).Set("explosionSound", new AudioClip { name = "Explosion" })
                 .Set("explosion", Engine.Prefab("Explosion", e => e.AddComponent<UVScrollOnce>().gameObject.AddComponent<SelfDestruct>()));
         }
 
