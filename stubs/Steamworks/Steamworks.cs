@@ -24,6 +24,7 @@ namespace Steamworks
         public static void RunCallbacks()
         {
             SteamMicroTxn.Poll();
+            SteamFriends.Poll();
             SteamMatchmaking.Poll();
             while (s_pending.TryDequeue(out var dispatch))
                 dispatch();
@@ -118,11 +119,12 @@ namespace Steamworks
     public enum ELobbyType { k_ELobbyTypePrivate = 0, k_ELobbyTypeFriendsOnly = 1, k_ELobbyTypePublic = 2, k_ELobbyTypeInvisible = 3 }
     public enum ELobbyComparison { k_ELobbyComparisonEqual = 0 }
     public enum EChatRoomEnterResponse { k_EChatRoomEnterResponseSuccess = 1, k_EChatRoomEnterResponseDoesntExist = 2, k_EChatRoomEnterResponseFull = 4 }
+    [Flags] public enum EChatMemberStateChange { k_EChatMemberStateChangeEntered = 1, k_EChatMemberStateChangeLeft = 2, k_EChatMemberStateChangeDisconnected = 4 }
 
     public struct LobbyCreated_t { public EResult m_eResult; public ulong m_ulSteamIDLobby; }
     public struct LobbyEnter_t { public ulong m_ulSteamIDLobby; public uint m_EChatRoomEnterResponse; }
     public struct LobbyMatchList_t { public uint m_nLobbiesMatching; }
-    public struct LobbyChatUpdate_t { public ulong m_ulSteamIDLobby; }
+    public struct LobbyChatUpdate_t { public ulong m_ulSteamIDLobby; public ulong m_ulSteamIDUserChanged; public ulong m_ulSteamIDMakingChange; public uint m_rgfChatMemberStateChange; }
     public struct LobbyDataUpdate_t { public ulong m_ulSteamIDLobby; }
     public struct GameLobbyJoinRequested_t { public CSteamID m_steamIDLobby; }
     public struct GetAuthSessionTicketResponse_t { public HAuthTicket m_hAuthTicket; public EResult m_eResult; }
@@ -173,6 +175,17 @@ namespace Steamworks
         }
         public static void ActivateGameOverlay(string pchDialog) => UnityEngine.Debug.Log($"[Steam] overlay opens: {pchDialog}");
         public static void ActivateGameOverlayInviteDialog(CSteamID steamIDLobby) => UnityEngine.Debug.Log($"[Steam] overlay opens: invite friends to lobby {steamIDLobby.m_SteamID}");
+
+        // This user accepts an invite in Steam: a file "<steam id>" in "invites" under ELBEVO_STEAM_DIR that holds the
+        // lobby's id becomes GameLobbyJoinRequested_t.
+        internal static void Poll()
+        {
+            var file = Path.Combine(SteamAPI.Folder, "invites", SteamUser.Id.ToString());
+            if (!File.Exists(file) || !Callback<GameLobbyJoinRequested_t>.Listening) return;
+            var lobby = File.ReadAllText(file).Trim();
+            File.Delete(file);
+            if (ulong.TryParse(lobby, out var id)) SteamAPI.Post(new GameLobbyJoinRequested_t { m_steamIDLobby = new CSteamID(id) });
+        }
     }
 
     // Steam's purchase dialog. A backend that starts an order leaves a file "<steam id>.<order id>" in
@@ -201,7 +214,7 @@ namespace Steamworks
 
     // Lobbies: a file "<lobby id>.json" each in "lobbies" under ELBEVO_STEAM_DIR, so that clients on this machine see
     // one another's. RunCallbacks compares the lobbies this client is in with their files and raises LobbyChatUpdate_t
-    // (members, owner) and LobbyDataUpdate_t (lobby or member data) for each change, whoever made it.
+    // (a member entered or left) and LobbyDataUpdate_t (lobby or member data) for each change, whoever made it.
     public static class SteamMatchmaking
     {
         private sealed class Member
@@ -217,12 +230,11 @@ namespace Steamworks
             public ulong Owner { get; set; }
             public List<Member> Members { get; set; } = new List<Member>();
             public Dictionary<string, string> Data { get; set; } = new Dictionary<string, string>();
-            internal string MembersKey() => Owner + ":" + string.Join(",", Members.Select(m => m.Id));
             internal string DataKey() => JsonSerializer.Serialize(Data) + JsonSerializer.Serialize(Members.Select(m => m.Data));
         }
 
-        // The lobbies this client is in, as last seen.
-        private static readonly Dictionary<ulong, Lobby> s_seen = new Dictionary<ulong, Lobby>();
+        // The lobbies each user of this process is in, as last seen.
+        private static readonly Dictionary<(ulong User, ulong Lobby), Lobby> s_seen = new Dictionary<(ulong, ulong), Lobby>();
         private static readonly List<KeyValuePair<string, string>> s_filters = new List<KeyValuePair<string, string>>();
         private static int s_maxResults = 50;
         private static List<ulong> s_listed = new List<ulong>();
@@ -238,7 +250,7 @@ namespace Steamworks
             var lobby = new Lobby { Type = eLobbyType, Max = cMaxMembers, Owner = SteamUser.Id };
             lobby.Members.Add(new Member { Id = SteamUser.Id, Name = SteamUser.Name });
             File.WriteAllText(FileOf(id), JsonSerializer.Serialize(lobby));
-            s_seen[id] = lobby;
+            s_seen[(SteamUser.Id, id)] = lobby;
             var call = SteamAPI.PostResult(new LobbyCreated_t { m_eResult = EResult.k_EResultOK, m_ulSteamIDLobby = id });
             SteamAPI.Post(new LobbyEnter_t { m_ulSteamIDLobby = id, m_EChatRoomEnterResponse = (uint)EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess });
             return call;
@@ -256,7 +268,7 @@ namespace Steamworks
                     lobby.Members.Add(new Member { Id = SteamUser.Id, Name = SteamUser.Name });
                     response = EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess;
                 }
-                if (response == EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess) s_seen[steamIDLobby.m_SteamID] = lobby;
+                if (response == EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess) s_seen[(SteamUser.Id, steamIDLobby.m_SteamID)] = lobby;
                 return true;
             });
             return SteamAPI.PostResult(new LobbyEnter_t { m_ulSteamIDLobby = steamIDLobby.m_SteamID, m_EChatRoomEnterResponse = (uint)response });
@@ -265,7 +277,7 @@ namespace Steamworks
         // The last member leaving removes the lobby; the owner leaving passes ownership to the next member.
         public static void LeaveLobby(CSteamID steamIDLobby)
         {
-            s_seen.Remove(steamIDLobby.m_SteamID);
+            s_seen.Remove((SteamUser.Id, steamIDLobby.m_SteamID));
             var empty = false;
             Update(steamIDLobby, lobby =>
             {
@@ -277,14 +289,14 @@ namespace Steamworks
             if (empty) File.Delete(FileOf(steamIDLobby.m_SteamID));
         }
 
-        // Friends-only lobbies are listed to everyone on this machine, private and invisible ones to nobody.
+        // Only public lobbies are listed; the others are joined by their id.
         public static SteamAPICall_t RequestLobbyList()
         {
             var files = Directory.Exists(Folder) ? Directory.GetFiles(Folder, "*.json") : Array.Empty<string>();
             s_listed = files
                 .Select(file => ulong.TryParse(Path.GetFileNameWithoutExtension(file), out var id) ? id : 0)
                 .Select(id => (Id: id, Lobby: Load(id)))
-                .Where(l => l.Lobby != null && (l.Lobby.Type == ELobbyType.k_ELobbyTypePublic || l.Lobby.Type == ELobbyType.k_ELobbyTypeFriendsOnly)
+                .Where(l => l.Lobby != null && l.Lobby.Type == ELobbyType.k_ELobbyTypePublic
                     && s_filters.All(f => l.Lobby.Data.TryGetValue(f.Key, out var value) && value == f.Value))
                 .Take(s_maxResults).Select(l => l.Id).ToList();
             // As in Steam, the filters hold for one request.
@@ -324,19 +336,29 @@ namespace Steamworks
         });
 
         internal static string MemberName(ulong user) =>
-            s_seen.Keys.Select(Load).SelectMany(l => l?.Members ?? new List<Member>()).FirstOrDefault(m => m.Id == user)?.Name;
+            s_seen.Keys.Where(k => k.User == SteamUser.Id).Select(k => Load(k.Lobby)).SelectMany(l => l?.Members ?? new List<Member>()).FirstOrDefault(m => m.Id == user)?.Name;
 
         internal static void Poll()
         {
-            foreach (var id in s_seen.Keys.ToList())
+            foreach (var key in s_seen.Keys.Where(k => k.User == SteamUser.Id).ToList())
             {
-                var now = Load(id);
-                var before = s_seen[id];
-                if (now == null) { s_seen.Remove(id); continue; }
-                s_seen[id] = now;
-                if (now.MembersKey() != before.MembersKey()) SteamAPI.Post(new LobbyChatUpdate_t { m_ulSteamIDLobby = id });
+                var (id, now, before) = (key.Lobby, Load(key.Lobby), s_seen[key]);
+                if (now == null) { s_seen.Remove(key); continue; }
+                s_seen[key] = now;
+                PostMemberChanges(id, before.Members, now.Members, EChatMemberStateChange.k_EChatMemberStateChangeLeft);
+                PostMemberChanges(id, now.Members, before.Members, EChatMemberStateChange.k_EChatMemberStateChangeEntered);
                 if (now.DataKey() != before.DataKey()) SteamAPI.Post(new LobbyDataUpdate_t { m_ulSteamIDLobby = id });
             }
+        }
+
+        // One LobbyChatUpdate_t for each member of "from" that "to" lacks.
+        private static void PostMemberChanges(ulong lobby, List<Member> from, List<Member> to, EChatMemberStateChange change)
+        {
+            foreach (var member in from.Where(m => !to.Exists(other => other.Id == m.Id)))
+                SteamAPI.Post(new LobbyChatUpdate_t
+                {
+                    m_ulSteamIDLobby = lobby, m_ulSteamIDUserChanged = member.Id, m_ulSteamIDMakingChange = member.Id, m_rgfChatMemberStateChange = (uint)change
+                });
         }
 
         private static Lobby Load(ulong lobby)

@@ -32,6 +32,8 @@ namespace Elbevo.Services.Implementations
         private bool _pollingStarted;
         /// <summary>Wird in <see cref="TryTakePendingInvite"/> verbraucht.</summary>
         private bool _pendingInviteTaken;
+        /// <summary>Eine Einladung, die ohne Hauptmenue (im Spiel) angenommen wurde.</summary>
+        private Guid _latchedInvite;
 
         private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(1);
         private static readonly TimeSpan PollTimeout = TimeSpan.FromMinutes(2);
@@ -73,6 +75,12 @@ namespace Elbevo.Services.Implementations
         /// </summary>
         public bool TryTakePendingInvite(out Guid lobbyId)
         {
+            if (_latchedInvite != Guid.Empty)
+            {
+                lobbyId = _latchedInvite;
+                _latchedInvite = Guid.Empty;
+                return true;
+            }
             lobbyId = Guid.Empty;
             if (_pendingInviteTaken)
             {
@@ -117,6 +125,7 @@ namespace Elbevo.Services.Implementations
             // One zero per bot, e.g. botCount 3 gives "0,0,0"; 0 means unassigned.
             _lobby.SetData("botteams", string.Join(",", new byte[botCount])); // alle unzugewiesen
             RaiseLobbyState();
+            RefreshSkins();
         }
 
         public async Task JoinAsync(Guid lobbyId)
@@ -214,7 +223,13 @@ namespace Elbevo.Services.Implementations
 
         private void HandleJoinRequested(ulong lobbyId)
         {
-            OnInviteAccepted?.Invoke(SteamIdGuid.ToGuid(lobbyId));
+            // Hoert kein Menue zu (im Spiel), wird die Einladung bis TryTakePendingInvite gemerkt.
+            if (OnInviteAccepted == null)
+            {
+                _latchedInvite = SteamIdGuid.ToGuid(lobbyId);
+                return;
+            }
+            OnInviteAccepted.Invoke(SteamIdGuid.ToGuid(lobbyId));
         }
 
         private void HandleLobbyDataChanged()
@@ -233,10 +248,13 @@ namespace Elbevo.Services.Implementations
         {
             StopPolling();
             // LeaveAsync clears the match before leaving: only a leave it did not start closes the lobby.
-            bool closed = _matchId != Guid.Empty;
+            Guid matchId = _matchId;
             _matchId = Guid.Empty;
             ResetSkins();
-            if (closed) OnLobbyClosed?.Invoke();
+            if (matchId == Guid.Empty) return;
+            // Mit der Lobby endet auch die Mitgliedschaft in der Partie.
+            _matchApi.LeaveMatch(matchId);
+            OnLobbyClosed?.Invoke();
         }
 
         private static byte ParseTeam(string raw, int memberIndex)

@@ -14,6 +14,7 @@ using Elbevo.Services.Implementations;
 using Elbevo.Services.Implementations.Steam;
 using Elbevo.Services.Interfaces;
 using Elbevo.Services.Models.GameApi;
+using Elbevo.Services.Models.Lobby;
 using Elbevo.Tests.Boot;
 using Steamworks;
 using UnityEngine.Host;
@@ -100,6 +101,24 @@ namespace Elbevo.Tests.Lobby
 
             Assert.False(closed);
             Assert.Empty(OnMainThread(() => host.GetLobbyListAsync()).Lobbies);
+        }
+
+        [Fact]
+        public void AMemberIsToldTheLobbyClosedWhenTheHostLeaves()
+        {
+            var (host, hostLobby, _) = Client(HostId, "Hanna");
+            OnMainThread(async () => { await host.HostAsync("Canyon", 2, false, 0, 10, false, 0); return 0; });
+            var guest = Client(GuestId, "Gustav").Flow;
+            OnMainThread(async () => { await guest.JoinAsync(SteamIdGuid.ToGuid(hostLobby.CurrentLobbyId)); return 0; });
+            var closed = false;
+            guest.OnLobbyClosed += () => closed = true;
+
+            As(HostId, "Hanna");
+            OnMainThread(async () => { await host.LeaveAsync(); return 0; });
+            As(GuestId, "Gustav");
+            Pump(() => closed);
+
+            Assert.False(guest.IsInLobby);
         }
 
         [Fact]

@@ -33,6 +33,8 @@ namespace Elbevo.Services.Implementations.Steam
         /// CSteamID.Nil means no lobby; IsInLobby and the callback filters rely on this value.
         /// </summary>
         private CSteamID _currentLobby;
+        /// <summary>The lobby's owner as last seen; after the owner left, Steam already names the next one.</summary>
+        private CSteamID _currentOwner;
 
         public SteamLobbyService()
         {
@@ -300,6 +302,7 @@ namespace Elbevo.Services.Implementations.Steam
             // Only the creator tags the lobby; lobbies that lack game=elbevo are left out of
             // GetListAsync.
             _currentLobby = new CSteamID(result.m_ulSteamIDLobby);
+            _currentOwner = SteamUser.GetSteamID();
             SteamMatchmaking.SetLobbyData(_currentLobby, "game", "elbevo");
             // Der Display-Name des Lobbyowners steht im Lobby-Eintrag -- kein Steam-Roundtrip beim Klick.
             SteamMatchmaking.SetLobbyData(_currentLobby, "owner", SteamFriends.GetPersonaName());
@@ -324,6 +327,7 @@ namespace Elbevo.Services.Implementations.Steam
             if (success)
             {
                 _currentLobby = new CSteamID(result.m_ulSteamIDLobby);
+                _currentOwner = SteamMatchmaking.GetLobbyOwner(_currentLobby);
                 PublishRichPresence();
             }
 
@@ -374,6 +378,14 @@ namespace Elbevo.Services.Implementations.Steam
             // Updates for other lobbies, including ones already left, are ignored.
             if (update.m_ulSteamIDLobby != _currentLobby.m_SteamID)
             {
+                return;
+            }
+
+            // Leaving the host closes the lobby: the member leaves it too.
+            const EChatMemberStateChange gone = EChatMemberStateChange.k_EChatMemberStateChangeLeft | EChatMemberStateChange.k_EChatMemberStateChangeDisconnected;
+            if (((EChatMemberStateChange)update.m_rgfChatMemberStateChange & gone) != 0 && update.m_ulSteamIDUserChanged == _currentOwner.m_SteamID)
+            {
+                Leave();
                 return;
             }
 
