@@ -55,13 +55,16 @@ namespace Elbevo.Example
         static double Run(string line)
         {
             if (line.Length == 0 || line.StartsWith("#")) return 0;
-            var parts = line.Split(' ', 4, StringSplitOptions.RemoveEmptyEntries);
+            var parts = line.Split(' ', 5, StringSplitOptions.RemoveEmptyEntries);
             float F(int i) => float.Parse(parts[i], CultureInfo.InvariantCulture);
+            // press, hold and release end with an optional device name (no number): keyboard, mouse or gamepad.
+            var device = parts.Length > 2 && !float.TryParse(parts[^1], NumberStyles.Float, CultureInfo.InvariantCulture, out _) ? parts[^1] : null;
+            var values = parts.Length - (device != null ? 1 : 0);
             switch (parts[0])
             {
-                case "press": InputHost.Press(parts[1]); break;
-                case "hold": InputHost.Hold(parts[1], parts.Length > 3 ? new Vector2(F(2), F(3)) : parts.Length > 2 ? F(2) : 1f); break;
-                case "release": InputHost.Release(parts[1]); break;
+                case "press": InputHost.Press(parts[1], device); break;
+                case "hold": InputHost.Hold(parts[1], values > 3 ? new Vector2(F(2), F(3)) : values > 2 ? F(2) : 1f, device); break;
+                case "release": InputHost.Release(parts[1], device); break;
                 case "point": InputHost.PointAt(F(1), F(2)); break;
                 case "click": Ui(() => { if (!GameScene.Click(parts[1])) UIToolkitHost.Click(parts[1]); }); break;
                 case "toggle": Ui(() => UIToolkitHost.Toggle(parts[1])); break;

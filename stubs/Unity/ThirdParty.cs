@@ -11,7 +11,8 @@ namespace UnityEngine.InputSystem
     public class InputControl
     {
         internal string _layout;
-        public InputDevice device => this as InputDevice;
+        internal InputDevice _device;
+        public InputDevice device => _device ?? this as InputDevice;
         public string displayName => _layout;
         public override string ToString() => _layout;
     }
@@ -49,18 +50,22 @@ namespace UnityEngine.InputSystem
         public void DisableJoining() => joiningEnabled = false;
         public event Action<PlayerInput> onPlayerJoined;
 
-        internal void Join()
+        /// <summary>Joins the player on the pressed device, with the first control scheme that has it.</summary>
+        internal void Join(InputDevice device)
         {
             var player = Object.Instantiate(playerPrefab).GetComponent<PlayerInput>();
-            var scheme = player.actions?.controlSchemes.FirstOrDefault() ?? default;
+            var scheme = player.actions?.controlSchemes.FirstOrDefault(s => s._devices.Contains(device._layout)) ?? default;
             player.SwitchCurrentControlScheme(scheme.name, scheme._devices.Select(Devices.Find).ToArray());
             onPlayerJoined?.Invoke(player);
         }
     }
 
+    /// <summary>The machine's devices: a keyboard with mouse and a gamepad; a device is paired while a player holds it.</summary>
     internal static class Devices
     {
-        public static InputDevice Find(string layout) => layout == "Mouse" ? Mouse.current : InputDevice.Keyboard;
+        public static readonly InputDevice[] All = { InputDevice.Keyboard, Mouse.current, new InputDevice { _layout = "Gamepad" } };
+        public static InputDevice Find(string layout) => All.First(d => string.Equals(d._layout, layout, StringComparison.OrdinalIgnoreCase));
+        public static IEnumerable<InputDevice> Unpaired => All.Except(Object.FindObjectsByType<PlayerInput>(FindObjectsSortMode.None).SelectMany(p => p._devices));
     }
 
     public class InputActionAsset : ScriptableObject
@@ -167,12 +172,23 @@ namespace UnityEngine.InputSystem.LowLevel
 
 namespace UnityEngine.InputSystem.Users
 {
+    using System.Linq;
+
     public struct InputUser
     {
         public void UnpairDevicesAndRemoveUser() { }
         public static int listenForUnpairedDeviceActivity { get; set; }
         public static event Action<InputControl, LowLevel.InputEventPtr> onUnpairedDeviceUsed;
-        public static Utilities.InputControlList<InputDevice> GetUnpairedInputDevices() => new Utilities.InputControlList<InputDevice>();
+        public static Utilities.InputControlList<InputDevice> GetUnpairedInputDevices()
+        {
+            var list = new Utilities.InputControlList<InputDevice>();
+            foreach (var d in Devices.Unpaired) list.Add(d);
+            return list;
+        }
+        internal static void Used(InputControl control)
+        {
+            if (listenForUnpairedDeviceActivity > 0 && Devices.Unpaired.Contains(control.device)) onUnpairedDeviceUsed?.Invoke(control, default);
+        }
     }
 }
 
@@ -212,22 +228,32 @@ namespace UnityEngine.Host
 {
     using System.Linq;
     using UnityEngine.InputSystem;
+    using UnityEngine.InputSystem.Controls;
+    using UnityEngine.InputSystem.Users;
 
-    /// <summary>The host's input: a press joins the player while joining is enabled, otherwise it drives the player's actions.</summary>
+    /// <summary>The host's input on a named device (the keyboard by default): a press joins the player while joining is
+    /// enabled, otherwise it drives the player's actions if the player holds the device, after telling the users of its use.</summary>
     public static class InputHost
     {
         static PlayerInput Player => Object.FindFirstObjectByType<PlayerInput>();
 
-        public static void Press(string action)
+        public static void Press(string action, string device = null)
         {
             var manager = Object.FindObjectsByType<PlayerInputManager>(FindObjectsSortMode.None).FirstOrDefault(m => m.joiningEnabled);
-            if (manager && !Player) { manager.Join(); return; }
-            Hold(action, 1f);
-            Release(action);
+            if (manager && !Player) { manager.Join(Devices.Find(device ?? "Keyboard")); return; }
+            Hold(action, 1f, device);
+            Release(action, device);
         }
 
-        public static void Hold(string action, object value) => Player?.actions?[action].Feed(value);
-        public static void Release(string action) => Hold(action, 0f);
+        public static void Hold(string action, object value, string device = null)
+        {
+            var used = Devices.Find(device ?? "Keyboard");
+            // A button or stick of the device; letting go is no use of it.
+            if (value is not (0f or Vector2 { x: 0, y: 0 })) InputUser.Used(value is Vector2 ? new Vector2Control { _device = used } : new ButtonControl { _device = used });
+            if (Player && Player._devices.Contains(used)) Player.actions?[action].Feed(value);
+        }
+
+        public static void Release(string action, string device = null) => Hold(action, 0f, device);
         public static void PointAt(float x, float y) => Mouse.current.position._value = new Vector2(x, y);
     }
 }

@@ -53,5 +53,22 @@ namespace Elbevo.Tests.Boot
             Assert.All(wanted, t => Assert.NotNull(ExampleHost.Root.Resolve(t)));
             ExampleHost.Stop();
         }
+
+        [Fact]
+        public void PressOnAnotherDevice_SwitchesTheControlScheme()
+        {
+            UseFreshData();
+            ExampleHost.Start("Boot");
+            Engine.Frame(0.016f);
+            InputHost.Press("Jump");
+            var input = ExampleHost.Root.Resolve<Elbevo.Services.Interfaces.IInputHandler>().PlayerInput;
+            Assert.Equal("Keyboard&Mouse", input.currentControlScheme);
+
+            InputHost.Press("Jump", "gamepad");
+            Assert.Equal("Gamepad", input.currentControlScheme);
+            InputHost.Press("Jump");
+            Assert.Equal("Keyboard&Mouse", input.currentControlScheme);
+            ExampleHost.Stop();
+        }
     }
 }
