@@ -190,11 +190,9 @@ namespace Steamworks
 
     // Steam's purchase dialog. A backend that starts an order leaves a file "<steam id>.<order id>" in
     // "microtxn" under ELBEVO_STEAM_DIR (default: elbevo-steam in the temp folder); the user's answer
-    // arrives as MicroTxnAuthorizationResponse_t. It is "not authorised" unless a test sets Authorizes.
+    // arrives as MicroTxnAuthorizationResponse_t, always "not authorised".
     public static class SteamMicroTxn
     {
-        public static bool Authorizes { get; set; }
-
         internal static string Folder => Path.Combine(SteamAPI.Folder, "microtxn");
 
         internal static void Poll()
@@ -207,7 +205,7 @@ namespace Steamworks
                 if (DateTime.UtcNow - File.GetLastWriteTimeUtc(file) < TimeSpan.FromSeconds(1)) continue;
                 File.Delete(file);
                 if (ulong.TryParse(Path.GetExtension(file).TrimStart('.'), out var orderId))
-                    SteamAPI.Post(new MicroTxnAuthorizationResponse_t { m_ulOrderID = orderId, m_bAuthorized = (byte)(Authorizes ? 1 : 0) });
+                    SteamAPI.Post(new MicroTxnAuthorizationResponse_t { m_ulOrderID = orderId, m_bAuthorized = 0 });
             }
         }
     }

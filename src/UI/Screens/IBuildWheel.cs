@@ -26,7 +26,8 @@ namespace Elbevo.UI.Screens
         /// <summary>Closes the wheel and reports the highlighted type.</summary>
         bool Close(out BoxBuildType selection);
         /// <summary>
-        /// Aim does nothing while this is false; Aim and Close only matter while the wheel is open.
+        /// Aim does nothing while this is false.
+        /// Aim and Close only matter while the wheel is open.
         /// </summary>
         bool IsOpen { get; }
     }

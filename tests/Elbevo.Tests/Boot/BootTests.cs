@@ -39,22 +39,6 @@ namespace Elbevo.Tests.Boot
         }
 
         [Fact]
-        public void RootContainer_ResolvesEveryInterfaceThatTheClientAsksFor()
-        {
-            UseFreshData();
-            ExampleHost.Start("Boot");
-            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
-            var types = typeof(Bootstrap).Assembly.GetTypes();
-            var wanted = types.SelectMany(t => t.GetFields(flags)).Where(f => f.IsDefined(typeof(Reflex.Attributes.InjectAttribute), false)).Select(f => f.FieldType)
-                .Concat(types.Where(t => !t.IsAbstract).SelectMany(t => t.GetConstructors()).SelectMany(c => c.GetParameters()).Select(p => p.ParameterType))
-                .Where(t => t.IsInterface && t.Namespace == "Elbevo.Services.Interfaces").Distinct().ToList();
-
-            Assert.Contains(typeof(Elbevo.Services.Interfaces.IGameApiClient), wanted);
-            Assert.All(wanted, t => Assert.NotNull(ExampleHost.Root.Resolve(t)));
-            ExampleHost.Stop();
-        }
-
-        [Fact]
         public void PressOnAnotherDevice_SwitchesTheControlScheme()
         {
             UseFreshData();

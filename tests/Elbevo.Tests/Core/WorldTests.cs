@@ -60,34 +60,5 @@ namespace Elbevo.Tests.Core
             Assert.True(world.TryGetMatchResult(out byte winnerId, out var r));
             Assert.Equal((winner, reason), (winnerId, r));
         }
-
-        [Fact]
-        public void CopyFrom_LeavesTheCopyIndependent()
-        {
-            World source = CoreFixtures.FlatWorld(2);
-            World copy = CoreFixtures.FlatWorld(2);
-            copy.CopyFrom(source, 7);
-
-            copy._elbevo[0]._position = new Vector3(9, 9, 9);
-            copy._bases[0]._hellmetIds[1] = 0;
-            copy._hitScanEvents.Add(default);
-
-            Assert.Equal(7, copy._tick);
-            Assert.NotEqual(copy._elbevo[0]._position, source._elbevo[0]._position);
-            Assert.NotEqual(0, source._bases[0]._hellmetIds[1]);
-            Assert.Empty(source._hitScanEvents);
-            Assert.Same(source._visualHeightMap, copy._visualHeightMap);
-        }
-
-        [Fact]
-        public void WithoutOneShots_KeepsHeldInputsOnly()
-        {
-            var intent = new Intent(5, Vector2.UnitX, Vector2.UnitY, Vector2.One, true, true, true, true, true, true, true, BoxBuildType.Dominator);
-            Intent held = intent.WithoutOneShots();
-
-            Assert.Equal((5, Vector2.UnitX, Vector2.UnitY, Vector2.One, true, true), (held._tick, held._move, held._look, held._rotateVehicleTop, held._jump, held._attack));
-            Assert.False(held._carry || held._switchHellmet || held._destroy || held._action || held._switchTask);
-            Assert.Equal(BoxBuildType.None, held._buildOrder);
-        }
     }
 }

@@ -33,7 +33,7 @@ namespace Elbevo.Tests.Menu
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            _backend = new Backend(port, AppContext.BaseDirectory);
+            _backend = new Backend(port, System.IO.Path.Combine(AppContext.BaseDirectory, "maps"));
             Environment.SetEnvironmentVariable("ELBEVO_BACKEND_URL", "http://127.0.0.1:" + port + "/");
             BootTests.UseFreshData();
         }

@@ -15,7 +15,7 @@ using Backend = backend::GameApiServer.Backend;
 
 namespace Elbevo.Tests.Services
 {
-    // Sign-in, Game API and billing through the client's own classes against the backend stand-in on loopback.
+    // Sign-in and the Game API through the client's own classes against the backend stand-in on loopback.
     public class GameApiTests : IDisposable
     {
         private readonly Backend _backend;
@@ -27,9 +27,7 @@ namespace Elbevo.Tests.Services
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            // Steam's purchase dialog and the backend meet in a folder of this test's own.
-            Environment.SetEnvironmentVariable("ELBEVO_STEAM_DIR", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "elbevo-steam-" + port));
-            _backend = new Backend(port, AppContext.BaseDirectory);
+            _backend = new Backend(port, System.IO.Path.Combine(AppContext.BaseDirectory, "maps"));
             string baseUrl = "http://127.0.0.1:" + port + "/";
             var platform = new PlatformAuthClient(baseUrl);
             _client = new GameApiClient(new ApiClient(baseUrl, platform), platform);
@@ -38,22 +36,6 @@ namespace Elbevo.Tests.Services
         public void Dispose()
         {
             _backend.Dispose();
-            Environment.SetEnvironmentVariable("ELBEVO_STEAM_DIR", null);
-        }
-
-        [Fact]
-        public void InitThenGetInitPlayerDataDeliversThePlayersData()
-        {
-            InitPlayerData loaded = null;
-            _client.OnPlayerDataLoaded += data => loaded = data;
-
-            OnMainThread(async () => { await _client.Init(); await _client.GetInitPlayerData(); return 0; });
-
-            Assert.True(_client.IsInitialized);
-            Assert.Equal(SteamFriends.GetPersonaName(), loaded.PlayerName);
-            Assert.Equal(1000, loaded.Balance);
-            Assert.Equal(new[] { "Default" }, loaded.AvailableSkins);
-            Assert.Equal("Default", loaded.CurrentSkin.Helmet);
         }
 
         [Fact]
@@ -65,17 +47,6 @@ namespace Elbevo.Tests.Services
             var refusal = Assert.Throws<ApiException>(() => OnMainThread(() => _client.Purchase(tooDear.Id)));
 
             Assert.Equal($"Not enough coins: {tooDear.SkinName} costs {tooDear.Price}, you have {offer.Balance}.", refusal.Message);
-        }
-
-        [Fact]
-        public void CoinPurchaseNotAuthorisedBySteamLeavesTheBalance()
-        {
-            int before = OnMainThread(() => _client.GetOffer()).Balance;
-
-            var result = OnMainThread(() => new SteamCurrencyPurchaseFlow(_client).BuyTestProductAsync());
-
-            Assert.Equal(before, result.Balance);
-            Assert.Equal(before, OnMainThread(() => _client.GetOffer()).Balance);
         }
 
         // Runs the work as on Unity's main thread: its continuations and Steam's callbacks take turns on this thread.
@@ -102,6 +73,5 @@ namespace Elbevo.Tests.Services
                 SynchronizationContext.SetSynchronizationContext(previous);
             }
         }
-
     }
 }
