@@ -68,7 +68,9 @@ namespace Elbevo.Example
             var worldRenderer = new GameObject("WorldRenderer").AddComponent<WorldRenderer>()
                 .Set("mapRenderer", mapRenderer).Set("edgeWall", edgeWall).Set("mapMusic", music);
 
+            // The brain camera as the scene saves it (no CinemachineBrain moves it here): over the map at the far camera's pitch.
             var brain = new GameObject("Main Camera");
+            brain.transform.SetPositionAndRotation(new Vector3(19.5f, 20f, 10f), Quaternion.Euler(70f, 0f, 0f));
             var camera = brain.AddComponent<Camera>();
             new GameObject("CameraManager").AddComponent<CameraManager>()
                 .Set("farCam", new GameObject("FarCam").AddComponent<CinemachineCamera>())
@@ -104,10 +106,19 @@ namespace Elbevo.Example
         /// <summary>A map's decoration scene: the theme on a root object, and the map-scene helpers.</summary>
         static void MapDecoration()
         {
-            new GameObject("Theme").AddComponent<MapThemeProvider>().Set("theme", new MapTheme().Set("music", new AudioClip { name = "MapTheme" }));
+            // A three-minute theme; grass and debris scattered from the splatmap's red and green channels.
+            new GameObject("Theme").AddComponent<MapThemeProvider>().Set("theme", new MapTheme()
+                .Set("music", new AudioClip { name = "MapTheme" }.Set("_samples", 180 * 44100))
+                .Set("overrideDetailLayers", true).Set("detailLayers", new[]
+                {
+                    new TerrainDetailScatter.DetailLayer { name = "Grass", material = new Material(null) { name = "Grass" }, meshVariants = new[] { new Mesh { name = "Grass" } } },
+                    new TerrainDetailScatter.DetailLayer { name = "Debris", material = new Material(null) { name = "Debris" }, meshVariants = new[] { new Mesh { name = "Debris" } },
+                        channel = TerrainDetailScatter.SplatChannel.Debris, alignToGround = true, seed = 2 },
+                }));
             new GameObject("Cutout").AddComponent<TerrainCutoutArea>();
             var lift = new GameObject("ArenaLift");
-            lift.AddComponent<ArenaLift>().Set("chains", new[] { Child(lift, "Chain").transform });
+            lift.AddComponent<ArenaLift>().Set("chains", new[] { Child(lift, "Chain").transform })
+                .Set("impactTimes", new[] { 8f, 40f, 72f, 104f, 136f }).Set("impactSound", new AudioClip { name = "LiftImpact" });
             var speaker = new GameObject("Speaker");
             speaker.AddComponent<MusicPulse>().Set("pulseLight", speaker.AddComponent<Light>());
             var fire = new GameObject("Fire");

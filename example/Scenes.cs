@@ -34,6 +34,7 @@ namespace Elbevo.Example
 
             var audio = new GameObject("AudioPlayer");
             var music = new GameObject("Music").AddComponent<AudioSource>();
+            music.loop = true;
             music.transform.SetParent(audio.transform);
             var sfx = new GameObject("Sfx").AddComponent<AudioSource>();
             sfx.transform.SetParent(audio.transform);

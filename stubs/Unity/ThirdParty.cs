@@ -236,14 +236,14 @@ namespace Unity.Cinemachine
 {
     using UnityEngine;
     public abstract class CinemachineVirtualCameraBase : MonoBehaviour { public PrioritySettings Priority { get; set; } }
-    public struct PrioritySettings { public static implicit operator PrioritySettings(int value) => default; }
+    public struct PrioritySettings { public int Value { get; set; } public static implicit operator PrioritySettings(int value) => new PrioritySettings { Value = value }; }
     public sealed class CinemachineCamera : CinemachineVirtualCameraBase { public CameraTarget Target { get; set; } }
     public struct CameraTarget { public Transform TrackingTarget { get; set; } }
     public static class CinemachineCore { public enum Stage { Body, Aim, Noise, Finalize } }
     public class CinemachineImpulseDefinition { public float ImpulseDuration { get; set; } }
     public class CinemachineImpulseSource : MonoBehaviour
     {
-        public CinemachineImpulseDefinition ImpulseDefinition { get; set; }
+        public CinemachineImpulseDefinition ImpulseDefinition { get; set; } = new CinemachineImpulseDefinition();
         public void GenerateImpulseWithForce(float force) { }
     }
     public class CinemachineImpulseListener : MonoBehaviour

@@ -341,6 +341,7 @@ namespace UnityEngine
 
     public static class Screen
     {
+        public static int width => 1920;
         public static int height => 1080;
         public static bool fullScreen { get; set; }
     }

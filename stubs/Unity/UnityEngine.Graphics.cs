@@ -69,7 +69,7 @@ namespace UnityEngine
         public int[] GetTriangles(int submesh) => default;
         public void SetTriangles(List<int> triangles, int submesh) { }
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) { }
-        public void SetVertices(List<Vector3> inVertices) { }
+        public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
         public void SetNormals(List<Vector3> inNormals) { }
         public void SetUVs(int channel, List<Vector2> uvs) { }
         public void RecalculateBounds() { }
@@ -86,10 +86,11 @@ namespace UnityEngine
     }
     public sealed class Texture2D : Texture
     {
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) { }
-        public Color32[] GetPixels32() => default;
-        public void SetPixels32(Color32[] colors) { }
+        Color32[] _pixels;
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { this.width = width; this.height = height; _pixels = new Color32[width * height]; }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height, textureFormat, mipChain) { }
+        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
+        public void SetPixels32(Color32[] colors) => _pixels = (Color32[])colors.Clone();
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
     }
@@ -112,7 +113,14 @@ namespace UnityEngine
         public static Camera main => allCameras.FirstOrDefault(c => c.name == "Main Camera");
         public static Camera[] allCameras => FindObjectsByType<Camera>(FindObjectsSortMode.None).Where(c => c.isActiveAndEnabled).ToArray();
         public RenderTexture targetTexture { get; set; }
-        public Ray ScreenPointToRay(Vector3 pos) => default;
+        public float fieldOfView { get; set; } = 60f;
+        // As in Unity: the ray through the screen pixel (origin bottom left) starts on the near plane (0.3).
+        public Ray ScreenPointToRay(Vector3 pos)
+        {
+            float tan = System.MathF.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            var dir = transform.rotation * new Vector3((pos.x / Screen.width * 2f - 1f) * tan * Screen.width / Screen.height, (pos.y / Screen.height * 2f - 1f) * tan, 1f);
+            return new Ray(transform.position + dir * 0.3f, dir);
+        }
     }
 
     public sealed class Light : Behaviour
@@ -173,28 +181,43 @@ namespace UnityEngine
     // ---------------- audio ----------------
     public sealed class AudioClip : Audio.AudioResource
     {
-        public AudioClipLoadType loadType => default;
-        public AudioDataLoadState loadState => default;
-        public int frequency => default;
-        public int samples => default;
-        public int channels => default;
-        public bool GetData(float[] data, int offsetSamples) => default;
+        // The host's part: the placeholder's length in sample frames (44.1 kHz stereo, loaded); its samples are silence.
+        [SerializeField] private int _samples;
+        public float length => _samples / (float)frequency;
+        public AudioClipLoadType loadType => AudioClipLoadType.DecompressOnLoad;
+        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
+        public int frequency => 44100;
+        public int samples => _samples;
+        public int channels => 2;
+        public bool GetData(float[] data, int offsetSamples) { System.Array.Clear(data, 0, data.Length); return true; }
     }
     public enum AudioClipLoadType { DecompressOnLoad, CompressedInMemory, Streaming }
     public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
 
-    public sealed class AudioSource : Behaviour
+    // A playing source's time runs on each frame (the player loop moves it like a script) and wraps when it loops.
+    public sealed class AudioSource : MonoBehaviour
     {
+        bool _playing;
         public float volume { get; set; }
-        public AudioClip clip { get; set; }
+        public AudioClip clip { get => resource as AudioClip; set => resource = value; }
         public Audio.AudioResource resource { get; set; }
-        public bool isPlaying => default;
+        public bool isPlaying => _playing;
         public float time { get; set; }
+        public bool loop { get; set; }
         public bool playOnAwake { get; set; }
-        public void Play() { }
-        public void Stop() { }
+        public void Play() { time = 0f; _playing = clip && clip.length > 0f; }
+        public void Stop() { time = 0f; _playing = false; }
         public void PlayOneShot(AudioClip clip) { }
         public void GetSpectrumData(float[] samples, int channel, FFTWindow window) { }
+
+        void Update()
+        {
+            if (!_playing) return;
+            time += Time.deltaTime;
+            if (time < clip.length) return;
+            if (loop) time %= clip.length;
+            else Stop();
+        }
     }
     public enum FFTWindow { Rectangular, Triangle, Hamming, Hanning, Blackman, BlackmanHarris }
     public sealed class AudioListener : Behaviour { }
