@@ -51,7 +51,7 @@ namespace Elbevo.Core.ECS
         /// Damage goes to other bases only: to enemies always, to allies only with friendly fire.
         /// </summary>
         public static bool CanDamage(World w, byte attackerBase, byte targetBase) =>
-            attackerBase != targetBase && (w._friendlyFire || w._bases[attackerBase - 1]._team != w._bases[targetBase - 1]._team);
+            attackerBase != targetBase && (w._friendlyFire || w._bases[attackerBase - 1]._team == 0 || w._bases[attackerBase - 1]._team != w._bases[targetBase - 1]._team);
 
         public void System(World w)
         {

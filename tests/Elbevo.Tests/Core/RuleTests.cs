@@ -64,6 +64,20 @@ namespace Elbevo.Tests.Core
         }
 
         [Fact]
+        public void UnassignedBases_AreNobodysAllies()
+        {
+            World w = CoreFixtures.FlatWorld(3, 1, new byte[] { 0, 0, 2 }, friendlyFire: false);
+            w._elbevo[0]._position = new Vector3(5, 0, 12);
+            w._elbevo[1]._position = new Vector3(9, 0, 12);
+            w._elbevo[1]._health = 15; // one pistol shot
+            Step(w, new Intent { _tick = w._tick, _attack = true, _look = Vector2.UnitX });
+            Assert.Equal(0, w._elbevo[1]._health); // hurt without friendly fire
+
+            w._bases[2]._isOut = true;
+            Assert.False(w.TryGetMatchResult(out _, out _)); // two unassigned bases are not one last team
+        }
+
+        [Fact]
         public void Base_IsOutOnceHouseAndHellmetsAreGone()
         {
             World w = CoreFixtures.FlatWorld(2, 1);

@@ -294,7 +294,7 @@ namespace Elbevo.Core.ECS.Entities
                 if (_bases[i]._isOut) continue;
                 alive++;
                 if (firstAlive < 0) firstAlive = i;
-                else if (_bases[i]._team != _bases[firstAlive]._team) oneTeam = false;
+                else if (_bases[i]._team == 0 || _bases[i]._team != _bases[firstAlive]._team) oneTeam = false;
             }
             if (alive == 0)
             {

@@ -5,7 +5,7 @@ using Elbevo.Core.ECS.Types;
 namespace Elbevo.Core.ECS.Entities
 {
     /// <summary>
-    /// What a World is built from. _baseTeams null: every player is its own team.
+    /// What a World is built from. _baseTeams null: every player is its own team; team 0: no team, nobody's ally.
     /// </summary>
     public struct WorldParams
     {
