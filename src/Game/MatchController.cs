@@ -190,8 +190,12 @@ namespace Elbevo.Game
             ingameHud.SetState(health, localBase._activeHellmetIndex, weapons, isSuper);
             ingameHud.SetBuildOrder(localBase._buildOrder, _weaponSet.GetReward(localBase._buildOrder));
 
-            if (!TryGetActiveHellmet(world, out var hellmet))
+            // Ohne eigenen aktiven Hellmet (die Partie laeuft weiter) zeigen HUD und Kamera den eines anderen Spielers.
+            var spectating = !TryGetActiveHellmet(world, out var hellmet);
+            if (spectating && !world._bases.Take(world._baseCount)
+                    .Any(b => b._activeHellmetIndex >= 0 && world.GetHellmetById(b._hellmetIds[b._activeHellmetIndex], out hellmet)))
                 return;
+            ingameHud.SetSpectating(spectating ? MatchData.Instance.PlayerData[hellmet._baseId - 1].Name : null, MatchData.Instance.colors[hellmet._baseId - 1]);
             ingameHud.SetHealth(hellmet._health);
             ingameHud.SetAmmo(hellmet._ammo);
             ingameHud.RenderMinimap(world, hellmet._position);

@@ -3,6 +3,7 @@ using System.Reflection;
 using Elbevo.Core.ECS.Entities;
 using Elbevo.Example;
 using Elbevo.Game;
+using Elbevo.Game.Utils;
 using Elbevo.Tests.Boot;
 using UnityEngine;
 using UnityEngine.Host;
@@ -63,6 +64,32 @@ namespace Elbevo.Tests.Game
             Assert.True(SceneManager.GetSceneByName("MainMenu").isLoaded);
             Assert.False(SceneManager.GetSceneByName("GameScene").isLoaded);
             Assert.False(SceneManager.GetSceneByPath("Assets/Scenes/Maps/Prototype.unity").isLoaded);
+            ExampleHost.Stop();
+        }
+
+        [Fact]
+        public void WithoutOwnHellmet_CameraFollowsAnotherPlayer_SpectateLabelShowsName()
+        {
+            StartLocalMatch();
+            var controller = Object.FindFirstObjectByType<MatchController>();
+            var ring = (World[])typeof(MatchController).GetField("_stateData", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(controller);
+            Assert.Null(UIToolkitHost.Find("spectateLabel"));
+
+            // The local player's hellmets fall; the house stands, so the match goes on.
+            var newest = ring.OrderByDescending(w => w._tick).First();
+            for (var i = 0; i < newest._hellmetCount; i++)
+                if (newest._elbevo[i]._baseId == 1) newest._elbevo[i]._health = 0;
+            Frames(5);
+            newest = ring.OrderByDescending(w => w._tick).First();
+            Assert.EndsWith(": Bot 1", Text("spectateLabel"));
+            Assert.True(CameraManager.Instance.TryGetObservedPosition(out var observed));
+            Assert.True(ObjectPool.Instance.HellmetPool.TryGetById(newest._bases[1]._hellmetIds[newest._bases[1]._activeHellmetIndex], out var followed));
+            Assert.Equal(followed.VisualObject.transform.position, observed);
+
+            // A new hellmet of the player's own hides the label again.
+            newest.SpawnHellmet(1, 0, false);
+            Frames(5);
+            Assert.Null(UIToolkitHost.Find("spectateLabel"));
             ExampleHost.Stop();
         }
 
