@@ -44,7 +44,10 @@ namespace Elbevo.Example
                 var now = clock.Elapsed.TotalSeconds;
                 Engine.Frame((float)Math.Max(now - last, 0));
                 last = now;
-                if (now >= waitUntil && lines.TryTake(out var line)) waitUntil = now + Run(line.Trim());
+                // Unity logs an exception thrown in an event handler and goes on.
+                if (now >= waitUntil && lines.TryTake(out var line))
+                    try { waitUntil = now + Run(line.Trim()); }
+                    catch (Exception e) { UnityEngine.Debug.LogException(e); }
                 Thread.Sleep(TimeSpan.FromSeconds(FrameSeconds));
             }
             ExampleHost.Stop();

@@ -32,6 +32,6 @@ namespace TMPro
         public UnityEngine.Color32 outlineColor { get; set; }
     }
     public class TextMeshProUGUI : TMP_Text { }
-    public class TMP_InputField : UnityEngine.UI.Selectable { public string text { get; set; } }
+    public class TMP_InputField : UnityEngine.UI.Selectable { public string text { get; set; } = ""; }
     public enum TextAlignmentOptions { TopLeft = 257, Top = 258, Center = 514, Bottom = 1026 }
 }
