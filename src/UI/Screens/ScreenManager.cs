@@ -678,8 +678,8 @@ namespace Elbevo.UI.Screens
 
             _settingsButton.clicked += () => ShowSettingsPanel(true);
             _closeSettingsButton.clicked += () => ShowSettingsPanel(false);
-            _discordButton.clicked += () => Application.OpenURL("https://community.example/discord");
-            _instagramButton.clicked += () => Application.OpenURL("https://community.example/instagram");
+            _discordButton.clicked += () => Application.OpenURL(SocialLinks.Discord);
+            _instagramButton.clicked += () => Application.OpenURL(SocialLinks.Instagram);
 
             _navPlayButton.clicked += () => RequestTab(MenuTab.Play);
             _navLoadoutButton.clicked += () => RequestTab(MenuTab.Loadout);

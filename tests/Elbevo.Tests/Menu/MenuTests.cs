@@ -240,8 +240,8 @@ namespace Elbevo.Tests.Menu
             UIToolkitHost.Click("discordButton");
             UIToolkitHost.Click("instagramButton");
 
-            Assert.Contains(_log, l => l.Contains("OpenURL: https://community.example/discord"));
-            Assert.Contains(_log, l => l.Contains("OpenURL: https://community.example/instagram"));
+            Assert.Contains(_log, l => l.Contains("OpenURL: " + SocialLinks.Discord));
+            Assert.Contains(_log, l => l.Contains("OpenURL: " + SocialLinks.Instagram));
         }
     }
 }
