@@ -30,37 +30,75 @@ namespace Elbevo.Tests.Game
 
         static string Text(string name) => ((TextElement)UIToolkitHost.Find(name)).text;
 
+        /// <summary>The newest world in the match controller's ring.</summary>
+        static World Newest()
+        {
+            var ring = (World[])typeof(MatchController).GetField("_stateData", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(Object.FindFirstObjectByType<MatchController>());
+            return ring.OrderByDescending(w => w._tick).First();
+        }
+
         [Fact]
-        public void HudStart_PlaysLocalMatch_EndScreenShowsResult_QuitReturnsToMenu()
+        public void HudStart_PlaysLocalMatch()
         {
             StartLocalMatch();
-            var controller = Object.FindFirstObjectByType<MatchController>();
-            var ring = (World[])typeof(MatchController).GetField("_stateData", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(controller);
-            var newest = ring.OrderByDescending(w => w._tick).First();
+            var newest = Newest();
 
             Assert.True(newest._tick > 20);
             Assert.Equal(newest._hellmetCount, ObjectPool.Instance.HellmetPool.GetAllActive().Count);
+            Assert.Null(UIToolkitHost.Find("endScreen"));
+            ExampleHost.Stop();
+        }
+
+        [Fact]
+        public void Hud_ShowsTimeHealthAndMinimapMarkers()
+        {
+            StartLocalMatch();
+
             Assert.Matches(@"^\d+:\d\d$", Text("timeLabel"));
             Assert.Equal("100", Text("healthLabel"));
             // The minimap places its markers (bases, boxes, hellmets) beside the terrain image.
             Assert.True(UIToolkitHost.Find("minimapContent").Children().Count() > 1);
-            Assert.Null(UIToolkitHost.Find("endScreen"));
+            ExampleHost.Stop();
+        }
 
-            // Held input moves the player's hellmet.
-            var before = newest._elbevo[0]._position;
+        [Fact]
+        public void HeldMove_MovesThePlayersHellmet()
+        {
+            StartLocalMatch();
+            var before = Newest()._elbevo[0]._position;
+
             InputHost.Hold("Move", new Vector2(0, 1));
             Frames(30);
             InputHost.Release("Move");
-            newest = ring.OrderByDescending(w => w._tick).First();
-            Assert.True(System.Numerics.Vector3.Distance(before, newest._elbevo[0]._position) > 0.5f);
+
+            Assert.True(System.Numerics.Vector3.Distance(before, Newest()._elbevo[0]._position) > 0.5f);
+            ExampleHost.Stop();
+        }
+
+        [Fact]
+        public void LastBaseStanding_EndScreenShowsVictory()
+        {
+            StartLocalMatch();
 
             // The bot's base falls: the local player is the last one standing.
-            newest._bases[1]._isOut = true;
+            Newest()._bases[1]._isOut = true;
             Frames(5);
+
             Assert.Equal("SIEG!", Text("labelText"));
+            ExampleHost.Stop();
+        }
+
+        [Fact]
+        public void EndScreenQuit_ReturnsToMenu()
+        {
+            StartLocalMatch();
+            Newest()._bases[1]._isOut = true;
+            Frames(5);
 
             UIToolkitHost.Click("quitButton");
             Frames(2);
+
             Assert.True(SceneManager.GetSceneByName("MainMenu").isLoaded);
             Assert.False(SceneManager.GetSceneByName("GameScene").isLoaded);
             Assert.False(SceneManager.GetSceneByPath("Assets/Scenes/Maps/Prototype.unity").isLoaded);
@@ -71,16 +109,14 @@ namespace Elbevo.Tests.Game
         public void WithoutOwnHellmet_CameraFollowsAnotherPlayer_SpectateLabelShowsName()
         {
             StartLocalMatch();
-            var controller = Object.FindFirstObjectByType<MatchController>();
-            var ring = (World[])typeof(MatchController).GetField("_stateData", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(controller);
             Assert.Null(UIToolkitHost.Find("spectateLabel"));
 
             // The local player's hellmets fall; the house stands, so the match goes on.
-            var newest = ring.OrderByDescending(w => w._tick).First();
+            var newest = Newest();
             for (var i = 0; i < newest._hellmetCount; i++)
                 if (newest._elbevo[i]._baseId == 1) newest._elbevo[i]._health = 0;
             Frames(5);
-            newest = ring.OrderByDescending(w => w._tick).First();
+            newest = Newest();
             Assert.EndsWith(": Bot 1", Text("spectateLabel"));
             Assert.True(CameraManager.Instance.TryGetObservedPosition(out var observed));
             Assert.True(ObjectPool.Instance.HellmetPool.TryGetById(newest._bases[1]._hellmetIds[newest._bases[1]._activeHellmetIndex], out var followed));
