@@ -253,7 +253,7 @@ namespace Elbevo.Services.Implementations
             ResetSkins();
             if (matchId == Guid.Empty) return;
             // Mit der Lobby endet auch die Mitgliedschaft in der Partie.
-            _matchApi.LeaveMatch(matchId);
+            _ = _matchApi.LeaveMatch(matchId);
             OnLobbyClosed?.Invoke();
         }
 
