@@ -106,9 +106,9 @@ namespace Elbevo.Example
         /// <summary>A map's decoration scene: the theme on a root object, and the map-scene helpers.</summary>
         static void MapDecoration()
         {
-            // A three-minute theme; grass and debris scattered from the splatmap's red and green channels.
+            // A three-minute theme at 120 BPM; grass and debris scattered from the splatmap's red and green channels.
             new GameObject("Theme").AddComponent<MapThemeProvider>().Set("theme", new MapTheme()
-                .Set("music", new AudioClip { name = "MapTheme" }.Set("_samples", 180 * 44100))
+                .Set("music", new AudioClip { name = "MapTheme" }.Set("_samples", 180 * 44100)).Set("musicBpm", 120f)
                 .Set("overrideDetailLayers", true).Set("detailLayers", new[]
                 {
                     new TerrainDetailScatter.DetailLayer { name = "Grass", material = new Material(null) { name = "Grass" }, meshVariants = new[] { new Mesh { name = "Grass" } } },

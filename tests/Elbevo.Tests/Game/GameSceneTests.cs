@@ -77,6 +77,21 @@ namespace Elbevo.Tests.Game
         }
 
         [Fact]
+        public void MapWidePulse_CountsBeatsWithTheMusic()
+        {
+            StartLocalMatch();
+            var visuals = Object.FindFirstObjectByType<WorldRenderer>().GetComponent<MusicReactiveVisuals>();
+            var beat = typeof(MusicReactiveVisuals).GetField("_lastBeatIndex", BindingFlags.NonPublic | BindingFlags.Instance);
+            var before = (int)beat.GetValue(visuals);
+
+            // One second of music at the theme's 120 BPM is two beats.
+            Frames(60);
+
+            Assert.InRange((int)beat.GetValue(visuals) - before, 1, 3);
+            ExampleHost.Stop();
+        }
+
+        [Fact]
         public void LastBaseStanding_EndScreenShowsVictory()
         {
             StartLocalMatch();
