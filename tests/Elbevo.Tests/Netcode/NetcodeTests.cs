@@ -48,13 +48,7 @@ namespace Elbevo.Tests.Netcode
             InputHost.Press("Jump");
             ExampleHost.Root.Resolve<IConnectionInfoProvider>().SetGameServerInfo(new GameServerInfo { Ip = IPAddress.Loopback.ToString(), Port = server.Port, JoinTicket = "ticket-ann" });
             SceneManager.LoadSceneAsync("GameScene", LoadSceneMode.Additive);
-            var clock = Stopwatch.StartNew();
-            for (double last = 0; (UIToolkitHost.Find("endScreen") as VisualElement)?.resolvedStyle.display != DisplayStyle.Flex && clock.Elapsed.TotalSeconds < 10; Thread.Sleep(5))
-            {
-                double now = clock.Elapsed.TotalSeconds;
-                Engine.Frame((float)(now - last));
-                last = now;
-            }
+            PlayUntilTheEndScreen();
 
             var ring = (World[])typeof(MatchController).GetField("_stateData", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(UnityEngine.Object.FindFirstObjectByType<MatchController>());
             Assert.Equal((EndGameReason.TimeUp, (byte)0), (server.Result.Reason, server.Result.WinnerId));
@@ -62,6 +56,45 @@ namespace Elbevo.Tests.Netcode
             Assert.Equal("Ann", MatchData.Instance.PlayerData[0].Name);
             Assert.InRange(ring.Max(w => w._tick), 48, 96); // it ran along with the server's 64 ticks
             ExampleHost.Stop();
+        }
+
+        [Fact]
+        public void DebugConnectField_RefusesAMalformedAddress_PlaysOnTheGameServerItNames()
+        {
+            var settings = new GameServerSettings { MaxTicks = 64, MapsFolder = Path.Combine(AppContext.BaseDirectory, "StreamingAssets", "maps") };
+            settings.Players.Add(new ServerPlayer { Name = "Ann", JoinTicket = "", Team = 1 });
+            settings.Players.Add(new ServerPlayer { Name = "Bot", IsBot = true, Team = 2 });
+            using var server = new MatchServer(settings);
+            new Thread(server.Run) { IsBackground = true }.Start();
+            BootTests.UseFreshData();
+            ExampleHost.Start("GameScene");
+            Engine.Frame(0.016f);
+            InputHost.Press("Attack");
+
+            // An empty field, then an address without a port: the panel stays.
+            Assert.True(GameScene.Click("ConnectButton"));
+            GameScene.Type("IpPort", IPAddress.Loopback.ToString());
+            Assert.True(GameScene.Click("ConnectButton"));
+            GameScene.Type("IpPort", ":" + server.Port);
+            Assert.True(GameScene.Click("ConnectButton"));
+            PlayUntilTheEndScreen();
+
+            Assert.False(GameScene.Click("ConnectButton"));
+            Assert.Equal(EndGameReason.TimeUp, server.Result.Reason);
+            Assert.Equal("UNENTSCHIEDEN", ((TextElement)UIToolkitHost.Find("labelText")).text);
+            ExampleHost.Stop();
+        }
+
+        /// <summary>Runs frames in real time, as the game server does, until the end screen shows.</summary>
+        private static void PlayUntilTheEndScreen()
+        {
+            var clock = Stopwatch.StartNew();
+            for (double last = 0; (UIToolkitHost.Find("endScreen") as VisualElement)?.resolvedStyle.display != DisplayStyle.Flex && clock.Elapsed.TotalSeconds < 10; Thread.Sleep(5))
+            {
+                double now = clock.Elapsed.TotalSeconds;
+                Engine.Frame((float)(now - last));
+                last = now;
+            }
         }
 
         [Fact]
