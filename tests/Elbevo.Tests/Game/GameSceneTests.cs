@@ -1,10 +1,14 @@
+using System.Collections;
 using System.Linq;
 using System.Reflection;
 using Elbevo.Core.ECS.Entities;
+using Elbevo.Core.ECS.Types;
+using Elbevo.Core.Maps;
 using Elbevo.Example;
 using Elbevo.Game;
 using Elbevo.Game.Utils;
 using Elbevo.Tests.Boot;
+using TMPro;
 using UnityEngine;
 using UnityEngine.Host;
 using UnityEngine.SceneManagement;
@@ -156,6 +160,97 @@ namespace Elbevo.Tests.Game
             Frames(2);
             Assert.True(SceneManager.GetSceneByName("MainMenu").isLoaded);
             Assert.False(SceneManager.GetSceneByName("GameScene").isLoaded);
+            ExampleHost.Stop();
+        }
+
+        [Fact]
+        public void BuildWheel_AimedWithTheMouse_SetsTheBuildOrder()
+        {
+            StartLocalMatch();
+            InputHost.PointAt(400, 300);
+            InputHost.Hold("SwitchTask", 1f);
+            Assert.NotNull(UIToolkitHost.Find("buildWheel"));
+
+            // Straight down from where the wheel opened: the fourth segment clockwise from the top.
+            InputHost.PointAt(400, 200);
+            Frames(2);
+            InputHost.Release("SwitchTask");
+            Frames(2);
+
+            Assert.Null(UIToolkitHost.Find("buildWheel"));
+            Assert.Equal(BoxBuildType.Dominator, Newest()._bases[0]._buildOrder);
+            ExampleHost.Stop();
+        }
+
+        [Fact]
+        public void EnemyNameplate_ShowsPlayerName_HealthBarDropsOnHit()
+        {
+            StartLocalMatch();
+            var newest = Newest();
+            var bot = Enumerable.Range(0, newest._hellmetCount).First(i => newest._elbevo[i]._baseId == 2);
+            Assert.True(ObjectPool.Instance.HellmetPool.TryGetById(newest._elbevo[bot]._id, out var hellmet));
+            var fill = hellmet.GetComponentsInChildren<RectTransform>(false).Single(r => r.name == "HealthFill");
+
+            Assert.Equal("Bot 1", hellmet.GetComponentsInChildren<TextMeshProUGUI>(false).Single().text);
+            Assert.Equal(1f, fill.localScale.x);
+
+            newest._elbevo[bot]._health = 40;
+            Frames(5);
+            Assert.Equal(0.4f, fill.localScale.x, 3);
+            ExampleHost.Stop();
+        }
+
+        [Fact]
+        public void LocalMatch_BuildsTerrainFromMapData_ScattersGrassAndDebris()
+        {
+            StartLocalMatch();
+            Assert.True(MapCatalog.TryBuild("Prototype", out var map));
+            var heights = map.VisualHeightMap;
+            var width = heights.GetLength(0);
+
+            // One vertex per height sample, a row per z, an eighth of a metre per height step.
+            Assert.Equal(Enumerable.Range(0, heights.Length).Select(i => new Vector3(i % width, heights[i % width, i / width] * 0.125f, i / width)),
+                Object.FindFirstObjectByType<MapRenderer>().GetComponent<MeshFilter>().mesh.vertices);
+
+            // The scatter draws its instances in batches of one mesh each; the map's theme brings both layers.
+            var batches = (IEnumerable)typeof(TerrainDetailScatter).GetField("_batches", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(Object.FindFirstObjectByType<TerrainDetailScatter>());
+            var instances = batches.Cast<object>().ToLookup(b => ((Mesh)b.GetType().GetField("_mesh").GetValue(b)).name,
+                b => ((Matrix4x4[])b.GetType().GetField("_transforms").GetValue(b)).Length);
+            Assert.True(instances["Grass"].Sum() > 0);
+            Assert.True(instances["Debris"].Sum() > 0);
+            ExampleHost.Stop();
+        }
+
+        [Fact]
+        public void HeldAttack_PlaysPooledShotSoundAtTheShooter()
+        {
+            StartLocalMatch();
+            // The shot leaves the hellmet one metre over its feet.
+            var muzzle = Newest()._elbevo[0]._position.FromVec3() + Vector3.up;
+
+            InputHost.Hold("Attack", 1f);
+            Frames(5);
+            InputHost.Release("Attack");
+
+            var sources = Object.FindFirstObjectByType<AudioPlayer>().GetComponentsInChildren<AudioSource>(true);
+            Assert.Contains(sources, s => s.name.StartsWith("Sfx") && s.transform.position == muzzle);
+            ExampleHost.Stop();
+        }
+
+        [Fact]
+        public void MatchClockRunning_SunClimbsAndBrightens()
+        {
+            StartLocalMatch();
+            var sun = Object.FindFirstObjectByType<DayNightCycle>().GetComponent<Light>();
+            var (elevation, intensity, clock) = (sun.transform.eulerAngles.x, sun.intensity, Text("timeLabel"));
+
+            // Two seconds of the match in the morning: the sun rises higher and shines brighter.
+            Frames(120);
+
+            Assert.NotEqual(clock, Text("timeLabel"));
+            Assert.True(sun.transform.eulerAngles.x > elevation);
+            Assert.True(sun.intensity > intensity);
             ExampleHost.Stop();
         }
     }
