@@ -16,7 +16,9 @@ using Elbevo.Services.Interfaces;
 using Elbevo.Services.Models.GameApi;
 using Elbevo.Services.Models.Lobby;
 using Elbevo.Tests.Boot;
+using Elbevo.UI.MenuCamera;
 using Steamworks;
+using UnityEngine;
 using UnityEngine.Host;
 using UnityEngine.UIElements;
 using Xunit;
@@ -34,6 +36,8 @@ namespace Elbevo.Tests.Lobby
         private readonly List<(string Id, string Name, SteamLobbyService Lobby)> _clients = new List<(string, string, SteamLobbyService)>();
         private readonly Backend _backend;
         private readonly string _baseUrl;
+        // The user the example's client runs as, once StartMenu started it.
+        private (string Id, string Name)? _menuUser;
 
         public LobbyTests()
         {
@@ -48,6 +52,13 @@ namespace Elbevo.Tests.Lobby
 
         public void Dispose()
         {
+            if (_menuUser is var (menuId, menuName))
+            {
+                As(menuId, menuName);
+                ExampleHost.Stop();
+                Engine.LogHandler = Console.WriteLine;
+                Environment.SetEnvironmentVariable("ELBEVO_BACKEND_URL", null);
+            }
             foreach (var client in _clients)
             {
                 As(client.Id, client.Name);
@@ -155,6 +166,82 @@ namespace Elbevo.Tests.Lobby
             }
         }
 
+        [Fact]
+        public void AnInviteAcceptedAtTheMenuJoinsItsLobby()
+        {
+            var (host, hostLobby, _) = Client(HostId, "Hanna");
+            OnMainThread(async () => { await host.HostAsync("Canyon", 2, true, 0, 10, false, 0); return 0; });
+            StartMenu(GuestId, "Gustav");
+
+            AcceptInvite(GuestId, hostLobby.CurrentLobbyId);
+
+            Frames(() => UIToolkitHost.Find("currentLobby") != null);
+            Assert.Equal(hostLobby.CurrentLobbyId, ExampleHost.Root.Resolve<ILobbyService>().CurrentLobbyId);
+            Assert.Equal(new[] { "Hanna", "Gustav" }, hostLobby.GetMembers().Select(m => m.DisplayName));
+        }
+
+        [Fact]
+        public void AnInviteAcceptedInAMatchIsJoinedWhenTheMenuComesBack()
+        {
+            var (host, hostLobby, _) = Client(HostId, "Hanna");
+            OnMainThread(async () => { await host.HostAsync("Canyon", 2, true, 0, 10, false, 0); return 0; });
+            StartMenu(GuestId, "Gustav");
+            UIToolkitHost.Click("hostButton");
+            UIToolkitHost.Click("confirmCreateLobbyButton");
+            Frames(() => UIToolkitHost.Find("startGameButton") != null);
+            UIToolkitHost.Click("startGameButton");
+            Frames(() => !string.IsNullOrEmpty((UIToolkitHost.Find("timeLabel") as TextElement)?.text));
+
+            AcceptInvite(GuestId, hostLobby.CurrentLobbyId);
+            Frames(() => !File.Exists(Path.Combine(_steamDir, "invites", GuestId)));
+            // Still in the match: the invite waits for the menu.
+            Assert.NotEqual(hostLobby.CurrentLobbyId, ExampleHost.Root.Resolve<ILobbyService>().CurrentLobbyId);
+            InputHost.Press("Menu");
+            Frames(() => UIToolkitHost.Find("leaveGameButton") != null);
+            UIToolkitHost.Click("leaveGameButton");
+            UIToolkitHost.Click("confirmationConfirmButton");
+
+            Frames(() => UIToolkitHost.Find("currentLobby") != null);
+            Assert.Equal(hostLobby.CurrentLobbyId, ExampleHost.Root.Resolve<ILobbyService>().CurrentLobbyId);
+        }
+
+        [Fact]
+        public void AHostAloneInItsNewLobbyWearsItsSavedSkinOnItsFigure()
+        {
+            // Saved in an earlier session: the loadout's save posts the skin to the backend.
+            OnMainThread(() => Client(HostId, "Hanna").Api.SetSkin(new SkinDataDto { Helmet = "Knight" }));
+            StartMenu(HostId, "Hanna");
+
+            UIToolkitHost.Click("hostButton");
+            UIToolkitHost.Click("confirmCreateLobbyButton");
+
+            // The figure first stands in the default skin until the match's skins arrive.
+            var lineup = UnityEngine.Object.FindFirstObjectByType<MenuLobbyLineup>();
+            Frames(() => lineup.GetComponentsInChildren<SkinnedMeshRenderer>(true).Where(r => r.name == "Helmet")
+                .Select(r => r.sharedMesh?.name).SequenceEqual(new[] { "Knight Helmet" }));
+        }
+
+        [Fact]
+        public void HostingPublishesTheLobbysRichPresenceAndTheFriendsButtonOpensTheOverlay()
+        {
+            StartMenu(HostId, "Hanna");
+            var log = new List<string>();
+            Engine.LogHandler = log.Add;
+
+            // The friends button is on the lobby list, which a player in a lobby can't open.
+            UIToolkitHost.Click("lobbyListButton");
+            UIToolkitHost.Click("friendsButton");
+            UIToolkitHost.Click("closeLobbiesButton");
+            UIToolkitHost.Click("hostButton");
+            UIToolkitHost.Click("confirmCreateLobbyButton");
+            Frames(() => UIToolkitHost.Find("startGameButton") != null);
+
+            var lobbyId = ExampleHost.Root.Resolve<ILobbyService>().CurrentLobbyId;
+            Assert.Contains("[Steam] rich presence connect = +connect_lobby " + lobbyId, log);
+            Assert.Contains("[Steam] rich presence gamestatus = InLobby", log);
+            Assert.Contains("[Steam] overlay opens: Friends", log);
+        }
+
         private static void Frames(Func<bool> done)
         {
             for (var i = 0; i < 400 && !done(); i++)
@@ -174,6 +261,26 @@ namespace Elbevo.Tests.Lobby
             var lobby = new SteamLobbyService();
             _clients.Add((steamId, name, lobby));
             return (new MatchFlowService(lobby, api, new NoDiscord()), lobby, api);
+        }
+
+        // Starts the example's client as this user, signed in at the backend stand-in, up to the main menu; Dispose stops it.
+        private void StartMenu(string steamId, string name)
+        {
+            As(steamId, name);
+            _menuUser = (steamId, name);
+            Environment.SetEnvironmentVariable("ELBEVO_BACKEND_URL", _baseUrl);
+            BootTests.UseFreshData();
+            EulaAcceptance.MarkAccepted();
+            ExampleHost.Start("Boot");
+            InputHost.Press("Jump");
+            Frames(() => (UIToolkitHost.Find("hostButton") as VisualElement)?.enabledInHierarchy == true);
+        }
+
+        // The user accepts an invite to the lobby in Steam.
+        private void AcceptInvite(string steamId, ulong lobbyId)
+        {
+            Directory.CreateDirectory(Path.Combine(_steamDir, "invites"));
+            File.WriteAllText(Path.Combine(_steamDir, "invites", steamId), lobbyId.ToString());
         }
 
         private static void As(string steamId, string name)
