@@ -34,11 +34,7 @@ namespace Elbevo.Tests.Netcode
         [Fact]
         public void LobbyMatch_PlaysOnTheGameServerToItsResult()
         {
-            var settings = new GameServerSettings { MaxTicks = 64, MapsFolder = Path.Combine(AppContext.BaseDirectory, "StreamingAssets", "maps") };
-            settings.Players.Add(new ServerPlayer { Name = "Ann", JoinTicket = "ticket-ann", Team = 1 });
-            settings.Players.Add(new ServerPlayer { Name = "Bot", IsBot = true, Team = 2 });
-            using var server = new MatchServer(settings);
-            new Thread(server.Run) { IsBackground = true }.Start();
+            using var server = StartServer("ticket-ann");
 
             // As from the lobby: the player joined in the menu, which hands the game server on and loads the GameScene.
             BootTests.UseFreshData();
@@ -61,11 +57,7 @@ namespace Elbevo.Tests.Netcode
         [Fact]
         public void DebugConnectField_RefusesAMalformedAddress_PlaysOnTheGameServerItNames()
         {
-            var settings = new GameServerSettings { MaxTicks = 64, MapsFolder = Path.Combine(AppContext.BaseDirectory, "StreamingAssets", "maps") };
-            settings.Players.Add(new ServerPlayer { Name = "Ann", JoinTicket = "", Team = 1 });
-            settings.Players.Add(new ServerPlayer { Name = "Bot", IsBot = true, Team = 2 });
-            using var server = new MatchServer(settings);
-            new Thread(server.Run) { IsBackground = true }.Start();
+            using var server = StartServer("");
             BootTests.UseFreshData();
             ExampleHost.Start("GameScene");
             Engine.Frame(0.016f);
@@ -83,6 +75,17 @@ namespace Elbevo.Tests.Netcode
             Assert.Equal(EndGameReason.TimeUp, server.Result.Reason);
             Assert.Equal("UNENTSCHIEDEN", ((TextElement)UIToolkitHost.Find("labelText")).text);
             ExampleHost.Stop();
+        }
+
+        /// <summary>A 64-tick match for Ann and a bot on the game server, running on its own thread.</summary>
+        private static MatchServer StartServer(string annsTicket)
+        {
+            var settings = new GameServerSettings { MaxTicks = 64, MapsFolder = Path.Combine(AppContext.BaseDirectory, "StreamingAssets", "maps") };
+            settings.Players.Add(new ServerPlayer { Name = "Ann", JoinTicket = annsTicket, Team = 1 });
+            settings.Players.Add(new ServerPlayer { Name = "Bot", IsBot = true, Team = 2 });
+            var server = new MatchServer(settings);
+            new Thread(server.Run) { IsBackground = true }.Start();
+            return server;
         }
 
         /// <summary>Runs frames in real time, as the game server does, until the end screen shows.</summary>
