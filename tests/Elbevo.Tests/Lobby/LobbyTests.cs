@@ -136,34 +136,13 @@ namespace Elbevo.Tests.Lobby
         public void LeavingTheMatchForTheMenuLeavesItsLobby()
         {
             // Staying in the lobby, with "started" still set, sent the player back to the match on its next change.
-            As(HostId, "Hanna");
-            Environment.SetEnvironmentVariable("ELBEVO_BACKEND_URL", _baseUrl);
-            BootTests.UseFreshData();
-            EulaAcceptance.MarkAccepted();
-            ExampleHost.Start("Boot");
-            try
-            {
-                InputHost.Press("Jump");
-                Frames(() => (UIToolkitHost.Find("hostButton") as VisualElement)?.enabledInHierarchy == true);
-                UIToolkitHost.Click("hostButton");
-                UIToolkitHost.Click("confirmCreateLobbyButton");
-                Frames(() => UIToolkitHost.Find("startGameButton") != null);
-                UIToolkitHost.Click("startGameButton");
-                Frames(() => !string.IsNullOrEmpty((UIToolkitHost.Find("timeLabel") as TextElement)?.text));
-                InputHost.Press("Menu");
-                Frames(() => UIToolkitHost.Find("leaveGameButton") != null);
-                UIToolkitHost.Click("leaveGameButton");
-                UIToolkitHost.Click("confirmationConfirmButton");
-                Frames(() => UIToolkitHost.Find("hostButton") != null);
+            StartMenu(HostId, "Hanna");
+            StartMatchFromMenu();
+            LeaveMatchForMenu();
+            Frames(() => UIToolkitHost.Find("hostButton") != null);
 
-                Assert.False(ExampleHost.Root.Resolve<IMatchFlow>().IsInLobby);
-                Assert.Empty(OnMainThread(() => Client(GuestId, "Gustav").Flow.GetLobbyListAsync()).Lobbies);
-            }
-            finally
-            {
-                ExampleHost.Stop();
-                Environment.SetEnvironmentVariable("ELBEVO_BACKEND_URL", null);
-            }
+            Assert.False(ExampleHost.Root.Resolve<IMatchFlow>().IsInLobby);
+            Assert.Empty(OnMainThread(() => Client(GuestId, "Gustav").Flow.GetLobbyListAsync()).Lobbies);
         }
 
         [Fact]
@@ -186,20 +165,13 @@ namespace Elbevo.Tests.Lobby
             var (host, hostLobby, _) = Client(HostId, "Hanna");
             OnMainThread(async () => { await host.HostAsync("Canyon", 2, true, 0, 10, false, 0); return 0; });
             StartMenu(GuestId, "Gustav");
-            UIToolkitHost.Click("hostButton");
-            UIToolkitHost.Click("confirmCreateLobbyButton");
-            Frames(() => UIToolkitHost.Find("startGameButton") != null);
-            UIToolkitHost.Click("startGameButton");
-            Frames(() => !string.IsNullOrEmpty((UIToolkitHost.Find("timeLabel") as TextElement)?.text));
+            StartMatchFromMenu();
 
             AcceptInvite(GuestId, hostLobby.CurrentLobbyId);
             Frames(() => !File.Exists(Path.Combine(_steamDir, "invites", GuestId)));
             // Still in the match: the invite waits for the menu.
             Assert.NotEqual(hostLobby.CurrentLobbyId, ExampleHost.Root.Resolve<ILobbyService>().CurrentLobbyId);
-            InputHost.Press("Menu");
-            Frames(() => UIToolkitHost.Find("leaveGameButton") != null);
-            UIToolkitHost.Click("leaveGameButton");
-            UIToolkitHost.Click("confirmationConfirmButton");
+            LeaveMatchForMenu();
 
             Frames(() => UIToolkitHost.Find("currentLobby") != null);
             Assert.Equal(hostLobby.CurrentLobbyId, ExampleHost.Root.Resolve<ILobbyService>().CurrentLobbyId);
@@ -274,6 +246,25 @@ namespace Elbevo.Tests.Lobby
             ExampleHost.Start("Boot");
             InputHost.Press("Jump");
             Frames(() => (UIToolkitHost.Find("hostButton") as VisualElement)?.enabledInHierarchy == true);
+        }
+
+        // Hosts a lobby from the menu and starts its match, up to the running clock.
+        private static void StartMatchFromMenu()
+        {
+            UIToolkitHost.Click("hostButton");
+            UIToolkitHost.Click("confirmCreateLobbyButton");
+            Frames(() => UIToolkitHost.Find("startGameButton") != null);
+            UIToolkitHost.Click("startGameButton");
+            Frames(() => !string.IsNullOrEmpty((UIToolkitHost.Find("timeLabel") as TextElement)?.text));
+        }
+
+        // Leaves the match for the menu through the pause menu.
+        private static void LeaveMatchForMenu()
+        {
+            InputHost.Press("Menu");
+            Frames(() => UIToolkitHost.Find("leaveGameButton") != null);
+            UIToolkitHost.Click("leaveGameButton");
+            UIToolkitHost.Click("confirmationConfirmButton");
         }
 
         // The user accepts an invite to the lobby in Steam.
