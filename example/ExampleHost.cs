@@ -46,6 +46,30 @@ namespace Elbevo.Example
             Engine.LoadScene(firstScene, LoadSceneMode.Single);
         }
 
+        /// <summary>Opens a scene as the editor does once the project has played there: the start hooks' static state
+        /// stays, the scene opens in edit mode, without Boot and without Reflex injection.</summary>
+        public static void Edit(string scene)
+        {
+            Engine.Reset();
+            Engine.Start(typeof(Bootstrap).Assembly);
+            Scenes.Register();
+            Engine.SceneBuilt = null;
+            Engine.SceneUnloading = null;
+            Engine.EditMode = true;
+            Engine.LoadScene(scene, LoadSceneMode.Single);
+        }
+
+        /// <summary>In edit mode, the scene view: each object's mesh and the gizmos of the last repaint.</summary>
+        public static string SceneView()
+        {
+            if (!Engine.EditMode) return "";
+            static string V(Vector3 v) => System.FormattableString.Invariant($"({v.x:0.##}, {v.y:0.##}, {v.z:0.##})");
+            var meshes = Engine.AllObjects().Where(g => g.GetComponent<MeshFilter>()?.sharedMesh != null)
+                .Select(g => $"{g.name}: mesh of {g.GetComponent<MeshFilter>().sharedMesh.vertices?.Length ?? 0} vertices\n");
+            var gizmos = Gizmos.drawn.Select(d => $"{d.kind} at {V(d.position)} size {V(d.size)}\n");
+            return string.Concat(meshes.Concat(gizmos).Prepend("== Scene view ==\n"));
+        }
+
         /// <summary>Ends the player: every scene unloads, PlayerPrefs are written, the root container is disposed.</summary>
         public static void Stop()
         {

@@ -1,6 +1,6 @@
 // The GameScene as the editor holds it (match controller, pools with their prefabs, world and map renderers, cameras,
 // the HUD and end screen on their documents, the debug HUD, the day/night light) and each shipped map's decoration
-// scene (theme, cutout, arena lift, music pulse, fire, rotating decoration). Art is blank placeholders.
+// scene (theme, cutout, arena lift, music pulse, fire, rotating decoration, the editor's map preview). Art is blank placeholders.
 using System;
 using System.IO;
 using System.Linq;
@@ -126,6 +126,7 @@ namespace Elbevo.Example
             var lamp = new GameObject("Lamp");
             lamp.AddComponent<LightShake>().Set("target", lamp.transform);
             new GameObject("Windmill").AddComponent<ConstantRotator>();
+            new GameObject("MapPreview").AddComponent<MapPreview>();
         }
 
         /// <summary>The debug HUD is uGUI: a click reaches its shown buttons by object name.</summary>

@@ -34,7 +34,8 @@ namespace Elbevo.Example
                 if (script == null) lines.Add("quit");
             }) { IsBackground = true }.Start();
 
-            ExampleHost.Start(scene);
+            if (Array.IndexOf(args, "--edit") >= 0) ExampleHost.Edit(scene);
+            else ExampleHost.Start(scene);
             var clock = Stopwatch.StartNew();
             var last = 0.0;
             var waitUntil = 0.0;
@@ -73,7 +74,7 @@ namespace Elbevo.Example
                 case "toggle": Ui(() => UIToolkitHost.Toggle(parts[1])); break;
                 case "set": Ui(() => UIToolkitHost.Set(parts[1], parts[2])); break;
                 case "type": Ui(() => { if (!GameScene.Type(parts[1], string.Join(" ", parts[2..]))) UIToolkitHost.Type(parts[1], string.Join(" ", parts[2..])); }); break;
-                case "screen": Console.Write(UIToolkitHost.Dump() + GameScene.Dump()); break;
+                case "screen": Console.Write(UIToolkitHost.Dump() + GameScene.Dump() + ExampleHost.SceneView()); break;
                 case "wait": return F(1);
                 case "quit": Application.Quit(); break;
                 default: Console.WriteLine($"Unknown command: {line}"); break;

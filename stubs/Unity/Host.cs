@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine's runtime (the part a built player runs): objects and scenes, the player loop,
-// coroutines, the main-thread SynchronizationContext and serialized-field handling. The host program drives it.
+// coroutines, the main-thread SynchronizationContext and serialized-field handling; also the editor's edit mode, as far as
+// the client's editor-only scripts use it. The host program drives it.
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -25,6 +26,9 @@ namespace UnityEngine.Host
         public static Action<Scene> SceneUnloading;
         public static Action<string> LogHandler = Console.WriteLine;
         public static bool QuitRequested;
+        /// <summary>The editor's edit mode, switched on by the host before it opens a scene: Application.isPlaying is false,
+        /// only [ExecuteAlways] scripts get life-cycle messages, each frame is a scene-view repaint (OnDrawGizmos).</summary>
+        public static bool EditMode;
 
         internal static readonly List<SceneData> _scenes = new List<SceneData>();
         internal static readonly List<GameObject> _objects = new List<GameObject>();
@@ -70,6 +74,7 @@ namespace UnityEngine.Host
             _scenes.Clear(); _objects.Clear(); Awoken.Clear(); _started.Clear(); _coroutines.Clear(); _timers.Clear();
             DestroyQueue.Clear(); _pending.Clear(); Resources._registered.Clear(); PlayerPrefs.Reload();
             _activeScene = 0; _building = default; Loading = false; QuitRequested = false; Time.time = 0; LevelLoadTime = 0;
+            EditMode = false; Gizmos._drawn.Clear();
         }
 
         /// <summary>Makes a prefab: an object outside every scene that is never awoken, only instantiated.</summary>
@@ -112,6 +117,8 @@ namespace UnityEngine.Host
             try { build(); }
             finally { _building = previous; Loading = wasLoading; }
             SceneBuilt?.Invoke(scene);
+            // The editor validates each component of a scene it opens.
+            if (EditMode) foreach (var c in _objects.Where(o => o.scene == scene).SelectMany(o => o._components).ToList()) Message(c, "OnValidate");
             if (!Loading) Activate(_objects.Where(o => o.scene == scene && o.activeInHierarchy).ToList());
             return scene;
         }
@@ -199,8 +206,11 @@ namespace UnityEngine.Host
                     f.SetValue(c, Activator.CreateInstance(f.FieldType));
         }
 
+        static readonly string[] LifeCycle = { "Awake", "OnEnable", "Start", "Update", "LateUpdate", "OnDisable", "OnDestroy" };
+
         internal static void Message(object target, string name)
         {
+            if (EditMode && Array.IndexOf(LifeCycle, name) >= 0 && !target.GetType().IsDefined(typeof(ExecuteAlways), true)) return;
             var key = (target.GetType(), name);
             if (!_methods.TryGetValue(key, out var m))
             {
@@ -277,6 +287,10 @@ namespace UnityEngine.Host
             Context.Drain();
             foreach (var o in DestroyQueue.ToList()) { DestroyQueue.Remove(o); DestroyNow(o); }
             foreach (var p in _pending.ToList()) { _pending.Remove(p); p.work(); p.op.Complete(); }
+            if (!EditMode) return;
+            // The scene view's repaint.
+            Gizmos._drawn.Clear();
+            foreach (var c in Live().ToList()) if (Alive(c)) Message(c, "OnDrawGizmos");
         }
 
         static bool Alive(Component c) => c && c is Behaviour b && b.isActiveAndEnabled;

@@ -282,7 +282,7 @@ namespace UnityEngine
         public static string streamingAssetsPath => Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
         public static string persistentDataPath => _persistentDataPath ??= Environment.GetEnvironmentVariable("ELBEVO_DATA_PATH")
             ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "unity3d", "Elbevo");
-        public static bool isPlaying => true;
+        public static bool isPlaying => !Engine.EditMode;
         public static string version => "1.0";
         public static SystemLanguage systemLanguage => SystemLanguage.English;
         public static void OpenURL(string url) => Debug.Log("OpenURL: " + url);
@@ -369,12 +369,15 @@ namespace UnityEngine
             => Object.FindObjectsByType<Collider>(FindObjectsSortMode.None).Where(c => Vector3.Distance(c.transform.position, position) <= radius).ToArray();
     }
 
+    // Keeps what the scene view's last repaint drew (a sphere's size is its radius on each axis, a line's is its extent).
     public static class Gizmos
     {
+        internal static readonly List<(string kind, Color color, Vector3 position, Vector3 size)> _drawn = new List<(string, Color, Vector3, Vector3)>();
+        public static IReadOnlyList<(string kind, Color color, Vector3 position, Vector3 size)> drawn => _drawn;
         public static Color color { get; set; }
-        public static void DrawWireSphere(Vector3 center, float radius) { }
-        public static void DrawWireCube(Vector3 center, Vector3 size) { }
-        public static void DrawLine(Vector3 from, Vector3 to) { }
+        public static void DrawWireSphere(Vector3 center, float radius) => _drawn.Add(("WireSphere", color, center, new Vector3(radius, radius, radius)));
+        public static void DrawWireCube(Vector3 center, Vector3 size) => _drawn.Add(("WireCube", color, center, size));
+        public static void DrawLine(Vector3 from, Vector3 to) => _drawn.Add(("Line", color, from, to - from));
     }
 
     // ---------------- attributes ----------------

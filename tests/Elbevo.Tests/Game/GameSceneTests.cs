@@ -223,6 +223,25 @@ namespace Elbevo.Tests.Game
         }
 
         [Fact]
+        public void MapScene_OpenedInEditMode_PreviewsTerrainAndSpawns()
+        {
+            ExampleHost.Edit("Assets/Scenes/Maps/Prototype.unity");
+            Frames(1);
+            Assert.True(MapCatalog.TryBuild("Prototype", out var map));
+            var heights = map.VisualHeightMap;
+            var width = heights.GetLength(0);
+            var preview = Object.FindFirstObjectByType<MapPreview>();
+
+            Assert.Equal(Enumerable.Range(0, heights.Length).Select(i => new Vector3(i % width, heights[i % width, i / width] * 0.125f, i / width)),
+                preview.transform.GetChild(0).GetComponent<MeshFilter>().sharedMesh.vertices);
+            var spheres = Gizmos.drawn.Where(d => d.kind == "WireSphere").Select(d => (d.position.x, d.position.z)).ToList();
+            Assert.All(map.SpawnPoints, s => Assert.Contains(((float)s._x, (float)s._y), spheres));
+
+            preview.enabled = false;
+            Assert.Equal(0, preview.transform.childCount);
+        }
+
+        [Fact]
         public void HeldAttack_PlaysPooledShotSoundAtTheShooter()
         {
             StartLocalMatch();
