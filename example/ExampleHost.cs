@@ -21,9 +21,7 @@ namespace Elbevo.Example
         /// <summary>Starts the engine as a player does: hooks, the root container, then the first scene.</summary>
         public static void Start(string firstScene = "Boot")
         {
-            Engine.Reset();
-            Engine.Start(typeof(Bootstrap).Assembly);
-            Scenes.Register();
+            StartEngine();
 
             var projectScope = new GameObject("ProjectScope");
             Object.DontDestroyOnLoad(projectScope);
@@ -50,9 +48,7 @@ namespace Elbevo.Example
         /// stays, the scene opens in edit mode, without Boot and without Reflex injection.</summary>
         public static void Edit(string scene)
         {
-            Engine.Reset();
-            Engine.Start(typeof(Bootstrap).Assembly);
-            Scenes.Register();
+            StartEngine();
             Engine.SceneBuilt = null;
             Engine.SceneUnloading = null;
             Engine.EditMode = true;
@@ -64,10 +60,18 @@ namespace Elbevo.Example
         {
             if (!Engine.EditMode) return "";
             static string V(Vector3 v) => System.FormattableString.Invariant($"({v.x:0.##}, {v.y:0.##}, {v.z:0.##})");
-            var meshes = Engine.AllObjects().Where(g => g.GetComponent<MeshFilter>()?.sharedMesh != null)
-                .Select(g => $"{g.name}: mesh of {g.GetComponent<MeshFilter>().sharedMesh.vertices?.Length ?? 0} vertices\n");
+            var meshes = Engine.AllObjects().Select(g => (g.name, mesh: g.GetComponent<MeshFilter>()?.sharedMesh)).Where(m => m.mesh != null)
+                .Select(m => $"{m.name}: mesh of {m.mesh.vertices?.Length ?? 0} vertices\n");
             var gizmos = Gizmos.drawn.Select(d => $"{d.kind} at {V(d.position)} size {V(d.size)}\n");
             return string.Concat(meshes.Concat(gizmos).Prepend("== Scene view ==\n"));
+        }
+
+        /// <summary>The engine's start: its hooks run, and the scenes are registered.</summary>
+        static void StartEngine()
+        {
+            Engine.Reset();
+            Engine.Start(typeof(Bootstrap).Assembly);
+            Scenes.Register();
         }
 
         /// <summary>Ends the player: every scene unloads, PlayerPrefs are written, the root container is disposed.</summary>

@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Elbevo.Core.ECS.Entities;
@@ -40,6 +41,14 @@ namespace Elbevo.Tests.Game
             var ring = (World[])typeof(MatchController).GetField("_stateData", BindingFlags.NonPublic | BindingFlags.Instance)
                 .GetValue(Object.FindFirstObjectByType<MatchController>());
             return ring.OrderByDescending(w => w._tick).First();
+        }
+
+        /// <summary>One vertex per height sample, a row per z, an eighth of a metre per height step.</summary>
+        static IEnumerable<Vector3> TerrainVertices(MapData map)
+        {
+            var heights = map.VisualHeightMap;
+            var width = heights.GetLength(0);
+            return Enumerable.Range(0, heights.Length).Select(i => new Vector3(i % width, heights[i % width, i / width] * 0.125f, i / width));
         }
 
         [Fact]
@@ -205,12 +214,8 @@ namespace Elbevo.Tests.Game
         {
             StartLocalMatch();
             Assert.True(MapCatalog.TryBuild("Prototype", out var map));
-            var heights = map.VisualHeightMap;
-            var width = heights.GetLength(0);
 
-            // One vertex per height sample, a row per z, an eighth of a metre per height step.
-            Assert.Equal(Enumerable.Range(0, heights.Length).Select(i => new Vector3(i % width, heights[i % width, i / width] * 0.125f, i / width)),
-                Object.FindFirstObjectByType<MapRenderer>().GetComponent<MeshFilter>().mesh.vertices);
+            Assert.Equal(TerrainVertices(map), Object.FindFirstObjectByType<MapRenderer>().GetComponent<MeshFilter>().mesh.vertices);
 
             // The scatter draws its instances in batches of one mesh each; the map's theme brings both layers.
             var batches = (IEnumerable)typeof(TerrainDetailScatter).GetField("_batches", BindingFlags.NonPublic | BindingFlags.Instance)
@@ -228,12 +233,9 @@ namespace Elbevo.Tests.Game
             ExampleHost.Edit("Assets/Scenes/Maps/Prototype.unity");
             Frames(1);
             Assert.True(MapCatalog.TryBuild("Prototype", out var map));
-            var heights = map.VisualHeightMap;
-            var width = heights.GetLength(0);
             var preview = Object.FindFirstObjectByType<MapPreview>();
 
-            Assert.Equal(Enumerable.Range(0, heights.Length).Select(i => new Vector3(i % width, heights[i % width, i / width] * 0.125f, i / width)),
-                preview.transform.GetChild(0).GetComponent<MeshFilter>().sharedMesh.vertices);
+            Assert.Equal(TerrainVertices(map), preview.transform.GetChild(0).GetComponent<MeshFilter>().sharedMesh.vertices);
             var spheres = Gizmos.drawn.Where(d => d.kind == "WireSphere").Select(d => (d.position.x, d.position.z)).ToList();
             Assert.All(map.SpawnPoints, s => Assert.Contains(((float)s._x, (float)s._y), spheres));
 
