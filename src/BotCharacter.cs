@@ -231,15 +231,15 @@ public abstract class BotCharacter : CharacterBase
     
     private IEnumerator HealProcess()
     {
-        // Health is capped at 50 here.
+        // Health is capped at 50 here. Every healRate seconds the bot gets what it heals in that time.
         while (isHealing && IsAlive && _health < 50)
         {
-            _health = Mathf.Min(_health + Mathf.RoundToInt(healAmountPerSecond * Time.deltaTime), 50);
+            _health = Mathf.Min(_health + Mathf.RoundToInt(healAmountPerSecond * healRate), 50);
             
             yield return new WaitForSeconds(healRate);
-            
-            isHealing = false;
         }
+            
+        isHealing = false;
     }
     
     /// <summary>
@@ -295,6 +295,9 @@ public abstract class BotCharacter : CharacterBase
         {
             StopCoroutine(patrolCoroutine);
         }
+
+        // The stopped coroutines no longer clear their flags, so Init after resurrection starts afresh.
+        isReturningToPosition = isHealing = isPatrolling = false;
 
         base.Die();
 

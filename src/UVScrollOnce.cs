@@ -151,4 +151,11 @@ public class UVScrollOnce : MonoBehaviour
         if (destroyOnEnd)
             Destroy(gameObject);
     }
+
+    // The per-renderer instances made by Renderer.materials go with the object.
+    void OnDestroy()
+    {
+        foreach (var m in _mats)
+            if (m != null) Destroy(m);
+    }
 }

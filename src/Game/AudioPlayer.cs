@@ -275,7 +275,8 @@ namespace Elbevo.Game
 
             while (count < 1)
             {
-                count += Time.deltaTime;
+                // Unscaled, so music started while the game is paused still fades in.
+                count += Time.unscaledDeltaTime;
                 musicSource.volume = count;
                 yield return null;
             }

@@ -91,6 +91,8 @@ namespace Elbevo.Game
             {
                 Transform child = transform.GetChild(i);
                 if (child.name != PreviewName) continue;
+                // The generated terrain mesh goes with its child.
+                if (child.TryGetComponent(out MeshFilter filter) && filter.sharedMesh) DestroyImmediate(filter.sharedMesh);
                 // Outside play mode only DestroyImmediate works; Destroy is for play mode.
                 if (Application.isPlaying) Destroy(child.gameObject);
                 else DestroyImmediate(child.gameObject);

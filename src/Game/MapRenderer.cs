@@ -77,6 +77,9 @@ namespace Elbevo.Game
             // Referenzvergleich: nur neu bauen, wenn eine andere Hoehenkarte vorliegt.
             if (ReferenceEquals(heightMap, _builtHeightMap)) return;
             _builtHeightMap = heightMap;
+            // Splatmap und Begehbarkeitsmaske gehoeren zur vorigen Karte und werden neu erzeugt.
+            if (_splatmap) { Destroy(_splatmap); _splatmap = null; }
+            if (_walkMask) { Destroy(_walkMask); _walkMask = null; }
 
             // The first call builds the mesh and hands it to the collider. Later calls only move
             // vertex heights, which assumes the grid size is unchanged.
@@ -87,7 +90,16 @@ namespace Elbevo.Game
                 meshCollider.sharedMesh = mesh;
                 _mapCreated = true;
             }
-            else UpdateMesh(meshFilter.mesh, heightMap);
+            else
+            {
+                UpdateMesh(meshFilter.mesh, heightMap);
+                // After ApplyCutouts the collider keeps its own uncut mesh. It takes new heights
+                // only when its mesh is assigned again.
+                Mesh colliderMesh = meshCollider.sharedMesh;
+                if (colliderMesh != meshFilter.sharedMesh) UpdateMesh(colliderMesh, heightMap);
+                meshCollider.sharedMesh = null;
+                meshCollider.sharedMesh = colliderMesh;
+            }
 
             // With generateSplatmap off, any texture already set in the material stays untouched.
             if (generateSplatmap) ApplySplatmap(world);
@@ -137,8 +149,10 @@ namespace Elbevo.Game
             _cutoutAreas = areas ?? Array.Empty<Rect>();
             if (!_mapCreated || _builtHeightMap == null || _cutoutAreas.Count == 0) return;
             // The mesh is rebuilt from the uncut height map, so earlier cutouts are replaced
-            // rather than added to.
+            // rather than added to. A previous cut mesh is destroyed; the collider's uncut one stays.
+            Mesh previous = meshFilter.sharedMesh;
             meshFilter.mesh = BuildMesh(_builtHeightMap, BuildCutoutMask(_builtHeightMap, _cutoutAreas));
+            if (previous != meshCollider.sharedMesh) Destroy(previous);
             if (generateSplatmap && detailScatter && _lastWorld != null)
                 detailScatter.Build(_lastWorld, _splatmap, _cutoutAreas);
         }
@@ -265,7 +279,8 @@ namespace Elbevo.Game
             }
             if (tri < triangles.Length) Array.Resize(ref triangles, tri);
 
-            var mesh = new Mesh { vertices = vertices, triangles = triangles, uv = uvs };
+            // Over 65535 vertices need 32-bit indices; the default 16-bit format would wrap them.
+            var mesh = new Mesh { indexFormat = vertices.Length > 65535 ? UnityEngine.Rendering.IndexFormat.UInt32 : UnityEngine.Rendering.IndexFormat.UInt16, vertices = vertices, triangles = triangles, uv = uvs };
             mesh.RecalculateNormals();
             mesh.RecalculateTangents();
             return mesh;
@@ -326,7 +341,7 @@ namespace Elbevo.Game
         private void ApplySplatmap(World world)
         {
             // The textures are cached and only rebuilt after they have been destroyed, e.g. by
-            // ApplyTheme or RegenerateSplatmap.
+            // ApplyTheme, RegenerateSplatmap or DrawMap with another height map.
             if (!_splatmap) _splatmap = BuildSplatmap(world);
             if (_propertyBlock == null) _propertyBlock = new MaterialPropertyBlock();
             if (!_walkMask) _walkMask = BuildWalkMask(world);

@@ -216,9 +216,10 @@ namespace Elbevo.Game
 
         public T AllocateFreeObject(byte id)
         {
+            // An id already in use first returns its previous object to the free queue.
+            if (_entityObjects.ContainsKey(id)) Release(id);
             var freeObj = _freeObjects.Dequeue();
             freeObj.gameObject.SetActive(true);
-            // An id already in use is overwritten and its previous object is no longer tracked.
             _entityObjects[id] = freeObj;
             return freeObj;
         }

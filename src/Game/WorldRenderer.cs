@@ -127,12 +127,16 @@ namespace Elbevo.Game
                 return;
             }
 
-            // The path is stored before the asynchronous load finishes, so UnloadMapVisuals can
-            // find and unload the scene even if it is called while loading is still running.
+            // The path is stored before the asynchronous load finishes. If UnloadMapVisuals clears
+            // it while loading is still running, the scene is unloaded once it has loaded.
             _loadedMapScenePath = path;
             SceneManager
                 .LoadSceneAsync(path, LoadSceneMode.Additive)
-                .completed += _ => ApplyThemeFrom(path);
+                .completed += _ =>
+                {
+                    if (_loadedMapScenePath == path) ApplyThemeFrom(path);
+                    else SceneManager.UnloadSceneAsync(SceneManager.GetSceneByPath(path));
+                };
         }
 
         /// <summary>Die bereits vorhandene Kulisse wird wie eine frisch geladene behandelt.</summary>
@@ -644,10 +648,10 @@ namespace Elbevo.Game
             // Fuege die Wertaenderungenen ein.
             nodeIds.ForEach(n =>
             {
-                // The null check is there because the pool can hand back a slot whose Unity object
-                // was already destroyed.
-                if (op.TryGetById(n, out var obj))
-                    obj?.SetState(allObjs.Find(m => m._id == n));
+                // The check is there because the pool can hand back a slot whose Unity object
+                // was already destroyed; Unity's bool test sees that, ?. does not.
+                if (op.TryGetById(n, out var obj) && obj)
+                    obj.SetState(allObjs.Find(m => m._id == n));
             });
 
             // Loesche die nicht mehr gebrauchten Objecte.
@@ -672,8 +676,8 @@ namespace Elbevo.Game
             });
             predictableNodeIds.ForEach(n =>
             {
-                if (op.TryGetByPredictionId(n, out var obj))
-                    obj?.SetState(allObjs.Find(m => m._predictionId == n));
+                if (op.TryGetByPredictionId(n, out var obj) && obj)
+                    obj.SetState(allObjs.Find(m => m._predictionId == n));
             });
             deletedPredictableIds.ForEach(n => { EnsureLocalDeleted(n, op); });
         }

@@ -22,7 +22,7 @@ namespace UnityEngine
     }
     public class MeshRenderer : Renderer { }
     public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } }
-    public sealed class MeshFilter : Component { public Mesh mesh { get; set; } public Mesh sharedMesh { get; set; } }
+    public sealed class MeshFilter : Component { public Mesh mesh { get => sharedMesh; set => sharedMesh = value; } public Mesh sharedMesh { get; set; } }
 
     public class Collider : Component { }
     public sealed class MeshCollider : Collider { public Mesh sharedMesh { get; set; } }
@@ -62,6 +62,7 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         public Mesh() { }
+        public Rendering.IndexFormat indexFormat { get; set; }
         public Vector3[] vertices { get; set; }
         public int[] triangles { get; set; }
         public Vector2[] uv { get; set; }
@@ -336,6 +337,7 @@ namespace UnityEngine.Animations.Rigging
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum IndexFormat { UInt16, UInt32 }
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
     public abstract class RenderPipelineAsset : ScriptableObject { }
     public sealed class GraphicsSettings : Object { public static RenderPipelineAsset currentRenderPipeline => default; }

@@ -161,12 +161,14 @@ namespace Elbevo.Game.Utils
             if (!impulseSource)
                 return;
 
-            // This writes into the shared definition, so the new duration also applies to later
-            // calls that pass no duration.
+            // The shared definition gets its base duration back after the impulse, so later calls
+            // that pass no duration use the configured one.
+            float baseDuration = impulseSource.ImpulseDefinition.ImpulseDuration;
             if (duration > 0f)
                 impulseSource.ImpulseDefinition.ImpulseDuration = duration;
 
             impulseSource.GenerateImpulseWithForce(amplitude);
+            impulseSource.ImpulseDefinition.ImpulseDuration = baseDuration;
         }
 
         public void SetObservingHellmet(byte? id, bool isClose = false)

@@ -28,6 +28,9 @@ namespace Elbevo.Game.Utils
         public void SetSmoothRotation(bool value)
         {
             _isSmoothingRotation = value;
+            // Like PositionSmoother: each switch drops the offset, so switching off leaves the child aligned.
+            _visualRotationOffset = Quaternion.identity;
+            transform.localRotation = Quaternion.identity;
         
             if (_isSmoothingRotation)
                 _lastParentRotation = _parentTransform.rotation;
@@ -37,6 +40,10 @@ namespace Elbevo.Game.Utils
     
         private void Update()
         {
+            // Off until SetSmoothRotation(true), which also takes the parent's first rotation.
+            if (!_isSmoothingRotation)
+                return;
+
             var positionDelta = _parentTransform.position - _lastParentPosition;
             // The turn the parent made since the last frame, in world orientation.
             var rotationDelta = _parentTransform.rotation * Quaternion.Inverse(_lastParentRotation);

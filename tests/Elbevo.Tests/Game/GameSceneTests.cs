@@ -21,14 +21,14 @@ namespace Elbevo.Tests.Game
     public class GameSceneTests
     {
         /// <summary>GameScene started directly: a device is picked, then the debug HUD's start button.</summary>
-        static void StartLocalMatch()
+        static void StartLocalMatch(int frames = 30)
         {
             BootTests.UseFreshData();
             ExampleHost.Start("GameScene");
             Frames(2);
             InputHost.Press("Attack");
             Assert.True(GameScene.Click("StartButton"));
-            Frames(30);
+            Frames(frames);
         }
 
         static void Frames(int count) { for (var i = 0; i < count; i++) Engine.Frame(1f / 60f); }
@@ -157,18 +157,55 @@ namespace Elbevo.Tests.Game
             ExampleHost.Stop();
         }
 
-        [Fact]
-        public void MenuAction_OpensPauseMenu_LeavingReturnsToMenu()
+        [Theory]
+        [InlineData(30)]
+        // Left in the frame of the start: the map's decoration scene is still loading, and is unloaded once loaded.
+        [InlineData(0)]
+        public void MenuAction_OpensPauseMenu_LeavingReturnsToMenu(int framesPlayed)
         {
-            StartLocalMatch();
+            StartLocalMatch(framesPlayed);
             InputHost.Press("Menu");
             Assert.NotNull(UIToolkitHost.Find("pauseMenu"));
 
             UIToolkitHost.Click("leaveGameButton");
             UIToolkitHost.Click("confirmationConfirmButton");
-            Frames(2);
+            Frames(3);
             Assert.True(SceneManager.GetSceneByName("MainMenu").isLoaded);
             Assert.False(SceneManager.GetSceneByName("GameScene").isLoaded);
+            Assert.False(SceneManager.GetSceneByPath("Assets/Scenes/Maps/Prototype.unity").isLoaded);
+            ExampleHost.Stop();
+        }
+
+        [Fact]
+        public void SuperFighterInATurningTank_TankVisualStaysAligned_FallenFighterReturnsToThePoolOnFootAndPlain()
+        {
+            StartLocalMatch();
+            // The player's hellmet under the BigHeart buff, at the wheel of its base's tank.
+            var world = Newest();
+            world._elbevo[0]._isSuper = true;
+            world._elbevo[0]._vehicleId = 1;
+            world._vehicles[world._vehicleCount++] = new VehicleState { _id = 1, _predictionId = world.NextPredictionId(), _baseId = 1,
+                _driverId = world._elbevo[0]._id, _health = VehicleState.MaxHealth, _position = world._elbevo[0]._position };
+            Frames(5);
+            Assert.True(ObjectPool.Instance.HellmetPool.TryGetById(world._elbevo[0]._id, out var fighter));
+            Assert.True(ObjectPool.Instance.VehiclePool.TryGetById(1, out var tank));
+            var superEffect = fighter.GetComponentsInChildren<Transform>(true).Single(t => t.name == "SuperEffect").gameObject;
+            Assert.True(superEffect.activeSelf);
+            Assert.NotNull(fighter.transform.parent);
+
+            // Turning: the tank's visual, whose smoothing nothing switched on, turns with the tank.
+            InputHost.Hold("Move", new Vector2(1, 0));
+            Frames(10);
+            InputHost.Release("Move");
+            Assert.NotEqual(Quaternion.identity, tank.transform.rotation);
+            Assert.Equal(Quaternion.identity, tank.VisualObject.transform.localRotation);
+
+            // The fighter falls in its seat and goes back to the pool.
+            Newest()._elbevo[0]._health = 0;
+            Frames(5);
+            Assert.False(fighter.gameObject.activeSelf);
+            Assert.Null(fighter.transform.parent);
+            Assert.False(superEffect.activeSelf);
             ExampleHost.Stop();
         }
 

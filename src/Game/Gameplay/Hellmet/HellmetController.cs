@@ -375,11 +375,14 @@ namespace Elbevo.Game.Gameplay.Hellmet
         /// </summary>
         public void Reset()
         {
+            // A fighter that returns from a vehicle's seat leaves it, so its reuse starts on foot.
+            transform.SetParent(null);
             transform.position = Vector3.zero;
             transform.rotation = Quaternion.identity;
             transform.localScale = Vector3.one;
             _activeWeapon = WeaponType.None;
             _isSuper = false;
+            ApplySuperVisuals(false);
             // The object is deactivated before the visuals are reset, so none of the reset states
             // are ever drawn.
             gameObject.SetActive(false);
