@@ -42,8 +42,9 @@ namespace Elbevo.Services
                 // immediately instead of deferring them.
                 QualitySettings.SetQualityLevel(value, true);
                 // Jede Qualitaetsstufe kann ein eigenes Pipeline-Asset mit
-                // eigenem RenderScale mitbringen -- nach dem Umschalten den
-                // gemerkten Wert des Spielers wieder anwenden.
+                // eigenem RenderScale und eigenes vSync mitbringen -- nach dem
+                // Umschalten die gemerkten Werte des Spielers wieder anwenden.
+                QualitySettings.vSyncCount = VSync ? 1 : 0;
                 ApplyRenderScale(RenderScale);
             }
         }

@@ -350,9 +350,10 @@ namespace UnityEngine
     {
         static int _level = 2;
         public static int GetQualityLevel() => _level;
-        public static void SetQualityLevel(int index, bool applyExpensiveChanges) => _level = index;
+        // Each level brings its own vSync setting, as Unity's default levels do: the lowest doesn't sync.
+        public static void SetQualityLevel(int index, bool applyExpensiveChanges) { _level = index; vSyncCount = index == 0 ? 0 : 1; }
         public static string[] names { get; } = { "Low", "Medium", "High" };
-        public static int vSyncCount { get; set; }
+        public static int vSyncCount { get; set; } = 1;
     }
 
     public static class Random

@@ -30,6 +30,11 @@ namespace Elbevo.Services.Implementations
         /// can call BeginPolling for the same match.
         /// </summary>
         private bool _pollingStarted;
+        /// <summary>
+        /// Set once a poll has begun in this lobby, so the "started" entry, which stays set, is
+        /// acted on only once; cleared with StopPolling when the lobby is left.
+        /// </summary>
+        private bool _startHandled;
         /// <summary>Wird in <see cref="TryTakePendingInvite"/> verbraucht.</summary>
         private bool _pendingInviteTaken;
         /// <summary>Eine Einladung, die ohne Hauptmenue (im Spiel) angenommen wurde.</summary>
@@ -237,7 +242,7 @@ namespace Elbevo.Services.Implementations
             RaiseLobbyState();
             // Nur einmal und nur, falls das Polling nicht schon laeuft (beim Host hat
             // StartAsync es bereits gestartet).
-            if (!_pollingStarted && _lobby.GetData("started") == "1")
+            if (!_pollingStarted && !_startHandled && _lobby.GetData("started") == "1")
             {
                 OnHostStarted?.Invoke();
                 BeginPolling();
@@ -438,6 +443,9 @@ namespace Elbevo.Services.Implementations
                 return;
             }
             _pollingStarted = true;
+            _startHandled = true;
+            // The source of an ended poll is disposed before it is replaced.
+            _pollCancellation?.Dispose();
             _pollCancellation = new CancellationTokenSource();
             // Fire and forget; the match id is passed by value so a later LeaveAsync clearing
             // _matchId does not affect the running loop, which is stopped through the token.
@@ -449,6 +457,7 @@ namespace Elbevo.Services.Implementations
             // Cancel before Dispose; the loop sees the cancellation through Task.Delay and ends in
             // the OperationCanceledException handler.
             _pollingStarted = false;
+            _startHandled = false;
             _pollCancellation?.Cancel();
             _pollCancellation?.Dispose();
             _pollCancellation = null;
@@ -470,6 +479,8 @@ namespace Elbevo.Services.Implementations
                     }
 
                     MatchStatusDto status = await _matchApi.GetStatus(matchId);
+                    // A leave during the request ends the loop here, before any result is raised.
+                    cancellationToken.ThrowIfCancellationRequested();
                     if (status.State == MatchState.Failed)
                     {
                         Fail(status.FailureReason ?? "Es konnte kein Spielserver zugeteilt werden.");
@@ -479,8 +490,8 @@ namespace Elbevo.Services.Implementations
                     // A Ready state without an IP is treated as not ready yet and polled again.
                     if (status.State == MatchState.Ready && !string.IsNullOrEmpty(status.Ip))
                     {
-                        // Reset before raising the event so a later "started" change can begin a
-                        // new poll.
+                        // Reset before raising the event so a new StartAsync of the host can begin
+                        // a new poll.
                         _pollingStarted = false;
                         OnGameAllocated?.Invoke(new GameServerInfo
                         {
@@ -507,6 +518,8 @@ namespace Elbevo.Services.Implementations
             }
             catch (Exception e)
             {
+                // A request that fails after the leave is not reported either.
+                if (cancellationToken.IsCancellationRequested) return;
                 Debug.LogError($"[MatchFlow] Statusabfrage fehlgeschlagen: {e}");
                 Fail("Die Verbindung zu den Spieldiensten ist abgerissen.");
             }

@@ -100,13 +100,11 @@ namespace Elbevo.UI.Screens
                 return;
             }
 
-            // IsOpen is set before ShowSettings(false) runs, so that call focuses the Settings
-            // button rather than Continue.
-            IsOpen = true;
             _overlay.style.display = DisplayStyle.Flex;
             // Every open starts on the main panel, even if the menu was closed while settings were
-            // showing.
+            // showing. IsOpen is set only after ShowSettings(false), so that call focuses Continue.
             ShowSettings(false);
+            IsOpen = true;
             // Raised only on a real state change, because the guard above makes repeated Open
             // calls no-ops.
             OpenStateChanged?.Invoke(true);

@@ -146,6 +146,29 @@ namespace Elbevo.Tests.Lobby
         }
 
         [Fact]
+        public void AStartedMatchIsAllocatedOnce_NotAgainOnALaterChange_NorAfterALeave()
+        {
+            var (host, _, _) = Client(HostId, "Hanna");
+            OnMainThread(async () => { await host.HostAsync("Canyon", 2, false, 0, 10, false, 1); return 0; });
+            var (allocated, failed) = (0, 0);
+            host.OnGameAllocated += _ => allocated++;
+            host.OnMatchFailed += _ => failed++;
+
+            // "started" stays set in the lobby: a later change, here the host's team, starts no second poll.
+            OnMainThread(async () => { await host.StartAsync(); return 0; });
+            Pump(() => allocated == 1);
+            OnMainThread(async () => { await host.SetTeamAsync(2); return 0; });
+            PumpFor(TimeSpan.FromSeconds(1));
+            Assert.Equal((1, 0), (allocated, failed));
+
+            // Left while the poll's status request is still on its way: its answer is dropped.
+            OnMainThread(async () => { await host.LeaveAsync(); await host.HostAsync("Canyon", 2, false, 0, 10, false, 1); return 0; });
+            OnMainThread(async () => { await host.StartAsync(); await host.LeaveAsync(); return 0; });
+            PumpFor(TimeSpan.FromSeconds(1));
+            Assert.Equal((1, 0), (allocated, failed));
+        }
+
+        [Fact]
         public void AnInviteAcceptedAtTheMenuJoinsItsLobby()
         {
             var (host, hostLobby, _) = Client(HostId, "Hanna");
@@ -286,6 +309,12 @@ namespace Elbevo.Tests.Lobby
             Task<T> task = null;
             Pump(() => (task ??= work()).IsCompleted);
             return task.GetAwaiter().GetResult();
+        }
+
+        private static void PumpFor(TimeSpan time)
+        {
+            var until = DateTime.UtcNow + time;
+            Pump(() => DateTime.UtcNow > until);
         }
 
         private static void Pump(Func<bool> done)

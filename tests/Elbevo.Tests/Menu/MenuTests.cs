@@ -122,6 +122,15 @@ namespace Elbevo.Tests.Menu
 
             Assert.NotEqual(before, Text("qualityValueLabel"));
             Assert.Equal(QualitySettings.GetQualityLevel(), PlayerPrefs.GetInt("settings.quality"));
+
+            // Each level brings its own vSync: stepping through all of them keeps the player's choice.
+            UIToolkitHost.Toggle("vsyncToggle");
+            var vSync = PlayerPrefs.GetInt("settings.vsync");
+            for (var i = 0; i < QualitySettings.names.Length; i++)
+            {
+                UIToolkitHost.Click("qualityNextButton");
+                Assert.Equal(vSync, QualitySettings.vSyncCount);
+            }
         }
 
         [Fact]
