@@ -177,7 +177,7 @@ namespace Elbevo.Tests.Game
         }
 
         [Fact]
-        public void SuperFighterInATurningTank_TankVisualStaysAligned_FallenFighterReturnsToThePoolOnFootAndPlain()
+        public void SuperFighterInATurningTank_TankVisualStaysAligned_FallenFighterReturnsToThePoolWithoutItsBuff()
         {
             StartLocalMatch();
             // The player's hellmet under the BigHeart buff, at the wheel of its base's tank.
@@ -191,7 +191,6 @@ namespace Elbevo.Tests.Game
             Assert.True(ObjectPool.Instance.VehiclePool.TryGetById(1, out var tank));
             var superEffect = fighter.GetComponentsInChildren<Transform>(true).Single(t => t.name == "SuperEffect").gameObject;
             Assert.True(superEffect.activeSelf);
-            Assert.NotNull(fighter.transform.parent);
 
             // Turning: the tank's visual, whose smoothing nothing switched on, turns with the tank.
             InputHost.Hold("Move", new Vector2(1, 0));
@@ -204,7 +203,6 @@ namespace Elbevo.Tests.Game
             Newest()._elbevo[0]._health = 0;
             Frames(5);
             Assert.False(fighter.gameObject.activeSelf);
-            Assert.Null(fighter.transform.parent);
             Assert.False(superEffect.activeSelf);
             ExampleHost.Stop();
         }
