@@ -222,9 +222,9 @@ namespace Elbevo.Game
 
                 // A side with count cells gives count-1 quads, each made of two triangles over the
                 // bottom and top vertex pairs.
-                for (int zwei = 0; zwei < count - 1; zwei++)
+                for (int segment = 0; segment < count - 1; segment++)
                 {
-                    int i = baseIndex + zwei * 2;
+                    int i = baseIndex + segment * 2;
                     // Zwei Dreiecke je Segment
                     triangles.Add(i);     triangles.Add(i + 1); triangles.Add(i + 2);
                     triangles.Add(i + 2); triangles.Add(i + 1); triangles.Add(i + 3);
