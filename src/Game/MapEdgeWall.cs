@@ -155,8 +155,8 @@ namespace Elbevo.Game
             float dMinX = position.x;
             float dMaxX = _maxX - position.x;
             float dMinZ = position.z;
-            float dZMax = _maxZ - position.z;
-            return Mathf.Min(Mathf.Min(dMinX, dMaxX), Mathf.Min(dMinZ, dZMax));
+            float dMaxZ = _maxZ - position.z;
+            return Mathf.Min(Mathf.Min(dMinX, dMaxX), Mathf.Min(dMinZ, dMaxZ));
         }
 
         // ---- Mesh -----------------------------------------------------------------------------
