@@ -74,10 +74,10 @@ namespace Elbevo.Game
             _preview.transform.SetParent(transform, false);
 
             _preview.AddComponent<MeshFilter>().sharedMesh = MapRenderer.BuildMesh(_map.VisualHeightMap);
-            MeshRenderer material = _preview.AddComponent<MeshRenderer>();
+            MeshRenderer meshRenderer = _preview.AddComponent<MeshRenderer>();
             // Without a preview material the renderer has none, so the terrain stays invisible and
             // only the gizmos show.
-            if (previewMaterial) material.sharedMaterial = previewMaterial;
+            if (previewMaterial) meshRenderer.sharedMaterial = previewMaterial;
         }
 
         private void DestroyPreview()
