@@ -163,15 +163,15 @@ namespace Elbevo.Game
         {
             // Length of one beat. Max keeps a bpm of 0 or below from dividing by zero, since
             // anything under 1 is treated as 1. At 120 bpm that is 0.5 s.
-            float barSeconds = 60f / Mathf.Max(bpm, 1f);
+            float beatSeconds = 60f / Mathf.Max(bpm, 1f);
             // Computed from music time alone, so a stalled or skipped frame cannot shift the
             // phase.
-            float t = (musicTime - beatOffset) % barSeconds;
+            float t = (musicTime - beatOffset) % beatSeconds;
 
             // Modulo behaelt das Vorzeichen des Dividenden: negativer Versatz wuerde einen
             // negativen Rest liefern (exp mit positivem Exponent = Wachstum statt Abklingen).
             if (t < 0f)
-                t += barSeconds;
+                t += beatSeconds;
 
             // Example: 0.25 s after the beat with decaySharpness 6 gives exp(-1.5), about 0.22.
             // The pulse never quite reaches 0 before the next beat.
