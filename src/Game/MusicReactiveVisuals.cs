@@ -327,14 +327,14 @@ namespace Elbevo.Game
 
         private void UpdateMood()
         {
-            bool calm = _audioManager.HasMusicMood;
-            if (calm)
+            bool hasMood = _audioManager.HasMusicMood;
+            if (hasMood)
             {
                 _mood = _audioManager.MusicMood;
             }
             // The weight fades from 0 to 1 over MoodFadeTime seconds, so mood switching on or off
             // never pops the lights.
-            _moodWeight = Mathf.MoveTowards(_moodWeight, calm ? 1f : 0f, Time.unscaledDeltaTime / MoodFadeTime);
+            _moodWeight = Mathf.MoveTowards(_moodWeight, hasMood ? 1f : 0f, Time.unscaledDeltaTime / MoodFadeTime);
 
             // 1 = loud, calmSunFactor = calm. Dim factors fade in by _moodWeight; the boost scales
             // with _mood and _moodWeight.
