@@ -21,7 +21,7 @@ namespace Elbevo.Game
         private const float WheelStickDeadZone = 0.5f;
 
         private PlayerInput _input;
-        private int _localePlayerId;
+        private int _localPlayerId;
         private IBuildWheel _buildWheel;
         private Vector2 _wheelAnchor;
 
@@ -47,10 +47,10 @@ namespace Elbevo.Game
         /// </summary>
         public bool InputLocked { get; set; }
 
-        public void Init(PlayerInput input, int localePlayerId, IBuildWheel buildWheel)
+        public void Init(PlayerInput input, int localPlayerId, IBuildWheel buildWheel)
         {
             _input = input;
-            _localePlayerId = localePlayerId;
+            _localPlayerId = localPlayerId;
             _buildWheel = buildWheel;
             // The action map must be enabled before the lookups below, or the actions never fire.
             _input.actions.FindActionMap("Player").Enable();
@@ -116,15 +116,15 @@ namespace Elbevo.Game
             }
             
             Vector2 move = _input.actions["Move"].ReadValue<Vector2>();
-            world.GetBaseById((byte)_localePlayerId, out BaseState localePlayer);
+            world.GetBaseById((byte)_localPlayerId, out BaseState localPlayer);
             System.Numerics.Vector2 look = System.Numerics.Vector2.Zero;
             bool inVehicle = false;
 
             // An index of -1 means no active hellmet; look then stays zero and the vehicle check
             // is skipped.
-            if (localePlayer._activeHellmetIndex != -1)
+            if (localPlayer._activeHellmetIndex != -1)
             {
-                byte hellmetid = localePlayer._hellmetIds[localePlayer._activeHellmetIndex];
+                byte hellmetid = localPlayer._hellmetIds[localPlayer._activeHellmetIndex];
                 world.GetHellmetById(hellmetid, out ElbeVotate hellmet);
                 look = GetLook(world, hellmet, cam);
                 inVehicle = hellmet._vehicleId != 0;
