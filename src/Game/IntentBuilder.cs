@@ -213,8 +213,7 @@ namespace Elbevo.Game
                     {
                         // Richtung vom Kopf zum Auftreffpunkt im Boden
                         System.Numerics.Vector3 lookdir = hitPos.Value - hellmet._position;
-                        System.Numerics.Vector2 look = new System.Numerics.Vector2(lookdir.X, lookdir.Z);
-                        return look.Normalized();
+                        return new System.Numerics.Vector2(lookdir.X, lookdir.Z).Normalized();
                     }
                 }
                 // Zero look means no new direction this tick.

@@ -263,9 +263,7 @@ namespace Elbevo.Game
                 float h11 = vertices[d].y;
                 // The diagonal joins the pair of corners with the smaller height difference. On a
                 // tie, the b-c diagonal is used.
-                bool splitsAlongRisingDiagonal = SplitsAlongRisingDiagonal(h00, h10, h01, h11);
-
-                if (splitsAlongRisingDiagonal)
+                if (SplitsAlongRisingDiagonal(h00, h10, h01, h11))
                 {
                     // Both variants use the same winding, so every triangle faces the same way.
                     triangles[tri++] = a; triangles[tri++] = c; triangles[tri++] = b;
