@@ -219,7 +219,7 @@ namespace Elbevo.Game
             {
                 // The index layout must match BuildMesh: row-major, one row per z.
                 int index = z * cellsX + x;
-                vertices[index].y = heightMap[x, z] * 0.125f;
+                vertices[index].y = heightMap[x, z] * World.HeightScale;
             }
             mesh.vertices = vertices;
             mesh.RecalculateNormals();
@@ -239,7 +239,7 @@ namespace Elbevo.Game
             for (int x = 0; x < cellsX; x++)
             {
                 int index = z * cellsX + x;
-                vertices[index] = new Vector3(x, heightMap[x, z] * 0.125f, z);
+                vertices[index] = new Vector3(x, heightMap[x, z] * World.HeightScale, z);
                 // The UVs span 0..1 over the whole grid, which the splatmap and walk mask rely on.
                 uvs[index] = new Vector2((float)x / (cellsX - 1), (float)z / (cellsZ - 1));
             }
@@ -333,7 +333,7 @@ namespace Elbevo.Game
 
             // Interpolation runs on raw byte values and is scaled by 0.125 only at the end, as in
             // the mesh.
-            return height * 0.125f;
+            return height * World.HeightScale;
         }
 
         private void ApplySplatmap(World world)
@@ -551,7 +551,7 @@ namespace Elbevo.Game
             byte h11 = heightMap[cx + 1, cz + 1];
             int min = Mathf.Min(Mathf.Min(h00, h10), Mathf.Min(h01, h11));
             int max = Mathf.Max(Mathf.Max(h00, h10), Mathf.Max(h01, h11));
-            return (max - min) * 0.125f;
+            return (max - min) * World.HeightScale;
         }
 
         private static float SampleRelief(float[] relief, int cellsX, int cellsZ, float gridX, float gridZ)
