@@ -84,7 +84,7 @@ namespace Elbevo.Game.Gameplay
                     fireEffects.ResetFire();
             }
             else if (fireEffects)
-                fireEffects.UpdateHealth(_health, 500f);
+                fireEffects.UpdateHealth(_health, BaseState.MaxHealth);
         }
 
         private void OnDrawGizmos()
