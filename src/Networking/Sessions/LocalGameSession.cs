@@ -4,6 +4,7 @@ using Elbevo.Core.ECS;
 using Elbevo.Core.ECS.Entities;
 using Elbevo.Core.ECS.Types;
 using Elbevo.Core.Networking.Types.Types;
+using Elbevo.Core.Simulation;
 using Elbevo.Game;
 using UnityEngine;
 
@@ -65,7 +66,7 @@ namespace Elbevo.Networking.Sessions
             IdProvider = new LocalIdProvider();
             // The false flag is the one thing separating this from the networked session's
             // Simulation, which passes true.
-            _simulation = new Simulation(Debug.Log, false, 64);
+            _simulation = new Simulation(Debug.Log, false, TickDriver.TickRate);
             WorldInitialized?.Invoke(world, LocalPlayerId);
             Started?.Invoke();
         }

@@ -139,7 +139,7 @@ namespace Elbevo.Networking.Sessions
                 baseTeams: message.PlayerData.Select(n => n._team).ToArray(),
                 friendlyFire: message.FriendlyFire,
                 botBases: message.PlayerData.Select(n => n._isBot).ToArray());
-            _simulation = new Simulation(Debug.Log, true, 64);
+            _simulation = new Simulation(Debug.Log, true, TickDriver.TickRate);
             WorldInitialized?.Invoke(world, LocalPlayerId);
             // The ready notice goes out only after WorldInitialized has run, so the world exists
             // before the server can answer with Go.
