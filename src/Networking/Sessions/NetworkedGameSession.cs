@@ -171,7 +171,7 @@ namespace Elbevo.Networking.Sessions
                 int previousTick = _tickDriver.CurrentTick;
                 // The second argument is the time elapsed since the server stamped the message,
                 // measured on this client's level clock.
-                _tickDriver.DriftTick(message.Tick, (float)(Time.timeSinceLevelLoad - message.TimeStamp));
+                _tickDriver.DriftTick(message.Tick, Time.timeSinceLevelLoad - message.TimeStamp);
                 // A jump aliases the skipped tick's ring slot with a frame
                 // simulated just below the jump — never simulated, so its
                 // pose-stamp history stayed stale and every rewind republished
