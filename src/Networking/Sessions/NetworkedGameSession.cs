@@ -259,8 +259,7 @@ namespace Elbevo.Networking.Sessions
             // stale contents.
             currentState.CopyFrom(previousState, tick);
 
-            var input = GetResimInput(tick);
-            DoStep(currentState, input);
+            DoStep(currentState, GetResimInput(tick));
         }
 
         private Intent GetResimInput(int tick)
@@ -306,8 +305,7 @@ namespace Elbevo.Networking.Sessions
             // Only snapshots older than the tick about to run are used; newer ones wait in the
             // queue for a later tick.
             var relevantSnapshots = _unreconciledSnapshots.Where(n => n.Tick < clientTick).ToList();
-            bool anySnapshotFound = relevantSnapshots.Any();
-            if (!anySnapshotFound)
+            if (!relevantSnapshots.Any())
                 return;
 
             // Only the newest eligible snapshot is reconciled; older ones are discarded below
