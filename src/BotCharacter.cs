@@ -326,8 +326,7 @@ public abstract class BotCharacter : CharacterBase
         {
             sinkTimer += Time.deltaTime;
             var progress = sinkTimer / timeToDisappeare;
-            var currentPosition = initialPosition + Vector3.down * (sinkDepth * progress);
-            transform.position = currentPosition;
+            transform.position = initialPosition + Vector3.down * (sinkDepth * progress);
             yield return null;
         }
         
@@ -338,8 +337,7 @@ public abstract class BotCharacter : CharacterBase
         
         yield return new WaitForSeconds(timeToResurrect);
         
-        var newPosition = spawnPosition;
-        transform.position = newPosition;
+        transform.position = spawnPosition;
         
         _animator.enabled = true;
         // Rebind resets the animator to its default state so the death pose does not carry over.
