@@ -318,7 +318,7 @@ public abstract class BotCharacter : CharacterBase
         
         _agent.enabled = false;
         
-        var initialPosition = transform.position;
+        var sinkStartPosition = transform.position;
         var sinkDepth = 5f;
 
         var sinkTimer = 0f;
@@ -326,12 +326,12 @@ public abstract class BotCharacter : CharacterBase
         {
             sinkTimer += Time.deltaTime;
             var progress = sinkTimer / timeToDisappeare;
-            transform.position = initialPosition + Vector3.down * (sinkDepth * progress);
+            transform.position = sinkStartPosition + Vector3.down * (sinkDepth * progress);
             yield return null;
         }
         
         // Snaps to the exact depth, since the last frame's progress can overshoot 1.
-        transform.position = initialPosition + Vector3.down * sinkDepth;
+        transform.position = sinkStartPosition + Vector3.down * sinkDepth;
 
         _animator.enabled = false;
         
