@@ -68,8 +68,7 @@ public class Cursor : MonoBehaviour
         var rends = GetComponentsInChildren<Renderer>(true);
         foreach (var r in rends)
         {
-            var shared = r.materials;
-            foreach (var mat in shared)
+            foreach (var mat in r.materials)
             {
                 if (!mat.HasProperty(textureProperty))
                 {

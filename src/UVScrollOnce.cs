@@ -56,8 +56,7 @@ public class UVScrollOnce : MonoBehaviour
         {
             // Renderer.materials returns per-renderer instances, so other users of the material
             // asset are untouched.
-            var shared = r.materials;
-            foreach (var mat in shared)
+            foreach (var mat in r.materials)
             {
                 if (!mat.HasProperty(textureProperty))
                 {
