@@ -118,8 +118,7 @@ public class Cursor : MonoBehaviour
         // With duration of zero or less the loop never runs and the effect ends at once.
         while (t < duration)
         {
-            float dt = Time.deltaTime;
-            t += dt;
+            t += Time.deltaTime;
             
             // The offset comes from total elapsed time, clamped to ±0.5. With speed 3 it hits 0.5
             // after about 0.17 s and holds there for the rest of the 0.6 s.
