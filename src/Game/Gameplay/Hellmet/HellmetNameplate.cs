@@ -148,9 +148,7 @@ namespace Elbevo.Game.Gameplay.Hellmet
             }
 
             // Out of range input is clamped, so 1.3 shows a full bar and -0.2 an empty one.
-            float value = Mathf.Clamp01(normalized);
-
-            _healthFillRect.localScale = new Vector3(value, 1.0f, 1.0f);
+            _healthFillRect.localScale = new Vector3(Mathf.Clamp01(normalized), 1.0f, 1.0f);
         }
 
         /// <summary>
