@@ -265,7 +265,7 @@ namespace Elbevo.UI.Screens
                     // hides the icon.
                     SetWeaponIcon(
                         i,
-                        (weapons != null && i < weapons.Length) ? (WeaponType)(byte)weapons[i] : WeaponType.None);
+                        (weapons != null && i < weapons.Length) ? weapons[i] : WeaponType.None);
                     // Only an explicit true shows the badge. A missing array or entry hides it.
                     _superBadges[i].style.display = isSuper != null && i < isSuper.Length && isSuper[i]
                         ? new StyleEnum<DisplayStyle>(StyleKeyword.Null)
