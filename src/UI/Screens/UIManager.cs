@@ -100,8 +100,7 @@ namespace Elbevo.UI.Screens
 			}
 			catch (Exception ex)
 			{
-				Exception exc = ex;
-				Debug.LogWarning("[UIManager] Profil konnte nicht geladen werden: " + exc.Message);
+				Debug.LogWarning("[UIManager] Profil konnte nicht geladen werden: " + ex.Message);
 				screenManager.SetProfile(null);
 			}
 		}
@@ -122,12 +121,11 @@ namespace Elbevo.UI.Screens
 			}
 			catch (Exception ex)
 			{
-				Exception exc = ex;
-				Debug.LogWarning("[UIManager] Beitritt fehlgeschlagen: " + exc);
+				Debug.LogWarning("[UIManager] Beitritt fehlgeschlagen: " + ex);
 				screenManager.ClearCameraRoute();
 				// Messages from an ApiException are shown as they are. Any other exception gets a
 				// generic message.
-				_confirmationBox.Show("Join Failed", (exc is ApiException) ? exc.Message : "Could not join the lobby. Please try again.", ConfirmationSeverity.Error);
+				_confirmationBox.Show("Join Failed", (ex is ApiException) ? ex.Message : "Could not join the lobby. Please try again.", ConfirmationSeverity.Error);
 				RefreshLobbyList();
 			}
 			finally
@@ -258,10 +256,8 @@ namespace Elbevo.UI.Screens
 			}
 			catch (Exception ex)
 			{
-				Exception ex2 = ex;
-				Exception exp = ex2;
-				Debug.LogWarning("[UIManager] Teamwechsel fehlgeschlagen: " + exp);
-				_confirmationBox.Show("Team Failed", (exp is ApiException) ? exp.Message : "Could not change your team. Please try again.", ConfirmationSeverity.Error);
+				Debug.LogWarning("[UIManager] Teamwechsel fehlgeschlagen: " + ex);
+				_confirmationBox.Show("Team Failed", (ex is ApiException) ? ex.Message : "Could not change your team. Please try again.", ConfirmationSeverity.Error);
 			}
 		}
 
@@ -273,10 +269,8 @@ namespace Elbevo.UI.Screens
 			}
 			catch (Exception ex)
 			{
-				Exception ex2 = ex;
-				Exception exp = ex2;
-				Debug.LogWarning($"[UIManager] Bot-Team {team} fuer Bot {botIndex} fehlgeschlagen: {exp}");
-				_confirmationBox.Show("Team Failed", (exp is ApiException) ? exp.Message : "Could not change the bot's team. Please try again.", ConfirmationSeverity.Error);
+				Debug.LogWarning($"[UIManager] Bot-Team {team} fuer Bot {botIndex} fehlgeschlagen: {ex}");
+				_confirmationBox.Show("Team Failed", (ex is ApiException) ? ex.Message : "Could not change the bot's team. Please try again.", ConfirmationSeverity.Error);
 			}
 		}
 
@@ -297,9 +291,7 @@ namespace Elbevo.UI.Screens
 			}
 			catch (Exception ex)
 			{
-				Exception ex2 = ex;
-				Exception exp = ex2;
-				Debug.Log(exp);
+				Debug.Log(ex);
 				screenManager.ShowLobbies(show: false);
 				_confirmationBox.Show("Error", "Could not load the lobby list.", ConfirmationSeverity.Error);
 			}
@@ -371,9 +363,7 @@ namespace Elbevo.UI.Screens
 			}
 			catch (Exception ex)
 			{
-				Exception ex2 = ex;
-				Exception exc = ex2;
-				Debug.LogError(exc);
+				Debug.LogError(ex);
 				screenManager.ShowLoadingScreen(isVisible: false);
 				_inputHandler.ReleasePlayer();
 				_inputHandler.SetAcceptInput(acceptInput: true);
@@ -440,9 +430,7 @@ namespace Elbevo.UI.Screens
 			}
 			catch (Exception ex)
 			{
-				Exception ex2 = ex;
-				Exception exc = ex2;
-				Debug.LogWarning("[UIManager] Verlassen vor dem Wechsel fehlgeschlagen: " + exc.Message);
+				Debug.LogWarning("[UIManager] Verlassen vor dem Wechsel fehlgeschlagen: " + ex.Message);
 			}
 			OnJoinClicked(lobbyId);
 		}
@@ -467,9 +455,7 @@ namespace Elbevo.UI.Screens
 			}
 			catch (Exception ex)
 			{
-				Exception ex2 = ex;
-				Exception exc = ex2;
-				Debug.LogWarning("[UIManager] Loadout konnte nicht gespeichert werden: " + exc.Message);
+				Debug.LogWarning("[UIManager] Loadout konnte nicht gespeichert werden: " + ex.Message);
 			}
 		}
 
@@ -482,9 +468,7 @@ namespace Elbevo.UI.Screens
 			}
 			catch (Exception ex)
 			{
-				Exception ex2 = ex;
-				Exception exc = ex2;
-				Debug.LogWarning("[UIManager] Shop konnte nicht geladen werden: " + exc.Message);
+				Debug.LogWarning("[UIManager] Shop konnte nicht geladen werden: " + ex.Message);
 				screenManager.ShowShopMessage("Could not load the shop. Please try again.");
 			}
 		}
@@ -565,9 +549,7 @@ namespace Elbevo.UI.Screens
 			}
 			catch (Exception ex)
 			{
-				Exception ex2 = ex;
-				Exception exp = ex2;
-				Debug.LogError(exp);
+				Debug.LogError(ex);
 				screenManager.ShowLoadingScreen(isVisible: false);
 				_inputHandler.ReleasePlayer();
 				_inputHandler.SetAcceptInput(acceptInput: true);
