@@ -381,8 +381,8 @@ namespace Elbevo.UI.Screens
 		/// </summary>
 		private void OnPlayerDataLoaded(InitPlayerData playerData)
 		{
-			string authId = _matchFlow.LocalDisplayName;
-			screenManager.SetPlayerName(string.IsNullOrWhiteSpace(authId) ? playerData.PlayerName : authId);
+			string displayName = _matchFlow.LocalDisplayName;
+			screenManager.SetPlayerName(string.IsNullOrWhiteSpace(displayName) ? playerData.PlayerName : displayName);
 			screenManager.SetLoadoutData(playerData.AvailableSkins, playerData.CurrentSkin);
 			screenManager.SetMapList(playerData.AvailableMaps);
 			screenManager.SetCurrency(playerData.Balance);
