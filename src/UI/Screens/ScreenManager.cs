@@ -311,10 +311,10 @@ namespace Elbevo.UI.Screens
             }
         }
 
-        public void ShowUI(bool b)
+        public void ShowUI(bool isVisible)
         {
             // Initial hands display back to the stylesheet instead of forcing Flex.
-            _root.style.display = b ? new StyleEnum<DisplayStyle>(StyleKeyword.Initial) : DisplayStyle.None;
+            _root.style.display = isVisible ? new StyleEnum<DisplayStyle>(StyleKeyword.Initial) : DisplayStyle.None;
         }
 
         /// <summary>Meldet, welche Station der Kamera als naechstes angefahren werden darf.
