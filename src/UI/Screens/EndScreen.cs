@@ -143,8 +143,7 @@ namespace Elbevo.UI.Screens
         
         void Awake()
         {
-            var uiDocument = GetComponent<UIDocument>();
-            _root = uiDocument.rootVisualElement;
+            _root = GetComponent<UIDocument>().rootVisualElement;
             _endScreen = _root.Q<VisualElement>("endScreen");
             _scoreList = _root.Q<VisualElement>("scoreList");
             _labelText = _root.Q<Label>("labelText");
