@@ -266,8 +266,7 @@ namespace Elbevo.UI.Screens
 
         private void StepQuality(int direction)
         {
-            var qualityNames = QualitySettings.names;
-            var count = qualityNames.Length;
+            var count = QualitySettings.names.Length;
             GameSettings.QualityIndex =
                 ((GameSettings.QualityIndex + direction) % count + count) % count;
             RefreshQualityLabel();
