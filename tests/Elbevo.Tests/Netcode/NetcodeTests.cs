@@ -146,7 +146,7 @@ namespace Elbevo.Tests.Netcode
 
             Assert.Equal(TickDriver.MaxCatchUpTicks, driver.Advance(1f));
             Assert.Equal(1, driver.CatchUpOverflowCount);
-            Assert.Equal(64 - TickDriver.MaxCatchUpTicks, driver.DroppedCatchUpTicks);
+            Assert.Equal(TickDriver.TickRate - TickDriver.MaxCatchUpTicks, driver.DroppedCatchUpTicks);
         }
 
         /// <summary>Delivers messages straight to the NetworkManager, as the server would send them.</summary>
