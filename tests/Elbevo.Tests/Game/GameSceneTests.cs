@@ -48,7 +48,7 @@ namespace Elbevo.Tests.Game
         {
             var heights = map.VisualHeightMap;
             var width = heights.GetLength(0);
-            return Enumerable.Range(0, heights.Length).Select(i => new Vector3(i % width, heights[i % width, i / width] * 0.125f, i / width));
+            return Enumerable.Range(0, heights.Length).Select(i => new Vector3(i % width, heights[i % width, i / width] * World.HeightScale, i / width));
         }
 
         [Fact]
