@@ -174,7 +174,7 @@ namespace UnityEngine
         public struct MinMaxCurve { public float constantMax => default; }
     }
 
-    // Reached only through the missing game base class CharacterBase (inferred types).
+    // Reached only through the game's base class CharacterBase.
     public class Animator : Behaviour { public void Rebind() { } }
 
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
