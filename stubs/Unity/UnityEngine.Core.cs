@@ -92,8 +92,7 @@ namespace UnityEngine
         {
             this.name = name;
             _scene = Engine.SceneForNewObjects;
-            var t = new RectTransform { _gameObject = this, name = name };
-            _components.Add(t);
+            _components.Add(new RectTransform { _gameObject = this, name = name });
             Engine.Register(this);
         }
         public GameObject() : this("New Game Object") { }
@@ -181,8 +180,7 @@ namespace UnityEngine
         }
         public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
         {
-            var q = Quaternion.AngleAxis(angle, relativeTo == Space.Self ? rotation * axis : axis);
-            rotation = q * rotation;
+            rotation = Quaternion.AngleAxis(angle, relativeTo == Space.Self ? rotation * axis : axis) * rotation;
         }
         internal Vector3 TransformPoint(Vector3 p) => position + rotation * MathX.Scale(lossyScale, p);
         internal Vector3 InverseTransformPoint(Vector3 p)
