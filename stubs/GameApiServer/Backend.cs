@@ -8,6 +8,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Elbevo.Core.ECS.Types;
+using Elbevo.Core.Simulation;
 using Elbevo.GameServer;
 using Elbevo.Services.Models.GameApi;
 using Elbevo.Services.Models.Lobby;
@@ -252,7 +253,7 @@ namespace GameApiServer
             var settings = new GameServerSettings
             {
                 MapName = status.MapName, MapsFolder = _mapsFolder, WeaponSet = (WeaponSetId)status.WeaponSet,
-                MaxTicks = status.MatchDurationMinutes * 60 * 64, FriendlyFire = status.FriendlyFire
+                MaxTicks = status.MatchDurationMinutes * 60 * TickDriver.TickRate, FriendlyFire = status.FriendlyFire
             };
             foreach (var (member, team) in match.Teams)
             {

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using Elbevo.Core.ECS.Types;
+using Elbevo.Core.Simulation;
 
 namespace Elbevo.GameServer
 {
@@ -23,7 +24,7 @@ namespace Elbevo.GameServer
         public List<ServerPlayer> Players = new List<ServerPlayer>();
         public byte StartElbevo = 2;
         public WeaponSetId WeaponSet;
-        public int MaxTicks = 5 * 60 * 64;
+        public int MaxTicks = 5 * 60 * TickDriver.TickRate;
         public bool FriendlyFire = true;
         /// <summary>Where the server listens; port 0 takes a free one (MatchServer.Port tells which).</summary>
         public IPAddress Address = IPAddress.Loopback;

@@ -14,6 +14,7 @@ using Elbevo.Core.Networking;
 using Elbevo.Core.Networking.Types.Game;
 using Elbevo.Core.Networking.Types.Lobby;
 using Elbevo.Core.Networking.Types.Types;
+using Elbevo.Core.Simulation;
 using LiteNetLib;
 
 namespace Elbevo.GameServer
@@ -87,7 +88,7 @@ namespace Elbevo.GameServer
             while (!_stopped)
             {
                 _manager.PollEvents();
-                while (_running && Result == null && _tick + 1 < (_clock.Elapsed.TotalSeconds - _startedAt) * 64)
+                while (_running && Result == null && _tick + 1 < (_clock.Elapsed.TotalSeconds - _startedAt) * TickDriver.TickRate)
                     Step();
                 // A little time for EndGame to arrive before the server goes away.
                 if (Result != null && (_clock.Elapsed.TotalSeconds - _endedAt > 2 || _peers.All(p => p == null)))
@@ -182,7 +183,7 @@ namespace Elbevo.GameServer
                 _friendlyFire = _settings.FriendlyFire, _botBases = _players.Select(p => p.IsBot).ToArray()
             });
             _next = new World(new WorldParams());
-            _simulation = new Simulation(Console.WriteLine, true, 64);
+            _simulation = new Simulation(Console.WriteLine, true, TickDriver.TickRate);
 
             var initPlayers = _players.Select((p, j) => new InitPlayer
             {
