@@ -182,7 +182,7 @@ namespace Elbevo.UI.Screens
 		{
 			_lobbyService.PublishMenuStatus();
 			_discordService.PublishMenuStatus();
-			if ((bool)_inputHandler.PlayerInput)
+			if (_inputHandler.PlayerInput)
 			{
 				screenManager.ShowSplash(isVisible: false);
 				if (_gameApiClient.IsInitialized)
@@ -437,7 +437,7 @@ namespace Elbevo.UI.Screens
 
 		private void OnLoadoutPreviewChanged(SkinDataDto skinData)
 		{
-			if ((bool)mainHellmetController && skinData != null)
+			if (mainHellmetController && skinData != null)
 			{
 				mainHellmetController.ApplySkin(skinData.Helmet, skinData.Face, skinData.Body, skinData.Legs);
 			}
@@ -500,10 +500,8 @@ namespace Elbevo.UI.Screens
 			}
 			catch (Exception ex)
 			{
-				Exception ex2 = ex;
-				Exception exc = ex2;
-				Debug.LogWarning("[UIManager] Kauf fehlgeschlagen: " + exc.Message);
-				_confirmationBox.Show("Purchase Failed", (exc is ApiException) ? exc.Message : "Could not complete the purchase. Please try again.", ConfirmationSeverity.Error, screenManager.FocusShopGrid);
+				Debug.LogWarning("[UIManager] Kauf fehlgeschlagen: " + ex.Message);
+				_confirmationBox.Show("Purchase Failed", (ex is ApiException) ? ex.Message : "Could not complete the purchase. Please try again.", ConfirmationSeverity.Error, screenManager.FocusShopGrid);
 			}
 			finally
 			{
@@ -525,10 +523,8 @@ namespace Elbevo.UI.Screens
 			}
 			catch (Exception ex)
 			{
-				Exception ex2 = ex;
-				Exception exc = ex2;
-				Debug.LogWarning("[UIManager] Waehrungskauf fehlgeschlagen: " + exc.Message);
-				_confirmationBox.Show("Purchase Failed", (exc is ApiException) ? exc.Message : "Could not complete the purchase. Please try again.", ConfirmationSeverity.Error, screenManager.FocusShopGrid);
+				Debug.LogWarning("[UIManager] Waehrungskauf fehlgeschlagen: " + ex.Message);
+				_confirmationBox.Show("Purchase Failed", (ex is ApiException) ? ex.Message : "Could not complete the purchase. Please try again.", ConfirmationSeverity.Error, screenManager.FocusShopGrid);
 			}
 			finally
 			{
