@@ -81,7 +81,7 @@ namespace Elbevo.UI.Preview
 			}
 			// Camera focus offsets are always applied relative to this starting local position.
 			_cameraBasePosition = previewCamera.transform.localPosition;
-			if ((bool)targetTexture)
+			if (targetTexture)
 			{
 				previewCamera.targetTexture = targetTexture;
 			}
@@ -96,7 +96,7 @@ namespace Elbevo.UI.Preview
 		{
 			width = Mathf.Max(1, width);
 			height = Mathf.Max(1, height);
-			if ((bool)targetTexture && (!_ownsTexture || (targetTexture.width == width && targetTexture.height == height)))
+			if (targetTexture && (!_ownsTexture || (targetTexture.width == width && targetTexture.height == height)))
 			{
 				return;
 			}
@@ -107,7 +107,7 @@ namespace Elbevo.UI.Preview
 				name = base.name + " (Skin Preview)"
 			};
 			_ownsTexture = true;
-			if ((bool)previewCamera)
+			if (previewCamera)
 			{
 				previewCamera.targetTexture = targetTexture;
 			}
@@ -119,7 +119,7 @@ namespace Elbevo.UI.Preview
 		/// </summary>
 		public void SetTarget(GameObject target)
 		{
-			if ((bool)target && (bool)anchor)
+			if (target && anchor)
 			{
 				target.transform.SetParent(anchor, worldPositionStays: false);
 				target.transform.localPosition = Vector3.zero;
@@ -129,7 +129,7 @@ namespace Elbevo.UI.Preview
 
 		public void FocusOn(LoadoutSlot? slot)
 		{
-			if ((bool)previewCamera)
+			if (previewCamera)
 			{
 				previewCamera.transform.localPosition = _cameraBasePosition + OffsetFor(slot);
 			}
@@ -149,10 +149,9 @@ namespace Elbevo.UI.Preview
 			{
 				return Vector3.zero;
 			}
-			SlotFocus[] array = slotFocus;
-			for (int i = 0; i < array.Length; i++)
+			for (int i = 0; i < slotFocus.Length; i++)
 			{
-				SlotFocus focus = array[i];
+				SlotFocus focus = slotFocus[i];
 				if (focus.slot == slot)
 				{
 					return focus.cameraOffset;
@@ -171,7 +170,7 @@ namespace Elbevo.UI.Preview
 		/// </summary>
 		private void ReleaseOwnTexture()
 		{
-			if (_ownsTexture && (bool)targetTexture)
+			if (_ownsTexture && targetTexture)
 			{
 				targetTexture.Release();
 				UnityEngine.Object.Destroy(targetTexture);
