@@ -241,7 +241,7 @@ namespace UnityEngine
         internal void Complete() { isDone = true; var c = _completed; _completed = null; c?.Invoke(this); }
     }
 
-    // Unity 2023.1+: `await asyncOperation` (used on UnityWebRequest.SendWebRequest()).
+    // Unity 2023.1+: `await asyncOperation` (a UnityWebRequest's operation has its own awaiter, in UnityEngine.Networking).
     public static class AsyncOperationAwaitableExtensions
     {
         public static AsyncOperationAwaiter GetAwaiter(this AsyncOperation op) => new AsyncOperationAwaiter(op);
